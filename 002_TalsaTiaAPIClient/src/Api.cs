@@ -45,7 +45,7 @@ namespace TalsaTia.APIClient
 
         public Api()
         {
-			BaseUrl = "https://www.clinicreviews.example/wp-json/clinicreviews/v1";
+			BaseUrl = Environment.GetEnvironmentVariable("TALSATIA_API_URL") ?? "https://www.clinicreviews.example/wp-json/clinicreviews/v1";
 			client = new RestClient(BaseUrl);
 		}
 

@@ -12,7 +12,7 @@ namespace TalsaTia.APIClient
         /// Deep copy by JSON round trip. Only serializable public state survives, and a null source
         /// gives default(T).
         /// </summary>
-        public static T Clone<T>(T source)
+        public static T Clone<T>(this T source)
         {
             var serialized = JsonConvert.SerializeObject(source);
             return JsonConvert.DeserializeObject<T>(serialized);
@@ -23,7 +23,7 @@ namespace TalsaTia.APIClient
         /// copy. Types are not checked, so a same-named property of another type throws in
         /// SetValue. A null source throws.
         /// </summary>
-        public static T Map<T, TU>(T target, TU source, Func<object, string, bool> pred = null) where T : class
+        public static T Map<T, TU>(this T target, TU source, Func<object, string, bool> pred = null) where T : class
         {
             // Uses the runtime type, so properties added in derived classes are included.
             var tProps = target.GetType().GetProperties().ToList();
@@ -40,7 +40,7 @@ namespace TalsaTia.APIClient
             return target;
         }
 
-        public static string Dump(object obj)
+        public static string Dump(this object obj)
         {
             var sb = new StringBuilder();
             var sw = new System.IO.StringWriter(sb);

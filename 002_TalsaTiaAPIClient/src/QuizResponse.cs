@@ -6,6 +6,17 @@ using System.Linq;
 
 namespace TalsaTia.APIClient
 {
+    public class QuizResponse : Quiz
+    {
+        public QuizResponse() { }
+        public QuizResponse(Quiz quiz)
+        {
+            ObjectHelpers.Map(this, quiz);
+        }
+
+        public List<QuizQuestionResponse> questions { get; set; } = new List<QuizQuestionResponse>();
+    }
+
     public class QuizQuestionResponse
     {
         public int id { get; set; }

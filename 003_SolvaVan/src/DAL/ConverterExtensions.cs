@@ -1,6 +1,6 @@
 using System.Linq;
 using TalsaTia.APIClient;
-using MainRepository;
+using static SolvaVan.DAL.MainRepository;
 
 namespace SolvaVan.DAL
 {
