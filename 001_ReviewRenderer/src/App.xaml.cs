@@ -1,4 +1,3 @@
-using ReviewRenderer.Styles;
 using Rg.Plugins.Popup.Pages;
 using System;
 using System.Collections.Generic;
@@ -7,6 +6,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+[assembly: XamlCompilation(XamlCompilationOptions.Compile)]
 
 namespace ReviewRenderer
 {
@@ -63,7 +63,7 @@ namespace ReviewRenderer
 
 
 
-    class InternalCacheEngine : CacheEngine.ICacheEngine
+    class InternalCacheEngine : ICacheEngine
     {
         string UrlToFilename(string url)
         {

@@ -1,4 +1,4 @@
-using ReviewDOM;
+using static ReviewRenderer.ReviewDOM;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using System;

@@ -7,7 +7,6 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
-using TalsaTia.Models.Aspects;
 using TalsaTia.Services;
 using Xamarin.Essentials;
 

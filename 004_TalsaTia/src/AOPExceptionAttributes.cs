@@ -36,23 +36,60 @@ namespace TalsaTia {
             Logger.Error(location, args.Exception);
             AC.TrackError(args.Exception, ("Method", location));
             args.FlowBehavior = FlowBehavior.Return;
-            args.ReturnValue = null;
+            args.ReturnValue = _returnDefaultValue;
             // Logging and reporting already happened above, so skipping the alert here still
             // records the error.
-            if (_isDebugOnly && !IsDebugMode) {
+            if ((_isDebugOnly && !IsDebugMode) || _silent || !_showAlert) {
+                if (_finishProg)
+                    System.Environment.Exit(-1);
                 return;
             }
 
             // Method is null-checked here but already dereferenced above, so it is non-null by
             // this point.
-            App.Error("Error in " + args.Method?.Name + ": " + args.Exception.Message, "Oops!", "OK");
+            string text = "Error in " + args.Method?.Name + ": " + args.Exception.Message;
+            if (!_finishProg) {
+                App.Error(text, "Oops!", "OK");
+                return;
+            }
+            // The app closes once the user has read the alert.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
+                await App.Current.MainPage.DisplayAlert("Oops!", text, "OK");
+                System.Environment.Exit(-1);
+            });
         }
 
-        public HandleExceptionsAlertAttribute(bool isDebugOnly = false) : base() {
+        /// <summary>
+        /// silent and showAlert: false log and report without an alert; returnDefaultValue is what
+        /// the method returns after the failure; finishProg closes the app after the alert.
+        /// </summary>
+        public HandleExceptionsAlertAttribute(bool isDebugOnly = false, bool silent = false, object returnDefaultValue = null,
+            bool showAlert = true, bool finishProg = false) : base() {
             _isDebugOnly = isDebugOnly;
+            _silent = silent;
+            _returnDefaultValue = returnDefaultValue;
+            _showAlert = showAlert;
+            _finishProg = finishProg;
         }
 
         private bool _isDebugOnly;
+        private bool _silent;
+        private object _returnDefaultValue;
+        private bool _showAlert;
+        private bool _finishProg;
+    }
+
+    /// <summary>
+    /// Hands an exception of the decorated (async) method to <see cref="AsyncErrorHandler"/>, and
+    /// the method returns its default instead of throwing.
+    /// </summary>
+    [DebuggerStepThrough]
+    public class AsyncErrorHandlerAspectAttribute : OnMethodBoundaryAspect {
+        public override void OnException(MethodExecutionArgs args) {
+            AsyncErrorHandler.HandleException(args.Exception);
+            args.FlowBehavior = FlowBehavior.Return;
+            args.ReturnValue = null;
+        }
     }
 
 

@@ -42,6 +42,7 @@ namespace TalsaTia
             { typeof(CategoryHighlightsListPage), "//category_highlights" },
             { typeof(ManageConnectedAccountsPage), "//connected_accounts" },
             { typeof(ManageRequestsAndAccountsPage), "//requests_and_accounts" },
+            { typeof(JoinOrganizationPage), "//join_organization" },
             { typeof(ReferralProgramPage), "//referral" },
             { typeof(WebPage), "//web" }
         };
@@ -54,7 +55,7 @@ namespace TalsaTia
         [HandleExceptionsAlert(false)]
         protected override bool OnBackButtonPressed()
         {
-            (Shell.Current?.CurrentItem?.CurrentItem?.PresentedPage as IBackButtonHandler)?.Back();
+            (Shell.Current?.CurrentPage as IBackButtonHandler)?.Back();
             // Always reports the press as handled, so the platform never closes the app. Only a
             // presented page that implements IBackButtonHandler reacts.
             return true;
@@ -219,7 +220,9 @@ namespace TalsaTia
                     return;
                 }
                 EnsureShellCreated();
-                Shell.Current.GoToAsync("//main/tab/quizzes", true);
+                // The quizzes are the second tab of My Progress.
+                MyProgressRootPage.ViewModel.SwitchTab(1);
+                Shell.Current.GoToAsync("//main/progress", true);
             }
             catch (Exception ex)
             {

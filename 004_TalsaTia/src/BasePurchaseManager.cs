@@ -119,7 +119,7 @@ namespace TalsaTia
             bool isMonthly,
             string subscriptionId,
             DateTime? purchasedDate,
-            string receiptPayload)
+            string receiptPayload = null)
         {
             return Result(isMonthly ? SubscriptionType.Monthly : SubscriptionType.Yearly,
                 purchaseState,

@@ -28,7 +28,7 @@ namespace TalsaTia
                 var purchases = await billing.GetPurchasesAsync(ItemType.Subscription);
 				if (purchases == null || !purchases.Any())
 				{
-					return Result(SubscriptionType.NotPurchased);
+					return Result(SubscriptionType.None);
 				}
 
 				var lastPurchase = purchases.OrderByDescending((InAppBillingPurchase p1) => p1.TransactionDateUtc)
@@ -198,7 +198,7 @@ namespace TalsaTia
 						orderby t.Value descending
 						select t).First();
 
-				Logger.Log("InAppPurchaseManager.SetToken: Token FOUND, expires at " + transaction.Value.ToString(), tag: "INFO");
+				Logger.Log("InAppPurchaseManager.SetToken: Token FOUND, expires at " + transaction.Value.ToString(), level: "INFO");
 				if (string.IsNullOrEmpty(purchase.PurchaseToken))
 				{
 					purchase.PurchaseToken = transaction.Key;
@@ -206,7 +206,7 @@ namespace TalsaTia
 			}
 			else
 			{
-				Logger.Log("InAppPurchaseManager.SetToken: Token NOT found", tag: "INFO");
+				Logger.Log("InAppPurchaseManager.SetToken: Token NOT found", level: "INFO");
 			}
 			return (!string.IsNullOrEmpty(purchase?.PurchaseToken));
 		}

@@ -8,7 +8,6 @@ using Plugin.Media;
 using Plugin.Media.Abstractions;
 using TalsaTia.APIClient;
 using TalsaTia.Models;
-using TalsaTia.Resources.Languages;
 using TalsaTia.Services;
 using TalsaTia.Views;
 using Xamarin.Forms;
@@ -78,9 +77,10 @@ namespace TalsaTia
 
         public static async Task DownloadReview(
             ReviewModel reviewModel, Action<ReviewModel> UpdateUI,
-            bool showMenu, bool isText = false, bool isAudio = false)
+            bool showMenu = false, bool isText = false, bool isAudio = false, bool isFromButton = false)
         {
-            if (showMenu)
+            // A list's download button always asks what to download.
+            if (showMenu || isFromButton)
             {
                 var (downLoadText, downLoadAudio) = await ShowDownloadMenu(reviewModel);
                 // Both null means nothing was chosen, so the method returns before the alert or
@@ -114,7 +114,7 @@ namespace TalsaTia
                 {
                     reviewModel.DownloadReviewAudio();
                     reviewModel.IsAudioDownloaded = true;
-                    AC.TrackAudioDownload(reviewModel.Title, reviewModel.IssueTitle);
+                    AC.TrackAudioDownload(reviewModel.Title, reviewModel.IssueNumber);
                 });
             }
             // Server sync must follow the flag changes, because it sends the current flags. It
@@ -136,7 +136,7 @@ namespace TalsaTia
                 UpdateUI?.Invoke(reviewModel);
                 if (OfflinePopup.CheckInternet(false))
                     if (await Api.Instance.UpdateReviewState(
-                        Id: reviewModel.Id,
+                        reviewId: reviewModel.Id,
                         isFavorite: reviewModel.IsFavorite,
                         isTextDownloaded: reviewModel.IsTextDownloaded,
                         isAudioDownloaded: reviewModel.IsAudioDownloaded,

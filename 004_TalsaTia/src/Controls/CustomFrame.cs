@@ -34,7 +34,7 @@ namespace TalsaTia.Controls {
 		}
 
 		public static readonly BindableProperty IsDashDotsProperty = BindableProperty.Create(nameof(IsDashDots), typeof(bool), typeof(CustomFrame), false, BindingMode.TwoWay);
-		public static new readonly BindableProperty CornerRadiusProperty = BindableProperty.Create(nameof(CustomFrame), typeof(CornerRadius), typeof(CustomFrame), null, BindingMode.TwoWay);
+		public static new readonly BindableProperty CornerRadiusProperty = BindableProperty.Create(nameof(CornerRadius), typeof(CornerRadius), typeof(CustomFrame), null, BindingMode.TwoWay);
 
 		public CustomFrame()
 		{

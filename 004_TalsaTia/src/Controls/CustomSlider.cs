@@ -3,7 +3,7 @@ using Xamarin.Forms;
 namespace TalsaTia.Controls {
 	public class CustomSlider : Slider {
 
-		public static readonly BindableProperty CornerRadiusTopLeftProperty = BindableProperty.Create(nameof(LineColor), typeof(bool), typeof(RoundedTabButton), true, BindingMode.OneWay);
+		public static readonly BindableProperty CornerRadiusTopLeftProperty = BindableProperty.Create("CornerRadiusTopLeft", typeof(bool), typeof(CustomSlider), true, BindingMode.OneWay);
 		/// <summary>
 		/// The default matches DefaultLineColor, so a new slider starts with the light track
 		/// colour.

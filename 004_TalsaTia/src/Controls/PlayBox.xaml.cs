@@ -108,12 +108,12 @@ namespace TalsaTia.Controls
                 // Call this before navigating, because the page is reached from the bar and not
                 // from a list.
                 ListenReviewPage.OnOpenFromPlayBox();
-                await AppShell.Goto<ListenReviewPage>();
+                await AppShell.GotoAsync<ListenReviewPage>();
             }
             else if (_isPlayPodcast)
             {
                 ListenPodcastPage.OnOpenFromPlayBox();
-                await AppShell.Goto<ListenPodcastPage>();
+                await AppShell.GotoAsync<ListenPodcastPage>();
             }
         }
     }

@@ -101,6 +101,8 @@ namespace TalsaTia.Models
             this.Map(HighlightModel);
         }
 
+        public HighlightModel Clone() => new HighlightModel(this);
+
         /// <summary>
         /// Id, LastSynced and IsStandardCategory are not sent, so the server never receives the
         /// local id or the sync time.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalsaTia.Features;
 using FFImageLoading;
 using MethodBoundaryAspect.Fody.Attributes;
 using Xamarin.Forms;

@@ -123,6 +123,12 @@ namespace TalsaTia.Models
         [JsonIgnore]
         public string EpisodeString => Number == 0 ? "" : $"Episode {Number}";
 
+        /// <summary>
+        /// Height of the square cover frame in the episode list.
+        /// </summary>
+        [JsonIgnore]
+        public double DefaultImageHeight => 70;
+
         public string Description
         {
             get { return _description; }

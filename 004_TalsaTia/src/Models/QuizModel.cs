@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TalsaTia.ViewModels;
-using SolvaVan.DAL.MainRepository;
+using static SolvaVan.DAL.MainRepository;
 
 namespace TalsaTia.Models
 {

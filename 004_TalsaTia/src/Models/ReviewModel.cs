@@ -281,7 +281,7 @@ namespace TalsaTia.Models
             string mdContent = CacheEngine.Instance.GetMdText(TextUrl);
             // Marked as related so its embedded images are removed with it by DeleteRelatedContent
             // when the text is deleted.
-            var cacheText = CacheEngine.Instance.MarkAsDownloadedByUser(TextUrl, isRelated: true);
+            var cacheText = CacheEngine.Instance.MarkAsDownloadedByUser(TextUrl, mark: true);
             // Images are fetched only after the text is read, since their locations come from the
             // markdown.
             DownloadImagesFromText(mdContent, cacheText?.id);
@@ -300,7 +300,7 @@ namespace TalsaTia.Models
 
             // Passing true makes the cache keep the audio as a download, not just stream it.
             CacheEngine.Instance.GetAudio(AudioUrl, true); //start caching
-            CacheEngine.Instance.MarkAsDownloadedByUser(AudioUrl, isRelated: true);
+            CacheEngine.Instance.MarkAsDownloadedByUser(AudioUrl, mark: true);
         }
 
         /// <summary>

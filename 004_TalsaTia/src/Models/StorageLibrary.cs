@@ -96,10 +96,9 @@ namespace TalsaTia.Models
 
             var filtered = Reviews.Where(r => predicate(r));
             int count = filtered.Count();
-            // Page count is count / 20 + 1 above twenty results, so an exact multiple gets one
-            // empty trailing page: 40 matches give 3 pages and page 3 returns nothing. Zero
+            // Page count rounds up to whole pages of 20: 40 matches give 2 pages, 41 give 3. Zero
             // matches still report 1 page.
-            totalPages = count <= 20 ? 1 : count / 20 + 1;
+            totalPages = count <= 20 ? 1 : (count + 19) / 20;
 
             // Pages are 1-based; page 1 skips 0 and takes up to 20 results.
             return filtered.Skip((page - 1) * 20).Take(20).ToList();

@@ -116,7 +116,7 @@ issue: {issue}");
                 if (int.TryParse(url, out int _issueId))
                     issue_id = _issueId;
             }
-            AC.TrackPushNotificationOpened(type, text, segment: "remote");
+            AC.TrackPushNotificationOpened(type, text, deliveryType: "remote");
 
             // Treats an incoming push as the same notification when the text matches, or when it
             // carries the same positive issue number. A null issue_id makes the lifted comparison
@@ -190,7 +190,7 @@ issue: {issue}");
                 if (int.TryParse(url, out int _issueId))
                     issue_id = _issueId;
             }
-            AC.TrackPushNotificationOpened(type, text, segment: "remote");
+            AC.TrackPushNotificationOpened(type, text, deliveryType: "remote");
 
             // Unlike the iOS path, any non-null issue_id takes part in the match here, including
             // zero.

@@ -149,15 +149,15 @@ namespace TalsaTia.Models
             catch { return null; }
         }
 
-        public static void EnsurePodcastsLoaded(bool checkCache)
+        public static void EnsurePodcastsLoaded(bool useCache)
         {
             try
             {
                 if (StorageUsers.IsPodcastsLoaded) return;
 
-                // When checkCache is false the cache is skipped and the list always comes from the
+                // When useCache is false the cache is skipped and the list always comes from the
                 // backend.
-                if (!checkCache || !TryLoadPodcastsFromDB())
+                if (!useCache || !TryLoadPodcastsFromDB())
                 {
                     LoadPodcastsToStorage();
                 }

@@ -8,7 +8,8 @@ using TalsaTia.Views;
 using TalsaTia.Views.Startup;
 
 using MethodBoundaryAspect.Fody.Attributes;
-using SolvaVan.DAL.MainRepository;
+using SolvaVan.DAL;
+using static SolvaVan.DAL.MainRepository;
 using Xamarin.Forms;
 
 namespace TalsaTia.Models

@@ -35,7 +35,7 @@ namespace TalsaTia.Models
 		public static bool IsYearlyMembership => Me?.membership_plan?.ToLower() == MembershipYearly;
 
 		public static bool IsReferralProgramActive => Me?.referral_expiry != null &&
-			Me?.referral_expiry < DateTime.Now;
+			Me?.referral_expiry >= DateTime.Now;
 
 		public static bool IsLibraryLoaded { get; set; }
 
@@ -56,13 +56,13 @@ namespace TalsaTia.Models
 		{
 			try
 			{
+				email = email.Trim().ToLower();
 				var user = LocalUserProfiles.FirstOrDefault(u => u.email == email);
 				if (user != null)
 				{
 					throw new InvalidOperationException($"User with email '{email}' already registered");
 				}
 
-				email = email.Trim().ToLower();
 				user = new LocalUserProfile
 				{
 					email = email,

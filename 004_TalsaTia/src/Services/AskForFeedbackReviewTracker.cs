@@ -77,7 +77,7 @@ namespace TalsaTia.Services
             var last_feedback_time = user?.asked_for_feedback_time;
             if (!last_feedback_time.HasValue)
                 last_feedback_time = DateTime.MinValue;
-            else if (last_feedback_time.Value.AddMonths(3) < DateTime.Now)
+            else if (last_feedback_time.Value.AddMonths(3) > DateTime.Now)
                 return;
 
             // Needs at least 6 tracked reviews read after the last ask. For example, 5 reads since

@@ -107,7 +107,7 @@ namespace TalsaTia.Services
                 if (!isSuccess)
                     await Device.InvokeOnMainThreadAsync(() => ProfilePage.OnAvatarUpdated(null));
                 else
-                    Logger.Log("TakePhoto: COMPLETED", null, Logger.LogLevel.INFO);
+                    Logger.Log("PickPhoto: COMPLETED", null, Logger.LogLevel.INFO);
             }
             catch (Exception ex)
             {

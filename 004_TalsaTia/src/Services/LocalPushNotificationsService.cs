@@ -97,7 +97,7 @@ namespace TalsaTia.Services
         }
 
         [HandleExceptions]
-        public void CancelScheduledNotifications(string type)
+        public void CancelScheduledNotifications(string type = null)
         {
             List<MainRepository.LocalPushNotification> lpns = new List<MainRepository.LocalPushNotification>();
             // A null or empty type cancels every stored reminder of every type.
@@ -126,7 +126,7 @@ namespace TalsaTia.Services
                     Logger.Log($"LOCAL PUSH NOTIFICATION for {type} successfully canceled: " +
                         $"\r\n\tscheduled for {lpn.scheduled_time}," +
                         $"\r\n\tcreated at {lpn.created_time}",
-                        null, LogLevel.INFO);
+                        null, Logger.LogLevel.INFO);
                     affectedRows++;
                 }
                 catch (Exception e)
@@ -338,7 +338,7 @@ namespace TalsaTia.Services
                         $"\r\n\ttitle: {title}" +
                         $"\r\n\ttext: {text}" +
                         $"\r\n\ttype: {type}",
-                        null, LogLevel.INFO);
+                        null, Logger.LogLevel.INFO);
         }
 
         #endregion

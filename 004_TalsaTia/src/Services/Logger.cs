@@ -19,6 +19,14 @@ namespace TalsaTia.Services
         public static bool IsDebugMode { get; set; }
 
         /// <summary>
+        /// Level names for the level argument of Log.
+        /// </summary>
+        public static class LogLevel
+        {
+            public const string INFO = "INFO";
+        }
+
+        /// <summary>
         /// One file per day, named from the date at first use of the class; a session running past
         /// midnight keeps writing to the earlier day's file.
         /// </summary>
@@ -80,6 +88,14 @@ namespace TalsaTia.Services
             {
 
             }
+        }
+
+        /// <summary>
+        /// Writes a named step of a flow (such as a payment) to the log.
+        /// </summary>
+        public static void SubmitEvent(string eventName)
+        {
+            Log(eventName, null, "EVENT");
         }
 
         [HandleExceptions]

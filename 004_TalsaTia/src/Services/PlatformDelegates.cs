@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 using TalsaTia.Models;
-using TalsaTia.Models.APIEntities;
 
 using MethodBoundaryAspect.Fody.Attributes;
 
@@ -63,12 +62,12 @@ namespace TalsaTia.Services
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [HandleExceptionsAlert(returnDefaultValue: false)]
-        public static bool CheckNotifications(object data)
+        public static bool CheckNotifications(object silent)
         {
             // The cast to bool? turns a null result into false; a delegate returning a non-bool
             // object makes the cast throw InvalidCastException, which the attribute turns into
             // false.
-            return (bool?)CallDelegate("CheckNotifications", data) == true;
+            return (bool?)CallDelegate("CheckNotifications", silent) == true;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -390,5 +390,10 @@ namespace TalsaTia.Services
         /// </summary>
         private static double ScaleX => (WidthInPoints / DefaultRelativeWidth);
         private static double ScaleY => (HeightInPoints / DefaultRelativeHeight);
+
+        /// <summary>
+        /// The width scale that relative sizes use.
+        /// </summary>
+        public static double GetScale() => ScaleX;
     }
 }

@@ -1,7 +1,6 @@
 using MethodBoundaryAspect.Fody.Attributes;
 using TalsaTia.APIClient;
 using TalsaTia.Services;
-using TalsaTia.SharedMobile.Helpers;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -30,6 +29,7 @@ namespace TalsaTia.Views
         [HandleExceptions]
         public static void InitView()
         {
+            RefreshStatistics();
         }
 
         #endregion
@@ -39,6 +39,7 @@ namespace TalsaTia.Views
         [HandleExceptionsAlert(false)]
         private void AchiementsSubtabLabelClick(object sender, EventArgs e)
         {
+            Tab_Tapped(sender, e);
         }
 
         /// <summary>
@@ -47,6 +48,7 @@ namespace TalsaTia.Views
         [HandleExceptionsAlert(false)]
         private void ExpanderQuestion_Tapped(object sender, System.EventArgs e)
         {
+            ExpandQuestion_Tapped(sender, e);
         }
 
         /// <summary>

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TalsaTia.CustomRenderers;
 using TalsaTia.Services;
-using TalsaTia.Services.ANDROID;
-using TalsaTia.State;
-using TalsaTia.Views.Base;
-using TalsaTia.Views.CertLearningHours;
-using TalsaTia.Views.MyProgress;
-using TalsaTia.Views.Subscription;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PancakeView;
@@ -34,9 +27,7 @@ namespace TalsaTia.Views
         #region Layout
 
         /// <summary>
-        /// Builds the whole view in code. The badge template loader gets this view as root and
-        /// receives the chain of containers from the list up to this view at the end, so the
-        /// template can reach them.
+        /// Builds the whole view in code; the badges list uses the template from CreateBadgeTemplate.
         /// </summary>
         private void InitializeComponent()
         {
@@ -221,9 +212,7 @@ namespace TalsaTia.Views
             };
             badgesList.SetBinding(BindableLayout.ItemsSourceProperty, "Badges");
 
-            var badgeTemplateLoader = new BadgeTemplateLoader { root = this };
-            var badgeTemplate = new DataTemplate(badgeTemplateLoader.LoadDataTemplate);
-            BindableLayout.SetItemTemplate(badgesList, badgeTemplate);
+            BindableLayout.SetItemTemplate(badgesList, CreateBadgeTemplate());
 
             var badgesListContainer = new StackLayout { Children = { badgesList } };
 
@@ -234,7 +223,7 @@ namespace TalsaTia.Views
                 Content = badgesListContainer
             };
             Grid.SetRow(badgesScroll, 1);
-            badgesScroll.SetBinding(Layout.PaddingProperty, "BadgesPadding");
+            badgesScroll.SetBinding(Xamarin.Forms.Layout.PaddingProperty, "BadgesPadding");
 
             var badgesGrid = new Grid
             {
@@ -542,11 +531,6 @@ namespace TalsaTia.Views
                 Content = mainLayout
             };
 
-            badgeTemplateLoader.parentValues = new object[]
-            {
-                badgeTemplate, badgesList, badgesListContainer, badgesScroll, badgesGrid, mainLayout, _scrollMain, this
-            };
-
             Content = _scrollMain;
         }
 
@@ -554,6 +538,7 @@ namespace TalsaTia.Views
 
         #region Events
 
+#if REPEATED_PIECE // repeats of the handlers kept in AchievementsTabView.xaml.cs and .2.xaml.cs, written against types this project does not have
         public async void AchiementsSubtabLabelClick(object sender, EventArgs args)
         {
             string tabName = TryToGetTabNameFromLabel((Label)((TappedEventArgs)args).Parameter);
@@ -750,6 +735,7 @@ namespace TalsaTia.Views
                 return;
             }
         }
+#endif
         #endregion
 
 

@@ -1,5 +1,4 @@
 using TalsaTia.Models;
-using TalsaTia.Resources;
 using TalsaTia.ViewModels;
 using System;
 using System.Collections.Generic;

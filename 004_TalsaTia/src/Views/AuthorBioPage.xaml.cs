@@ -1,6 +1,5 @@
 using System;
 using TalsaTia.Models;
-using TalsaTia.Resources.Strings;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
 using Rg.Plugins.Popup.Extensions;
@@ -108,7 +107,7 @@ namespace TalsaTia.Views
             }
             if (title != null)
             {
-                Title = title;
+                AuthorTitle = title;
             }
             if (bio != null)
             {
@@ -161,7 +160,7 @@ namespace TalsaTia.Views
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    Title = "";
+                    AuthorTitle = "";
                     AuthorBiography = "Author's biography under construction";
                 });
             }

@@ -1,11 +1,11 @@
 namespace TalsaTia.Views
 {
     /// <summary>
-    /// Badges a reader can earn. No means no badge.
+    /// Badges a reader can earn. None means no badge.
     /// </summary>
     public enum BadgeType
     {
-        No,
+        None,
         FirstOpened,
         FirstFinished,
         Five,

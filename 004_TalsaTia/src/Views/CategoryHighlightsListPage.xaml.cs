@@ -238,7 +238,7 @@ namespace TalsaTia.Views
 
             if (review == null)
             {
-                App.Error(string.Format("Review with id {0} not found", highlight.Id), "Oops!", "OK");
+                App.Error(string.Format("Review with id {0} not found", highlight.ReviewId), "Oops!", "OK");
 
                 return;
             }

@@ -8,6 +8,17 @@ namespace TalsaTia.Views
 {
     public partial class CustomizeCategoriesPage : ContentPage, IUIBridge, IBackButtonHandler
     {
+        private Label _titleLabel;
+        private ImageButton _backButton;
+        private Grid _header;
+        private StackLayout _row1, _row2, _row3, _row4, _row5;
+        private Frame _frame1, _frame2, _frame3, _frame4, _frame5, _frame6, _frame7, _frame8,
+            _frame9, _frame10, _frame11, _frame12, _frame13, _frame14, _frame15;
+        private ImageButton category_shoulder, category_neck, category_ankle_foot, category_knee,
+            category_low_back, category_pain, category_lower_leg, category_thigh, category_hip_groin,
+            category_pelvis_sij, category_thoracic, category_elbow, category_wrist_hand, category_head,
+            category_tendon;
+
         /// <summary>
         /// Builds the page in code; the styles are added to Resources before any control is created
         /// so implicit Button and ImageButton styles apply to them.
@@ -31,8 +42,8 @@ namespace TalsaTia.Views
             var categoryFrameStyle = new Style(typeof(Frame));
             categoryFrameStyle.Setters.Add(new Setter { Property = Frame.HasShadowProperty, Value = false });
             categoryFrameStyle.Setters.Add(new Setter { Property = Frame.CornerRadiusProperty, Value = 5f });
-            categoryFrameStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(0) });
-            categoryFrameStyle.Setters.Add(new Setter { Property = Layout.IsClippedToBoundsProperty, Value = true });
+            categoryFrameStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(0) });
+            categoryFrameStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.IsClippedToBoundsProperty, Value = true });
             categoryFrameStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.Transparent });
 
             var imageButtonStyle = new Style(typeof(ImageButton));

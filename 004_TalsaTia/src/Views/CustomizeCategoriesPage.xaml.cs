@@ -1,5 +1,5 @@
 using MethodBoundaryAspect.Fody.Attributes;
-using TalsaTia.DAL.Model;
+using Xamarin.Forms.Xaml;
 using TalsaTia.Services;
 using Plugin.StoreReview;
 using Rg.Plugins.Popup.Services;
@@ -51,7 +51,7 @@ namespace TalsaTia.Views
         [HandleExceptionsAlert(false)]
         private void CreateAndLoadUserCategories()
         {
-            _categories = AppHelper.GetCategories(true);
+            LoadUserCategories();
         }
 
         private static Category GetCategoryByName(string name)
@@ -68,7 +68,7 @@ namespace TalsaTia.Views
             LibraryRootPage.ResetScrollPositionToZero();
         }
 
-        public static void Init(bool isFromSettings)
+        public static void Init(bool isFromSettings = false)
         {
             CustomizeCategoriesPage.ViewModel.IsFromSettings = isFromSettings;
         }
@@ -77,7 +77,7 @@ namespace TalsaTia.Views
         {
             try
             {
-                await SaveAndContinue();
+                await SaveCategoriesAsync();
             }
             catch (Exception ex)
             {
@@ -87,6 +87,7 @@ namespace TalsaTia.Views
             }
         }
 
+#if REPEATED_PIECE // repeats of SaveCategoriesAsync and CheckIfAfterRegistration in CustomizeCategoriesPage.3.xaml.cs (kept), written against services this project does not have
         private async Task SaveAndContinue()
         {
 			// Navigation follows only a successful save; a failed save leaves the user on this
@@ -122,6 +123,7 @@ namespace TalsaTia.Views
 			}
 			return false;
 		}
+#endif
 
         private void CloseButton_Clicked(object sender, EventArgs e)
         {

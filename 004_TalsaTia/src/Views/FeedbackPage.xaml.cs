@@ -1,7 +1,6 @@
 using TalsaTia.APIClient;
 using TalsaTia.Models;
 using TalsaTia.Services;
-using TalsaTia.Services.Utilities;
 using TalsaTia.ViewModels;
 using System;
 using System.Text;
@@ -65,7 +64,7 @@ namespace TalsaTia.Views
             }
         }
 
-        public static void InitPage(bool isReportProblem)
+        public static void InitPage(bool isReportProblem = false)
         {
             ViewModel.IsReportProblem = isReportProblem;
         }

@@ -1,11 +1,8 @@
 using FFImageLoading;
 using MethodBoundaryAspect.Fody.Attributes;
-using SolvaVan.DAL.DB;
 using TalsaTia.APIClient;
-using TalsaTia.Helpers;
 using TalsaTia.Models;
 using TalsaTia.Services;
-using TalsaTia.Services.Subscription;
 using TalsaTia.ViewModels;
 using TalsaTia.Views.Startup;
 using Rg.Plugins.Popup.Services;
@@ -233,7 +230,7 @@ namespace TalsaTia.Views
 
                         await Device.InvokeOnMainThreadAsync(() =>
                         {
-                            LibraryIssuesView.LoadLibraryToUI();
+                            LibraryIssuesView.InitView();
                         });
 
                         await UpdateUserNotifications();
@@ -360,7 +357,7 @@ namespace TalsaTia.Views
                         await _rootScroll?.ScrollToAsync(0, _lastScrollPositionY.Value, false);
                     }
 
-                    LibraryIssuesView.Instance?.ScrollBackToItem();
+                    LibraryIssuesView.Instance?.ReturnCollectionScrollPosition();
                 }
                 catch
                 {
@@ -373,7 +370,7 @@ namespace TalsaTia.Views
         {
             _lastScrollPositionY = 0;
 
-            LibraryIssuesView.ResetHorizontalScroll();
+            LibraryIssuesView.ResetClickPosiiton();
         }
 
         [HandleExceptions]

@@ -2,7 +2,7 @@ using TalsaTia.Models;
 using TalsaTia.ViewModels;
 using System;
 using System.Collections.ObjectModel;
-using UndoPopup;
+using static TalsaTia.Views.UndoPopup;
 
 // ReSharper disable once IdentifierTypo
 // ReSharper disable once CheckNamespace

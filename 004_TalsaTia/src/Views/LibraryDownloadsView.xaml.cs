@@ -18,7 +18,7 @@ namespace TalsaTia.Views
         /// Shared static view model, so every instance of this view and InitView work on the same
         /// lists.
         /// </summary>
-        public static TalsaTia.ViewModels.LibraryDownloadsTabViewModel ViewModel
+        public static LibraryDownloadsTabViewModel ViewModel
         {
             get
             {
@@ -77,7 +77,7 @@ namespace TalsaTia.Views
                 }
                 else
                 {
-                    await ListenReviewPage.InitPageAndGo(libraryItem as ReviewModel);
+                    await ListenReviewPage.InitPageAndGo(libraryItem as ReviewModel, isFromDownloadsPage: true);
                 }
             }
             catch (Exception ex)

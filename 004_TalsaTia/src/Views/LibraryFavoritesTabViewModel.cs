@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using MethodBoundaryAspect.Fody.Attributes;
 using TalsaTia.Models;
 using TalsaTia.ViewModels;
-using UndoPopup;
+using static TalsaTia.Views.UndoPopup;
 
 namespace TalsaTia.Views
 {

@@ -223,7 +223,7 @@ namespace TalsaTia.Views
             // newly loaded collection and not to the one it replaces.
             UpdateForYouReviews();
 
-            int nextIssueNumber = 0;
+            SetupCountdown(out int nextIssueNumber);
 
             if (App.IsFreeUser)
             {

@@ -1,4 +1,3 @@
-using TalsaTia.AppGlobal;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
 using System;
@@ -17,19 +16,19 @@ namespace TalsaTia.Views
         public static LibraryIssuesTabViewModel ViewModel { get; } = new LibraryIssuesTabViewModel();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        static void InitView()
+        public static void InitView()
         {
-            Logger.Log($"DownloadAppContent: LibraryIssuesView.InitView() START", logType: "INFO");
+            Logger.Log($"DownloadAppContent: LibraryIssuesView.InitView() START", level: "INFO");
             // IsBusy is set only for the duration of the synchronous subscription check and Init.
             ViewModel.IsBusy = true;
             TalsaTia.Models.StorageSubscriptions.EnsureSubscriptionChecked();
             ViewModel.Init();
             ViewModel.IsBusy = false;
-            Logger.Log($"DownloadAppContent: LibraryIssuesView.InitView() DONE", logType: "INFO");
+            Logger.Log($"DownloadAppContent: LibraryIssuesView.InitView() DONE", level: "INFO");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        void ReturnCollectionScrollPosition()
+        public void ReturnCollectionScrollPosition()
         {
             if (_lastCollectionView is null)
                 return;
@@ -43,7 +42,7 @@ namespace TalsaTia.Views
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        static void ResetClickPosiiton()
+        public static void ResetClickPosiiton()
         {
             // This is static, so it also clears a position saved by the shared Instance.
             _lastCollectionView = null;
@@ -90,20 +89,6 @@ namespace TalsaTia.Views
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         void IssueTapped(object sender, EventArgs e)
         {
-            var notificationRequest = new Plugin.LocalNotification.NotificationRequest
-            {
-                NotificationId = 1,
-                Title = "1",
-                Description = "1",
-                ReturningData = "1",
-                Schedule = new Plugin.LocalNotification.NotificationRequestSchedule
-                {
-                    NotifyTime = DateTime.Now
-                }
-            };
-
-            Plugin.LocalNotification.NotificationCenter.Current.Show(notificationRequest);
-
             Models.IssueModel issueModel = (sender as BindableObject).BindingContext as Models.IssueModel;
 
             // Issues marked as coming soon are not opened, and their position is not saved.

@@ -1,12 +1,10 @@
 using FFImageLoading;
-using TalsaTia.Helpers;
 using TalsaTia.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace TalsaTia.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LibraryIssuesView : ContentView
     {
         /// <summary>
@@ -49,7 +47,7 @@ namespace TalsaTia.Views
             {
                 Style = FindStyle("CollectionView"),
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Never,
-                ItemTemplate = new DataTemplate(CreateIssueItemTemplate)
+                ItemTemplate = CreateIssueItemTemplate()
             };
             issuesCollection.SetBinding(ItemsView.ItemsSourceProperty, "Issues");
 
@@ -59,6 +57,7 @@ namespace TalsaTia.Views
             return layout;
         }
 
+#if REPEATED_PIECE // repeat of FindStyle kept in LibraryIssuesView.cs
         private Style FindStyle(string key)
         {
             // Page resources are checked before application resources. A key found with a
@@ -69,5 +68,6 @@ namespace TalsaTia.Views
                 return appValue as Style;
             return null;
         }
+#endif
     }
 }

@@ -1,30 +1,29 @@
 using FFImageLoading.Forms;
-using TalsaTia.APIClient.Types;
 using TalsaTia.Models;
 using TalsaTia.Services;
-using TalsaTia.Views.Shared;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace TalsaTia.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LibraryIssuesView : ContentView
     {
+#if REPEATED_PIECE // repeat of the constructor kept in LibraryIssuesView.xaml.cs
         public LibraryIssuesView()
         {
             InitializeComponent();
         }
+#endif
 
         private DataTemplate CreateIssueItemTemplate()
         {
             return new DataTemplate(() =>
             {
                 // One tap recognizer goes on the whole tile, so a tap on the cover, title or month
-                // all reach Issue_Tapped.
+                // all reach IssueTapped.
                 var item = new StackLayout { Style = FindStyle("CollectionViewItem") };
                 var tap = new TapGestureRecognizer();
-                tap.Tapped += Issue_Tapped;
+                tap.Tapped += IssueTapped;
                 item.GestureRecognizers.Add(tap);
 
                 var imageGrid = new Grid { WidthRequest = 130, HeightRequest = 180 };
@@ -85,6 +84,7 @@ namespace TalsaTia.Views
             });
         }
 
+#if REPEATED_PIECE // repeat of FindStyle kept in LibraryIssuesView.cs
         /// <summary>
         /// Looks in this view's own resources first, then falls back to the application-wide
         /// resources. A key missing from both makes the application indexer throw, and a resource
@@ -96,5 +96,6 @@ namespace TalsaTia.Views
                 return (Style)value;
             return (Style)Application.Current.Resources[key];
         }
+#endif
     }
 }

@@ -9,13 +9,14 @@ using Xamarin.Forms.Xaml;
 
 namespace TalsaTia.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class LibraryIssuesView : ContentView
 	{
+#if REPEATED_PIECE // repeat of the constructor kept in LibraryIssuesView.xaml.cs
 		public LibraryIssuesView()
 		{
 			InitializeComponent();
 		}
+#endif
 
 		// Item template of the issues list: cover image, title, author and lock icon.
 		internal object LoadIssueTemplate()
@@ -25,9 +26,9 @@ namespace TalsaTia.Views
 			item.SetBinding(Element.AutomationIdProperty, new Binding("AutomationId"));
 
 			// Each tile gets its own recognizer, so a tap anywhere on the tile raises
-			// ForYouReview_Tapped.
+			// ReviewOfTheDayTapped.
 			var tap = new TapGestureRecognizer();
-			tap.Tapped += ForYouReview_Tapped;
+			tap.Tapped += ReviewOfTheDayTapped;
 			item.GestureRecognizers.Add(tap);
 
 			var imageFrame = new Frame();

@@ -2,12 +2,9 @@ using FFImageLoading.Svg.Forms;
 using MethodBoundaryAspect.Fody.Attributes;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using PhopApi.ViewModels;
-using TalsaTia.Containers;
 using TalsaTia.Models;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
-using TalsaTia.Views.Common;
 using Rg.Plugins.Popup.Extensions;
 using System;
 using System.Collections.Generic;
@@ -23,6 +20,8 @@ namespace TalsaTia.Views
         public LibraryIssuesView()
         {
             InitializeComponent();
+            _reviewsForYou.ItemTemplate = new DataTemplate(LoadIssueTemplate);
+            BindableLayout.SetItemTemplate(_yearIssues, new DataTemplate(CreateYearlyIssuesTemplate));
             BindingContext = ViewModel;
             Instance = this;
         }
@@ -63,6 +62,7 @@ namespace TalsaTia.Views
             }
         }
 
+#if REPEATED_PIECE // repeats of InitView, ReturnCollectionScrollPosition, ResetClickPosiiton and ViewAllReviews (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
         [TraceCall]
         public static void LoadLibraryToUI()
         {
@@ -181,6 +181,7 @@ namespace TalsaTia.Views
             }
         }
         #endregion
+#endif
 
         public static void UpdateForYouReviews()
         {
@@ -199,9 +200,10 @@ namespace TalsaTia.Views
             // as "Issues ".
             string additionalTitle = (((sdr.Parent as Layout<View>).Children[0] as Label).Text); // flex
 
-            OnViewAllTapped(sdr, "Issues ");
+            ViewAllReviews(sdr, "Issues ");
         }
 
+#if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped and ResetClickPosiiton (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
         [HandleExceptionsAlert(false)]
         private async void ViewAllForYouReviews_Tapped(object sender, EventArgs e)
         {
@@ -218,6 +220,7 @@ namespace TalsaTia.Views
         {
             SaveClickPosiiton(null, null);
         }
+#endif
 
         private void SaveClickPosiiton(LibraryItem clicked, object sender)
         {
@@ -226,7 +229,7 @@ namespace TalsaTia.Views
             _lastIndexInCollection = -1;
             // With a null sender, as from ResetClickPosiiton, the view lookup gives no
             // CollectionView, so the remembered position is cleared and the loop is skipped.
-            _lastCollectionView = (sender as View).GatParent<CollectionView>();
+            _lastCollectionView = ControlExtensions.GatParent<CollectionView>(sender as View);
             if (_lastCollectionView == null)
             {
                 return;
@@ -247,6 +250,7 @@ namespace TalsaTia.Views
             }
         }
 
+#if REPEATED_PIECE // repeats of IssueTapped, ReviewOfTheDayTapped and FreeReviewTapped (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
         [HandleExceptions]
         private void Issue_Tapped(object sender, EventArgs e)
         {
@@ -279,6 +283,7 @@ namespace TalsaTia.Views
 
             await App.RootNavigation.PushAsync(new ReviewDisplayPage(navigationArgs));
         }
+#endif
 
         private void EditCategories_Tapped(object sender, EventArgs e)
         {
@@ -290,6 +295,7 @@ namespace TalsaTia.Views
             PayTrialPopup.Show(false, null);
         }
 
+#if REPEATED_PIECE // repeats of LatestPodcastTapped, LoadMoreTapped and ReferralBannerTapped (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
         /// <summary>
         /// open podcasts page
         /// </summary>
@@ -314,6 +320,7 @@ namespace TalsaTia.Views
         {
             await App.RootNavigation.PushAsync(new ReferralPage());
         }
+#endif
 
         private void TestHighlights()
         {

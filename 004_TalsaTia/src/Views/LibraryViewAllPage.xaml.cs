@@ -1,5 +1,4 @@
 using TalsaTia.Models;
-using TalsaTia.Resources.Styles;
 using TalsaTia.ViewModels;
 using System;
 using System.Collections.ObjectModel;

@@ -34,15 +34,7 @@ namespace TalsaTia.Views
 
             // Only the for-you flag is set; the other flags are passed as null, presumably to
             // leave them as stored.
-            StorageUsers.SaveTrackingFlags(
-                is_for_you_opened: true,
-
-
-                is_mri_opened: null,
-                is_test_opened: null,
-                is_method_opened: null,
-                is_library_opened: null,
-                is_question_opened: null);
+            StorageUsers.SaveTrackingFlags(null, null, isForYouSectionOpened: true);
         }
         protected override void OnAppearing()
         {

@@ -6,11 +6,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using TalsaTia.Controls;
 using TalsaTia.Services;
-using TalsaTia.Elements;
 using MediaManager;
 using MediaManager.Player;
 using System.Threading;
-using TalsaTia.Resources;
 
 namespace TalsaTia.Views
 {
@@ -303,6 +301,12 @@ namespace TalsaTia.Views
                 // main thread.
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    if (_player.Duration != TimeSpan.Zero)
+                    {
+                        ViewModel.DurationAsStr = Utils.GetReadableTime(DurationTotalSeconds);
+                    }
+
+                    ViewModel.SecondsPlayedAsStr = Utils.GetReadableTime(PositionTotalSeconds);
                     ViewModel.SliderPosition = PositionTotalSeconds / DurationTotalSeconds;
                 });
 
@@ -496,7 +500,7 @@ namespace TalsaTia.Views
         {
             try
             {
-                var seconds = ((int)e.NewValue);
+                var seconds = (int)(e.NewValue * DurationTotalSeconds);
 
                 if (Device.RuntimePlatform == Device.Android)
                 {

@@ -336,16 +336,21 @@ namespace TalsaTia.Views
                             {
                                 SliderPosition = ViewModel.SliderPosition,
                                 AudioUrl = ViewModel.Review?.AudioUrl,
-                                Type = ViewModel.Review?.FeedType.ToString(),
-                                CoverImageUrl = ViewModel.Review?.CoverImageUrl,
+                                Type = ViewModel.Review?.GetType().Name,
+                                CoverImageUrl = ViewModel.Review?.CoverAudioImageUrl,
                                 Title = ViewModel.Review?.Title,
                                 DurationAsStr = ViewModel.DurationAsStr
                             }
                         );
                     }
 
-                    ViewModel.SecondsPlayedAsStr = "";
-                    ViewModel.Slider.Value = _player.Position.TotalSeconds / _player.Duration.TotalSeconds;
+                    if (_player.Duration != TimeSpan.Zero)
+                    {
+                        ViewModel.DurationAsStr = Utils.GetReadableTime(DurationTotalSeconds);
+                    }
+
+                    ViewModel.SecondsPlayedAsStr = Utils.GetReadableTime(PositionTotalSeconds);
+                    ViewModel.SliderPosition = PositionTotalSeconds / DurationTotalSeconds;
                 });
 
                 Thread.Sleep(1000);
@@ -511,7 +516,7 @@ namespace TalsaTia.Views
                     var duration = _player.Duration.TotalMilliseconds;
                     var newPosMs = (int)(e.NewValue * (double)duration);
 
-                    await ViewModel.Player.Seek(TimeSpan.FromMilliseconds(newPosMs));
+                    await _player.SeekTo(TimeSpan.FromMilliseconds(newPosMs));
                 }
             }
             catch

@@ -1,4 +1,3 @@
-using HandlersExtensions;
 using TalsaTia.Controls;
 using TalsaTia.Models;
 using System;

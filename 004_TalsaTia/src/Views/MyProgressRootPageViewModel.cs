@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
-using DataTransferModel.Models.Quiz;
 using TalsaTia.ViewModels;
 using Xamarin.Forms;
 namespace TalsaTia.Views

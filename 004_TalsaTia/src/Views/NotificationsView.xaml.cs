@@ -1,4 +1,3 @@
-using TalsaTia.Helpers.Behaviors.MarkupExtensions;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
 using MethodBoundaryAspect.Fody.Attributes;

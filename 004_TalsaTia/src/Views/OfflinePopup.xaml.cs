@@ -92,7 +92,7 @@ namespace TalsaTia.Views
             }
             catch (Exception ex)
             {
-                Logger.Error("UndoPopup.Hide exception", ex);
+                Logger.Error("OfflinePopup.Hide exception", ex);
             }
         }
 

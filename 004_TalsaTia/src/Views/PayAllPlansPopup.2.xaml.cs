@@ -8,12 +8,9 @@ using Rg.Plugins.Popup.Animations;
 using Rg.Plugins.Popup.Enums;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
-using AppStyles;
 using SolvaVan.DAL;
 using Newtonsoft.Json;
-using TalsaTia.Globals;
 using TalsaTia.Services;
-using TalsaTia.Services.Controls;
 
 namespace TalsaTia.Views
 {
@@ -26,6 +23,7 @@ namespace TalsaTia.Views
         private Button _tocButton;
         private Button _ppButton;
 
+#if REPEATED_PIECE // kept out: the constructor built is PayAllPlansPopup.xaml.cs's, which sets the binding context and the purchase manager
         public PayAllPlansPopup ()
 		{			
 			// InitializeComponent must run first: it creates the header, grids, image and link
@@ -78,10 +76,11 @@ namespace TalsaTia.Views
             this._ppButton.SetBinding(IsVisibleProperty, "IsSubscribeButtonVisible");
 
         }
+#endif
 
         private void InitializeComponent()
         {
-            var latoBold = AppResource<string>("LatoBold");
+            var latoBold = (string)AppResource<OnPlatform<string>>("LatoBold");
             var mainColor = AppResource<Color>("MainColor");
             var secondColor = AppResource<Color>("SecondColor");
             var defaultFontSize = Device.GetNamedSize(NamedSize.Default, typeof(Label));
@@ -483,6 +482,7 @@ namespace TalsaTia.Views
             return (T)Application.Current.Resources[key];
         }
 
+#if REPEATED_PIECE // kept out: the handlers built are PayAllPlansPopup.xaml.cs's, which run the purchase of PayAllPlansPopup.4.xaml.cs
         public async void YearlySubscribe_Tapped(object sender, EventArgs args)
         {
             AnalyticsManager.TrackEvent(NameConstants.StartScreen.MonthlyIAPPressedEvent, 50);
@@ -511,5 +511,6 @@ namespace TalsaTia.Views
         {
             await PopupNavigation.Instance.PopAsync();
         }
+#endif
     }
 }

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using TalsaTia.APIClient;
-using TalsaTia.Helpers;
 using TalsaTia.Models;
 using TalsaTia.Services;
 using Rg.Plugins.Popup.Services;
@@ -14,7 +13,6 @@ using Xamarin.Forms.Xaml;
 
 namespace TalsaTia.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PayAllPlansPopup : Rg.Plugins.Popup.Pages.PopupPage, IBackButtonHandler
     {
         public static PayAllPlansViewModel ViewModel { get; } = new PayAllPlansViewModel();
@@ -27,7 +25,7 @@ namespace TalsaTia.Views
                 // a second call replaces the first instead of stacking on it.
                 _isFromTrial = isFromTrial;                
                 ViewModel.IsTrialAvailable = !StorageSubscriptions.Is_Any_SubscriptionStarted();
-                Logger.Log($"PayAllPlansPage.Show: IsTrialAvailable={ViewModel.IsTrialAvailable}", parameters: "INFO");
+                Logger.Log($"PayAllPlansPage.Show: IsTrialAvailable={ViewModel.IsTrialAvailable}", level: "INFO");
                 // Only one instance is shown at a time; an earlier one is closed before the new
                 // one is created.
                 if (_activePopup != null)
@@ -80,13 +78,15 @@ namespace TalsaTia.Views
             }
         }
 
+#if REPEATED_PIECE // kept out: the constructor built is PayAllPlansPopup.xaml.cs's, which also sets the binding context and the purchase manager
         public PayAllPlansPopup()
         {
             InitializeComponent();
         }
+#endif
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        void IBackButtonHandler.OnBackButtonPressed()
+        void HandleBack()
         {
             CloseButton_Clicked(null,null);
         }
@@ -161,7 +161,7 @@ namespace TalsaTia.Views
         }
 
         [LogCall]
-        async Task<BasePurchaseManager.StateResult> CheckPurchaseState(bool isUpgradeToYear = false, bool showAlert = false)
+        async Task<BasePurchaseManager.StateResult> CheckPurchasedState(bool showAlert = false, bool isUpgradeToYear = false)
         {
             // On UWP the store is never queried and the user is treated as having no subscription.
             if (Device.RuntimePlatform == "UWP")
@@ -213,8 +213,11 @@ namespace TalsaTia.Views
         }
 
 
+        /// <summary>
+        /// Runs only after ProcessPayment has a purchase or a restored subscription from the store.
+        /// </summary>
         [LogCall]
-        async Task ProcessPayment(bool isYearSubscription)
+        async Task UnlockContent(bool isYearSubscription)
         {
             try
             {

@@ -12,8 +12,6 @@ using TalsaTia.ViewModels;
 
 namespace TalsaTia.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-
     public partial class PayAllPlansPopup : PopupPage, IBackButtonHandler
     {
         public async Task ProcessPayment(bool isYearSubscription)
@@ -67,12 +65,14 @@ namespace TalsaTia.Views
 
                 Logger.Log($"{nameof(ProcessPayment)}: {stateResult}");
                 Logger.SubmitEvent("ProcessPayment-PayTrialAndAllPlansPopup-SubscriptionTypeIsNull-NO");
-                Track(stateResult.SubscriptionId, isYearSubscription, true, stateResult.ReceiptPayload);
+                // A restored subscription may be the other plan than the one tapped: the store's plan is saved.
+                var isYearly = stateResult.Subscription == BasePurchaseManager.SubscriptionType.Yearly;
+                Track(stateResult.SubscriptionId, isYearly, true, stateResult.ReceiptPayload);
 
-                StorageSubscriptions.Save_InApp_Subscription(isYearSubscription,
+                StorageSubscriptions.Save_InApp_Subscription(isYearly,
                     stateResult.SubscriptionId, stateResult.PurchasedDate ?? DateTime.Now, stateResult.ReceiptPayload ?? "");
 
-                await Device.InvokeOnMainThreadAsync(UnlockContent);
+                await Device.InvokeOnMainThreadAsync(() => UnlockContent(isYearly));
             }
             catch (Exception ex)
             {

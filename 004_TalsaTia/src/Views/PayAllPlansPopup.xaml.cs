@@ -67,6 +67,7 @@ namespace TalsaTia.Views
             }
         }
 
+#if REPEATED_PIECE // kept out: Show, Hide and UpdatePriceLabel are built from PayAllPlansPopup.3.xaml.cs
         public static Task Show(bool isFromTrial, Action callbackAfterFinish = null)
         {
             _isFromTrial = isFromTrial;
@@ -103,6 +104,7 @@ namespace TalsaTia.Views
                 Crashes.TrackError(e, new Dictionary<string, string> { { "Message", App.LogTitle + " - Get price and currency from app store" + e.Message } });
             }
         }
+#endif
 
         private async void CloseButton_Clicked(object sender, EventArgs e)
         {
@@ -111,6 +113,7 @@ namespace TalsaTia.Views
             _callbackAfterFinish?.Invoke();
         }
 
+#if REPEATED_PIECE // kept out: CheckPurchasedState is built from PayAllPlansPopup.3.xaml.cs, ProcessPayment from PayAllPlansPopup.4.xaml.cs
         [LogCall]
         private async Task<BasePurchaseManager.StateResult> CheckPurchasedState(bool showAlert, bool isUpgradeToYear)
         {
@@ -206,6 +209,7 @@ namespace TalsaTia.Views
                 ViewModel.IsProcessPayment = false;
             }
         }
+#endif
 
         private async void TermsAndConditionsButton_Clicked(object sender, EventArgs e)
         {

@@ -2,7 +2,6 @@ using System;
 using TalsaTia.Models;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
-using TalsaTia.Views.Sessions;
 
 namespace TalsaTia.Views
 {

@@ -1,5 +1,4 @@
 using MethodBoundaryAspect.Fody.Attributes;
-using TalsaTia.APIModels;
 using TalsaTia.Models;
 using TalsaTia.Services;
 using Rg.Plugins.Popup.Pages;
@@ -13,8 +12,6 @@ using Xamarin.Essentials;
 using TalsaTia.Controls;
 using Rg.Plugins.Popup.Animations;
 using Rg.Plugins.Popup.Enums;
-using TalsaTia.APIClient.Models.Storage;
-using static TalsaTia.APIClient.SharedConstants;
 using System.Runtime.CompilerServices;
 
 namespace TalsaTia.Views
@@ -313,7 +310,6 @@ namespace TalsaTia.Views
                 }
 
                 await Device.InvokeOnMainThreadAsync(() => { return ViewModel.IsProcessPayment = true; });
-                LocalPushNotificationsService.Instance?.OnTrialStarted_SetupLocalNotification();
 
                 BasePurchaseManager.StateResult result = null;
                 //If any subscription was bought from another device H restore it
@@ -330,7 +326,10 @@ namespace TalsaTia.Views
                 Logger.Log("Subscribe_Clicked: " + result.ToString());
                 Track(result.SubscriptionId, true, result.ReceiptPayload);
 
-                StorageSubscriptions.Save_InApp_Subscription(true, result?.SubscriptionId, result.PurchasedDate ?? DateTime.Now, result.ReceiptPayload ?? "");
+                // A restored subscription may be monthly: the store's plan is saved.
+                var isYearly = result.Subscription == BasePurchaseManager.SubscriptionType.Yearly;
+                StorageSubscriptions.Save_InApp_Subscription(isYearly, result?.SubscriptionId, result.PurchasedDate ?? DateTime.Now, result.ReceiptPayload ?? "");
+                LocalPushNotificationsService.Instance?.OnTrialStarted_SetupLocalNotification();
 
                 Device.BeginInvokeOnMainThread(async () =>
                 {
@@ -338,7 +337,7 @@ namespace TalsaTia.Views
                     {
                         StorageUsers.IsFreeUser = false;
 
-                        ProfilePage.ChangeMembershipPlanToPaid(true, true);
+                        ProfilePage.ChangeMembershipPlanToPaid(isYearly, isYearly);
 
                         _callbackAfterFinish?.Invoke();
                         await Hide();

@@ -94,6 +94,8 @@ namespace TalsaTia.Views {
 				var fileDownloadedSuccessfully = false;
 				AC.TrackPodcastDownload(podcastModel.Title);
 				fileDownloadedSuccessfully = await podcastModel.DownloadAudio();
+				if (!fileDownloadedSuccessfully)
+					throw new Exception("Unable to download podcast " + podcastModel.Title);
 
 				if (fileDownloadedSuccessfully) {
 					// The server is told only after the audio file is saved, and the list is

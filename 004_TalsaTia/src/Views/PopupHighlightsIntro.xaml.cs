@@ -1,9 +1,5 @@
 using Microsoft.AppCenter.Crashes;
-using TalsaTia.Aspects;
 using TalsaTia.Services;
-using TalsaTia.Views.Library.Issue.GlobalComments;
-using TalsaTia.Views.Library.Issue.GlobalComments.NestedComments;
-using TalsaTia.Views.Library.Issue.OverallReview;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using System;

@@ -1,4 +1,3 @@
-using TalsaTia.Views.Helpers;
 using Rg.Plugins.Popup.Services;
 using System;
 using Xamarin.Forms;

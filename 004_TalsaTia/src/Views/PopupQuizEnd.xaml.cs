@@ -67,8 +67,8 @@ namespace TalsaTia.Views
             try
             {
                 await Close();
-                QuizStartPage.InitPage(_issue);
-                AppShell.Goto<QuizStartPage>("//main");
+                if (QuizStartPage.InitPage(_issue))
+                    AppShell.Goto<QuizStartPage>("//main");
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using TalsaTia.Controls;
 using TalsaTia.ViewModels;
 using TalsaTia.Models;
-using TalsaTia.Views.Utils;
 using TalsaTia.Services;
 using TalsaTia.Views.Startup;
 using System;
@@ -9,7 +8,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
-using TalsaTia.Interfaces;
 using SolvaVan.DAL;
 namespace TalsaTia.Views
 {
@@ -46,7 +44,7 @@ namespace TalsaTia.Views
         /// Without a signed-in user there is nothing to show, so the page redirects to login and
         /// skips the refresh.
         /// </summary>
-        protected override void OnAppearing()
+        void OnAppearingCore()
         {
             base.OnAppearing();
             
@@ -95,7 +93,7 @@ namespace TalsaTia.Views
         /// Caches and user and library state are cleared before any navigation, so the next page
         /// never sees the old account.
         /// </summary>
-        async Task DoLogout(bool goToHome,bool goToLogin)
+        public static async Task DoLogout(bool goToHome,bool goToLogin = false)
         {
             try
             {
@@ -132,7 +130,7 @@ namespace TalsaTia.Views
         /// The plan is written before the user type, so local state is already paid when the push
         /// segment changes.
         /// </summary>
-        static void ChangeMembershipPlanToPaid(bool isYearly,bool isTrial = false)
+        public static void ChangeMembershipPlanToPaid(bool isYearly,bool isTrial = false)
         {
             LocalPushNotificationsService.Instance.CancelScheduledNotifications("free_review");
             // Only regular plans are chosen here; the clinic plans are reachable only by calling
@@ -148,7 +146,7 @@ namespace TalsaTia.Views
         /// The stored plan is left unchanged here; only the user type, the UI and the push segment
         /// switch to free.
         /// </summary>
-        static void ChangeMembershipPlanToFree()
+        public static void ChangeMembershipPlanToFree()
         {
             ViewModel.UpdateUIForUserType();
             StorageLibrary.OnMembershipPlanUpdated();

@@ -1,13 +1,12 @@
 using System;
 using Acr.UserDialogs;
-using Ext;
 using MethodBoundaryAspect.Fody.Attributes;
 using TalsaTia.Services;
 using TalsaTia.Models;
-using TalsaTia.APIClient.Remote;
 using TalsaTia.Views.Startup;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Device = Xamarin.Forms.Device;
 using Page = Xamarin.Forms.Page;
@@ -15,6 +14,7 @@ using Page = Xamarin.Forms.Page;
 namespace TalsaTia.Views
 {
     [System.ComponentModel.DesignTimeVisible(true)]
+    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class ProfilePage : ContentPage, IBackButtonHandler
     {
         private static ProfilePage _instance;
@@ -144,6 +144,7 @@ namespace TalsaTia.Views
         public const string MembershipPlanMonthly = "Regular User - Monthly";
         public const string MembershipFree = "Free";
 
+#if REPEATED_PIECE // kept out: the copies built are ProfilePage.2.xaml.cs's, which do the work
         [HandleExceptionsAlert(true)]
         public static void ChangeMembershipPlanToPaid(bool isYearly, bool isTrial = false)
         {
@@ -155,6 +156,7 @@ namespace TalsaTia.Views
         {
             ChangeMembershipPlan(MembershipFree);
         }
+#endif
 
         [HandleExceptionsAlert(true)]
         public static void ChangeMembershipPlanToReferral()
@@ -162,10 +164,12 @@ namespace TalsaTia.Views
             ChangeMembershipPlan("Referral");
         }
 
+#if REPEATED_PIECE // kept out: the copy built is ProfilePage.2.xaml.cs's, which does the work
         [HandleExceptionsAlert(false)]
         private static void ChangeMembershipPlan(string membershipPlan)
         {
         }
+#endif
 
         private string _currentAvatarFile;
 
@@ -281,7 +285,7 @@ namespace TalsaTia.Views
         {
             // The image is loaded from a local file path, so the file must still exist when the
             // avatar is bound.
-            ViewModel.Avatar = ImageSource.FromFile(pathToPhoto);
+            ViewModel.ImageFile = ImageSource.FromFile(pathToPhoto);
         }
 
         private async void Avatar_Tapped(object sender, EventArgs e)

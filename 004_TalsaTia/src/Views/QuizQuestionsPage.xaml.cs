@@ -6,7 +6,7 @@ using Plugin.InAppBilling;
 using Xamarin.Forms;
 using TalsaTia.Models;
 using TalsaTia.Services;
-using TalsaTia.UI.AppBase;
+using Xamarin.Forms.Xaml;
 
 namespace TalsaTia.Views
 {
@@ -90,7 +90,7 @@ namespace TalsaTia.Views
           }
        }
 
-       [Aspects.HandleExceptionsAlert(false)]
+       [HandleExceptionsAlert(showAlert: false)]
        public void ReviewTtile_Clicked(object s, EventArgs e)
        {
           if (!ReadReviewPage.InitPage(ViewModel.CurrentQuestion.Review))
@@ -99,14 +99,14 @@ namespace TalsaTia.Views
           AppShell.Goto<ReadReviewPage>("//quizQuestions");
        }
 
-       [Aspects.HandleExceptionsAlert(false)]
+       [HandleExceptionsAlert(showAlert: false)]
        private void Answer_Tapped(object sender, EventArgs e)
        {
           var answer = (sender as BindableObject).BindingContext as QuizQuestionsPageViewModel.QuizAnswer;
           ViewModel.OnAnswerSelected(answer);
        }
 
-       [Aspects.HandleExceptionsAlert(false)]
+       [HandleExceptionsAlert(showAlert: false)]
        private void NextButton_Clicked(object sender, EventArgs e)
        {
           // The Next button is also disabled through HasUserAnswer in XAML; this check covers a
@@ -152,7 +152,7 @@ namespace TalsaTia.Views
              ViewModel.Next();
        }
 
-       [Aspects.HandleExceptionsAlert(false)]
+       [HandleExceptionsAlert(showAlert: false)]
        private void PreviousButton_Clicked(object sender, EventArgs e)
        {
           ViewModel.Previous();
@@ -178,7 +178,7 @@ namespace TalsaTia.Views
        }
 
        #region IBackButtonHandler
-       [Aspects.HandleExceptions]
+       [HandleExceptions]
        void IBackButtonHandler.Back()
        {
           // The hardware back button asks for the same confirmation as the close button instead of

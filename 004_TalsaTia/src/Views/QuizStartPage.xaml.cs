@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using TalsaTia.Models;
-using TalsaTia.Views.Popups;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using TalsaTia.Models;
 using TalsaTia.Services;
-using TalsaTia.Styles;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -116,14 +115,14 @@ namespace TalsaTia.Views
             // Locked issues open the subscription offer instead of a quiz.
             if (item.IsLockedContent)
             {
-                PayTrialPopup.Show(isPlusPopup: false);
+                PayTrialPopup.Show(false);
                 return;
             }
 
             if (item.IsQuizzPassed)
             {
                 // Navigation only happens when the target page accepts the issue.
-                if (QuizResultsSummary.InitPage(item, isContinueQuiz: true))
+                if (QuizResultsSummary.InitPage(item, isFillAllAsPassed: true))
                 {
                     AppShell.Goto<QuizResultsSummary>();
                 }

@@ -1,4 +1,3 @@
-using TalsaTia.AttributeHandler;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,7 +3,6 @@ using MethodBoundaryAspect.Fody.Attributes;
 using Newtonsoft.Json;
 using TalsaTia.Controls;
 using TalsaTia.Models;
-using TalsaTia.Models.BackEndRequests;
 using TalsaTia.Services;
 using SolvaVan.DAL;
 using ReviewRenderer;
@@ -263,9 +262,7 @@ namespace TalsaTia.Views
 
                 // Stored flag so the notice is shown once per user. Only this flag is set; the
                 // null arguments leave the other flags unchanged.
-                _ = StorageUsers.SaveTrackingFlags(is_review_opened: null, is_old_review_opened: true,
-                    is_issue_info_popup_shown: null, is_categories_list_hint_viewed: null, is_swipe_popup_shown: null,
-                    is_listen_on_the_go_clicked: null, is_listen_on_the_go_popup_shown: null);
+                StorageUsers.SaveTrackingFlags(null, isOldReviewOpened: true);
                 return true;
             }
             catch (Exception ex)
@@ -288,15 +285,13 @@ namespace TalsaTia.Views
 
                 PopupBadgeEarned.Show(BadgeType.FirstOpened);
 
-                _ = StorageUsers.SaveTrackingFlags(is_review_opened: null, is_old_review_opened: null,
-                    is_issue_info_popup_shown: null, is_categories_list_hint_viewed: null, is_swipe_popup_shown: null,
-                    is_listen_on_the_go_clicked: null, is_listen_on_the_go_popup_shown: true);
+                StorageUsers.SaveTrackingFlags(null, null, isListenOnTheGoPopupShown: true);
 
                 return true;
             }
             catch (Exception ex)
             {
-                Logger.Error("Unable to show popup for old review", ex);
+                Logger.Error("Unable to show popup for first opened review", ex);
                 return false;
             }
         }
@@ -407,7 +402,7 @@ namespace TalsaTia.Views
                 ViewModel.IsDownloadButtonEnabled = false;
 
                 // The callback refreshes the toolbar once the download finishes.
-                await SharedRoutines.DownloadReview(ViewModel.ReviewModel, _ => ViewModel.UpdateUI(false));
+                await SharedRoutines.DownloadReview(ViewModel.ReviewModel, _ => ViewModel.UpdateUI(false), false, true);
             }
             catch (Exception ex)
             {

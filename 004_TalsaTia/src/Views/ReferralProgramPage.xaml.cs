@@ -25,10 +25,10 @@ namespace TalsaTia.Views
 
         private void LoadReferralData()
         {
-            ViewModelInstance.Busy = true;
+            ViewModelInstance.IsBusy = true;
 
             ViewModelInstance.ReferralURL = "https://referrals.example/referral/REFERRAL_ID/REFERRAL_CODE";
-            ViewModelInstance.Busy = false;
+            ViewModelInstance.IsBusy = false;
         }
 
         private async void InviteLinkBtn_Tapped(object sender, System.EventArgs e)

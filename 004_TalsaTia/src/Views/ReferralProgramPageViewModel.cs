@@ -1,5 +1,3 @@
-using TalsaTia.APIClient.Models;
-using TalsaTia.Helpers;
 using TalsaTia.ViewModels;
 using System;
 

@@ -35,6 +35,7 @@ namespace TalsaTia.Views
             InitializeComponent();
             _instance = this;
             this.BindingContext = ViewModel;
+            BindableLayout.SetItemTemplate(_searchResultsList, CreateSearchResultTemplate());
             this.On<iOS>().SetUseSafeArea(true);
 
             if ( Device.Idiom == TargetIdiom.Tablet )
@@ -163,7 +164,7 @@ namespace TalsaTia.Views
         private void Entry_TextChanged(object sender, TextChangedEventArgs e)
         {
             // The clear button shows only while the box holds text.
-            this.ViewModel.IsCloseImageVisible = !String.IsNullOrEmpty(this.ViewModel.SearchText);
+            ViewModel.IsCloseImageVisible = !String.IsNullOrEmpty(ViewModel.SearchText);
         }
         
         /// <summary>
@@ -197,15 +198,15 @@ namespace TalsaTia.Views
             // paging and an empty result list always go back to the library.
             if (this._prevSearchText == searchText
                 && page == 1 &&
-                this.ViewModel.SearchResults.Any())
+                ViewModel.SearchResults.Any())
             {
                 // we already have these results so don't bother reloading them
-                this.ViewModel.IsCategoriesVisible = false;
-                this.ViewModel.IsSearchResultsVisible = true;
-                this.ViewModel.IsSearchProgessVisible = false;
+                ViewModel.IsCategoriesVisible = false;
+                ViewModel.IsSearchResultsVisible = true;
+                ViewModel.IsSearchProgessVisible = false;
                 // Without the saved flag, a reused search would hide the 'load more' button that
                 // its last page had shown.
-                this.ViewModel.IsLoadMoreVisible = _prevIsLoadMoreVisible;
+                ViewModel.IsLoadMoreVisible = _prevIsLoadMoreVisible;
                 return;
             }
 
@@ -251,7 +252,7 @@ namespace TalsaTia.Views
                         if (page == 1)
                         {
                             // create a new results list when currently searching
-                            if (!this.ViewModel.IsResultsTheSame(results))
+                            if (!ViewModel.IsResultsTheSame(results))
                             {
                                 await Task.Delay(50);
                                 ViewModel.SearchResults = new System.Collections.ObjectModel.ObservableCollection<Models.ReviewModel>(results);
@@ -360,6 +361,7 @@ namespace TalsaTia.Views
 		[HandleExceptions]
 		private void ReviewClicked(object sender, EventArgs e)
         {
+            OnReviewSelected(sender, e);
         }
         
         /// <summary>

@@ -8,7 +8,6 @@ using XFInAppBilling;
 namespace TalsaTia.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [DesignTimeVisible(true)]
     public partial class SearchRootPage : ContentPage
     {
         public static SearchRootPageViewModel ViewModel { get; set; } = new SearchRootPageViewModel();

@@ -3,7 +3,6 @@ using TalsaTia.Controls;
 using TalsaTia.Models;
 using TalsaTia.Services;
 using TalsaTia.ViewModels;
-using TalsaTia.Views.CellElements;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -40,7 +40,7 @@ namespace TalsaTia.Views
             _activePopup = popup;
 
 
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(_activePopup, animated: true);
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(_activePopup, true);
 
             // The notice stays four seconds, three on UWP, before the action is confirmed.
             var seconds = 4;

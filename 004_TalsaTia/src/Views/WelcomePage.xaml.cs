@@ -73,7 +73,7 @@ namespace TalsaTia.Views
 
         public async void JoinViaWebsiteButton_Clicked(object sender, EventArgs e)
         {
-            PayTrialPopup.Show(callFromStartup: false);
+            PayTrialPopup.Show(false);
         }
 
         #region TRIAL

@@ -51,20 +51,20 @@ namespace TalsaTia.Views.Startup
         {
             if (string.IsNullOrWhiteSpace(email))
             {
-                App.Alert("Error", "Email is empty", "OK");
+                App.Alert("Email is empty", "Error", "OK");
                 return false;
             }
 
             // This is only a rough format check: any string containing "@" passes.
             if (!email.Contains("@"))
             {
-                App.Alert("Error", "Email has incorrect format", "OK");
+                App.Alert("Email has incorrect format", "Error", "OK");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(password))
             {
-                App.Alert("Error", "Password is empty", "OK");
+                App.Alert("Password is empty", "Error", "OK");
                 return false;
             }
             return true;
@@ -85,7 +85,7 @@ namespace TalsaTia.Views.Startup
                 // Auth gets the page as an IUIBridge so it can call BlockContent/UnblockContent.
                 // When the caller is not a LoginPage, the cast yields null and no blocking
                 // happens.
-                var response = await Api.Instance.Auth(email, password, uiBridge: page as IUIBridge);
+                var response = await Api.Instance.Auth(email, password, page as IUIBridge);
 
                 var user = response?.data?.user;
                 if (user == null)
@@ -117,7 +117,7 @@ namespace TalsaTia.Views.Startup
                 // the save step stored.
                 if (string.IsNullOrWhiteSpace(StorageUsers.Me?.categories))
                 {
-                    CustomizeCategoriesPage.Init();
+                    CustomizeCategoriesPage.Init(false);
                     await AppShell.GotoAsync<CustomizeCategoriesPage>();
 
                     return true;

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace TalsaTia.Tests
+{
+    /// <summary>
+    /// A headless Forms platform for tests: main-thread calls run at once, timers run on the thread
+    /// pool, sizes are fixed. Init is idempotent.
+    /// </summary>
+    public class FormsPlatform : IPlatformServices
+    {
+        class SystemResources : ISystemResourcesProvider
+        {
+            public IResourceDictionary GetSystemResources() => new ResourceDictionary();
+        }
+
+        class NoTicker : Ticker
+        {
+            protected override void EnableTimer() { }
+            protected override void DisableTimer() { }
+        }
+
+        static bool _isInitialized;
+
+        public static void Init()
+        {
+            if (_isInitialized)
+                return;
+            _isInitialized = true;
+            Device.PlatformServices = new FormsPlatform();
+            DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
+        }
+
+        public bool IsInvokeRequired => false;
+        public string RuntimePlatform => Device.Android;
+        public OSAppTheme RequestedTheme => OSAppTheme.Light;
+
+        public void BeginInvokeOnMainThread(Action action) => action();
+        public Ticker CreateTicker() => new NoTicker();
+        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+        public string GetHash(string input) => input.GetHashCode().ToString("x");
+        public string GetMD5Hash(string input) => GetHash(input);
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
+        public Color GetNamedColor(string name) => Color.Default;
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public void OpenUriAction(Uri uri) { }
+        public void QuitApplication() { }
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 20));
+
+        public void StartTimer(TimeSpan interval, Func<bool> callback)
+        {
+            Timer timer = null;
+            timer = new Timer(_ => { if (!callback()) timer.Dispose(); }, null, interval, interval);
+        }
+    }
+}
