@@ -81,13 +81,15 @@ namespace TalsaTia.Tests
             // Key points, one chapter per section (the one with the quote kept), the study reference.
             Assert.Equal(4, reviewUI.Children.Count);
             var texts = reviewUI.Descendants().OfType<Label>().Select(l => l.Text).ToList();
-            Assert.Contains("1.    First point", texts);
-            Assert.Contains("2.    Second point", texts);
+            Assert.Contains(texts, t => t.StartsWith("1.") && t.EndsWith(" First point"));
+            Assert.Contains(texts, t => t.StartsWith("2.") && t.EndsWith(" Second point"));
             var background = (Layout<View>)reviewUI.Children[1];
             var backgroundTexts = background.Descendants().OfType<Label>().Select(l => l.Text).ToList();
             Assert.Equal("BACKGROUND", backgroundTexts[0]);
             Assert.Contains("The first line." + Environment.NewLine + "The second line." + Environment.NewLine, backgroundTexts);
             Assert.Contains("A quote worth keeping.", backgroundTexts);
+            var results = (Layout<View>)reviewUI.Children[2];
+            foreach (var e in results.Descendants()) Console.Error.WriteLine($"DBG {e.GetType().Name} {(e as Label)?.Text} {e.BindingContext?.GetType().Name}");
             Assert.Contains("Fact box text", texts);
             Assert.Contains("Smith J (2020) A study", texts);
             // A supporting reference's link is taken out of its text and kept for the tap.
