@@ -66,6 +66,9 @@ namespace Rg.Plugins.Popup.Pages
 			get => (bool)GetValue(BackgroundInputTransparentProperty);
 			set => SetValue(BackgroundInputTransparentProperty, value);
 		}
+
+		/// <summary>The back key closes the popup unless a popup overrides this to return true.</summary>
+		protected override bool OnBackButtonPressed() => false;
 	}
 }
 

@@ -25,6 +25,20 @@ namespace TalsaTia.Tests
             protected override void DisableTimer() { }
         }
 
+        /// <summary>The image cache store (UriImageSource asks for it): a folder under the temp path.</summary>
+        class Store : IIsolatedStorageFile
+        {
+            readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talsatia-tests-store")).FullName;
+
+            string Full(string path) => Path.Combine(_root, path);
+            public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+        }
+
         static bool _isInitialized;
 
         public static void Init()
@@ -48,7 +62,7 @@ namespace TalsaTia.Tests
         public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
         public Color GetNamedColor(string name) => Color.Default;
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => new Store();
         public void OpenUriAction(Uri uri) { }
         public void QuitApplication() { }
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 20));

@@ -88,8 +88,6 @@ namespace TalsaTia.Tests
             Assert.Equal("BACKGROUND", backgroundTexts[0]);
             Assert.Contains("The first line." + Environment.NewLine + "The second line." + Environment.NewLine, backgroundTexts);
             Assert.Contains("A quote worth keeping.", backgroundTexts);
-            var results = (Layout<View>)reviewUI.Children[2];
-            foreach (var e in results.Descendants()) Console.Error.WriteLine($"DBG {e.GetType().Name} {(e as Label)?.Text} {e.BindingContext?.GetType().Name}");
             Assert.Contains("Fact box text", texts);
             Assert.Contains("Smith J (2020) A study", texts);
             // A supporting reference's link is taken out of its text and kept for the tap.

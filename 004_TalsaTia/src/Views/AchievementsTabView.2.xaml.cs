@@ -78,7 +78,7 @@ namespace TalsaTia.Views
                 // LatoBold, the label keeps the default font and the bold attribute.
                 if (Resources.TryGetValue("LatoBold", out var latoBold)
                     || (Application.Current != null && Application.Current.Resources.TryGetValue("LatoBold", out latoBold)))
-                    nameLabel.FontFamily = (string)latoBold;
+                    nameLabel.FontFamily = (OnPlatform<string>)latoBold;
                 layout.Children.Add(nameLabel);
 
                 var reviewsLabel = new Label

@@ -32,7 +32,7 @@ namespace TalsaTia.Views
         private void InitializeComponent()
         {
             var mainColor = (Color)Application.Current.Resources["MainColor"];
-            var latoBold = (string)Application.Current.Resources["LatoBold"];
+            string latoBold = (OnPlatform<string>)Application.Current.Resources["LatoBold"];
             var darkBlueText = Color.FromHex("#014F70");
             var greyText = Color.FromHex("#6B7587");
             var separatorColor = Color.FromHex("#98A0AE");

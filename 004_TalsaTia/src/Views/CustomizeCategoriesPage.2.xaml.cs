@@ -26,7 +26,7 @@ namespace TalsaTia.Views
         private void InitializeComponent()
         {
             var mainColor = (Color)Application.Current.Resources["MainColor"];
-            var latoBold = (string)Application.Current.Resources["LatoBold"];
+            string latoBold = (OnPlatform<string>)Application.Current.Resources["LatoBold"];
             bool isTablet = Device.Idiom == TargetIdiom.Tablet;
             string platform = Device.RuntimePlatform;
 
