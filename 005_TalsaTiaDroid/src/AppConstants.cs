@@ -5,10 +5,24 @@ namespace TalsaTia.Droid
 {
 	/// <summary>
 	/// Static holder for notification hub settings and the tag list shared by registration code;
-	/// values are set elsewhere before use.
+	/// values are read once from the settings before first use.
 	/// </summary>
 	class AppConstants
 	{
+		/// <summary>
+		/// TALSATIA_HUB_NAME and TALSATIA_HUB_CONNECTION name the notification hub; unset, they point at the
+		/// stand-in hub on this machine.
+		/// </summary>
+		static AppConstants()
+		{
+			NotificationHubName = Environment.GetEnvironmentVariable("TALSATIA_HUB_NAME") ?? "talsatia";
+			ListenConnectionString = Environment.GetEnvironmentVariable("TALSATIA_HUB_CONNECTION") ?? "Endpoint=sb://localhost/";
+			SubscriptionTags = new List<string>();
+			// The payload fields that FirebaseNotificationService reads.
+			FCMTemplateBody = "{\"data\":{\"message\":\"$(message)\",\"type\":\"$(type)\",\"url\":\"$(url)\"}}";
+			NotificationChannelName = "TalsaTia";
+		}
+
 		public static string NotificationHubName { get; set; }
 
 		public static string ListenConnectionString { get; set; }

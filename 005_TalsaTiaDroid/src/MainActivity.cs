@@ -63,7 +63,12 @@ namespace TalsaTia.Droid
 			var activity = Xamarin.Essentials.Platform.CurrentActivity;
 			// The channel must exist before any local notification is shown.
 			Plugin.LocalNotification.NotificationCenter.CreateNotificationChannel();
-
+			// A tapped local notification opens what its text names.
+			Plugin.LocalNotification.NotificationCenter.Current.NotificationTapped -= OnLocalNotificationTapped;
+			Plugin.LocalNotification.NotificationCenter.Current.NotificationTapped += OnLocalNotificationTapped;
+			// Shared code asks the platform whether notifications are on; Android shows them without asking.
+			PlatformDelegates.RegisterDelegate("CheckNotifications", silent => NotificationManager.FromContext(Android.App.Application.Context).AreNotificationsEnabled());
+			PlatformDelegates.RegisterDelegate("AllowNotifications", data => NotificationManager.FromContext(Android.App.Application.Context).AreNotificationsEnabled());
 
 			_xamarinApp = new App();
 
@@ -107,6 +112,20 @@ namespace TalsaTia.Droid
 			catch { };
 			#pragma warning restore CA1416 // Validate platform compatibility
 			base.OnNewIntent(intent);
+		}
+
+
+		static void OnLocalNotificationTapped(Plugin.LocalNotification.NotificationEventArgs e)
+		{
+			TalsaTia.App.ProcessLocalPushNotification(e.Request.Description);
+		}
+
+		/// <summary>
+		/// The popup on top gets the back key before the app's pages.
+		/// </summary>
+		public override void OnBackPressed()
+		{
+			Rg.Plugins.Popup.Popup.SendBackPressed(base.OnBackPressed);
 		}
 
 

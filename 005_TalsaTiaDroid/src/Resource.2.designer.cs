@@ -11,6 +11,33 @@ namespace TalsaTia.Droid {
             }
         }
         
+        public partial class Drawable {
+            
+            // aapt resource value: 0x7f07019d
+            public const int MyNotificationIcon = 2131165597;
+        }
+        
+        public class Layout {
+            
+            // aapt resource value: 0x7f0b0000
+            public const int Tabbar = 2131427328;
+            
+            // aapt resource value: 0x7f0b0001
+            public const int Toolbar = 2131427329;
+            
+            private Layout() {
+            }
+        }
+        
+        public class Style {
+            
+            // aapt resource value: 0x7f100000
+            public const int MainTheme = 2131755008;
+            
+            private Style() {
+            }
+        }
+        
         public class Xml {
             
             // aapt resource value: 0x7f110000

@@ -27,7 +27,7 @@ namespace Plugin.LocalNotification
 		bool Cancel(params int[] notificationIdList);
 	}
 
-	public class NotificationService : INotificationService
+	public partial class NotificationService : INotificationService
 	{
 		readonly List<NotificationRequest> _requests = new List<NotificationRequest>();
 
@@ -63,5 +63,33 @@ namespace Plugin.LocalNotification
 			Console.WriteLine("[LocalNotification] CreateNotificationChannel");
 			return true;
 		}
+
+		/// <summary>The intent extra that names the tapped notification's id (the host puts it in the intent it starts).</summary>
+		public const string ReturnRequest = "Plugin.LocalNotification.RETURN_REQUEST";
+
+		/// <summary>Android: the activity got an intent; when it names a shown notification, NotificationTapped is raised with it.</summary>
+		public static bool NotifyNotificationTapped(Android.Content.Intent intent)
+		{
+			var id = intent?.GetIntExtra(ReturnRequest, int.MinValue) ?? int.MinValue;
+			var request = Current.Requests.FirstOrDefault(r => r.NotificationId == id);
+			if (request == null)
+				return false;
+			Current.OnNotificationTapped(new NotificationEventArgs { Request = request });
+			return true;
+		}
+	}
+
+	public class NotificationEventArgs : EventArgs
+	{
+		public NotificationRequest Request { get; set; }
+	}
+
+	public delegate void NotificationTappedEventHandler(NotificationEventArgs e);
+
+	public partial class NotificationService
+	{
+		public event NotificationTappedEventHandler NotificationTapped;
+
+		internal void OnNotificationTapped(NotificationEventArgs e) => NotificationTapped?.Invoke(e);
 	}
 }

@@ -10,6 +10,21 @@ namespace TalsaTia.Controls {
 		public static readonly BindableProperty ImageProperty = BindableProperty.Create(nameof(Image), typeof(string), typeof(ImageEntry), string.Empty);
 		public static readonly BindableProperty ImageAlignmentProperty = BindableProperty.Create(nameof(ImageAlignment), typeof(ImageAlignment), typeof(ImageEntry), ImageAlignment.Left);
 		public static readonly BindableProperty LineColorProperty = BindableProperty.Create(nameof(LineColor), typeof(Color), typeof(ImageEntry), Color.White);
+		public static readonly BindableProperty ImageWidthProperty = BindableProperty.Create(nameof(ImageWidth), typeof(int), typeof(ImageEntry), 40);
+		public static readonly BindableProperty ImageHeightProperty = BindableProperty.Create(nameof(ImageHeight), typeof(int), typeof(ImageEntry), 40);
+
+		/// <summary>Size of the image in pixels (doubled on phones by the renderer).</summary>
+		public int ImageWidth
+		{
+			get => (int)GetValue(ImageWidthProperty);
+			set => SetValue(ImageWidthProperty, value);
+		}
+
+		public int ImageHeight
+		{
+			get => (int)GetValue(ImageHeightProperty);
+			set => SetValue(ImageHeightProperty, value);
+		}
 
 		public string Image
 		{

@@ -203,7 +203,7 @@ namespace TalsaTia.Views
             ViewAllReviews(sdr, "Issues ");
         }
 
-#if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped and ResetClickPosiiton (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
+#if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped (written against types this project does not have) and ResetClickPosiiton, all kept in LibraryIssuesView.2.xaml.cs
         [HandleExceptionsAlert(false)]
         private async void ViewAllForYouReviews_Tapped(object sender, EventArgs e)
         {

@@ -2,6 +2,8 @@ using Android.Content;
 using TalsaTia.Droid.CustomRenderers;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(TalsaTia.Controls.BorderlessEntry), typeof(BorderlessEntryRenderer))]
+
 namespace TalsaTia.Droid.CustomRenderers
 {
     public class BorderlessEntryRenderer : EntryRenderer

@@ -5,6 +5,8 @@ using System;
 using System.ComponentModel;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(CustomFrame), typeof(CustomFrameRenderer))]
+
 namespace TalsaTia.Droid.CustomRenderers
 {
     /// <summary>

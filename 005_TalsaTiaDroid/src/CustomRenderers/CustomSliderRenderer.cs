@@ -4,6 +4,8 @@ using TalsaTia.Droid.CustomRenderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(TalsaTia.Controls.CustomSlider), typeof(CustomSliderRenderer))]
+
 namespace TalsaTia.Droid.CustomRenderers
 {
     public class CustomSliderRenderer : SliderRenderer

@@ -6,6 +6,8 @@ using TalsaTia.Controls;
 using TalsaTia.Droid.CustomRenderers;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(ImageEntry), typeof(ImageEntryRenderer))]
+
 namespace TalsaTia.Droid.CustomRenderers
 {
     public class ImageEntryRenderer : EntryRenderer

@@ -2,6 +2,8 @@ using System.IO;
 using Android.Graphics;
 using TalsaTia.Services;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TalsaTia.Droid.Dependencies.ImageResizerImplementation))]
+
 namespace TalsaTia.Droid.Dependencies
 {
     /// <summary>

@@ -8,6 +8,8 @@ using TalsaTia.Services;
 using Android.OS;
 using Android.App;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TalsaTia.Droid.Dependencies.NotificationHelperImplementation))]
+
 namespace TalsaTia.Droid.Dependencies
 {
     public class NotificationHelperImplementation : INotificationHelper

@@ -5,6 +5,8 @@ using Android.Text.Style;
 using Android.Views;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TalsaTia.Droid.Dependencies.TextMeterImplementation))]
+
 namespace TalsaTia.Droid.Dependencies
 {
     public class TextMeterImplementation : ITextMeter

@@ -10,6 +10,9 @@ using Xamarin.Forms.Platform.Android;
 using ISpannable = Android.Text.ISpannable;
 using Color = Android.Graphics.Color;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SelectableLabel), typeof(TalsaTia.Droid.Renderers.AndroidSelectableLabelRenderer))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SimpleSelectableLabel), typeof(TalsaTia.Droid.Renderers.SimpleSelectableLabelRenderer))]
+
 namespace TalsaTia.Droid.Renderers
 { 
     /// <summary>

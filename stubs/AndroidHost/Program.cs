@@ -1,0 +1,226 @@
+// Stand-in for Android and the phone: starts the launcher activity of the Android head as Android does
+// (OnCreate, OnStart, OnResume on the main thread), then shows the screen as numbered lines on standard output
+// and reads the user's commands from standard input, one a line. The app's own log goes to standard error.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Widget;
+using Firebase.Iid;
+using Firebase.Messaging;
+using Xamarin.Essentials;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+
+namespace AndroidHost
+{
+	static class Program
+	{
+		const string Help = "commands: tap N|TEXT, type N|PLACEHOLDER TEXT, back, answer TEXT, select N START END, menu TITLE, " +
+			"push MESSAGE|TYPE|URL, opennotification MESSAGE|TYPE|URL, opennotification local ID, token TEXT, offline, online, sleep, resume, screen, quit";
+
+		static TextWriter _out;
+		static Screen _screen;
+		static Type _launcher;
+		static TextView _selected;
+
+		static int Main(string[] args)
+		{
+			_out = Console.Out;
+			Console.SetOut(Console.Error);
+			_launcher = typeof(TalsaTia.Droid.MainActivity).Assembly.GetTypes()
+				.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+			_screen = new Screen(Application.Context);
+			Application.Context.StartActivity(new Intent(Application.Context, _launcher));
+			Settle();
+			Show();
+			string line;
+			while ((line = Console.In.ReadLine()) != null)
+			{
+				line = line.Trim();
+				if (line.Length == 0 || line.StartsWith("#")) continue;
+				_out.WriteLine("> " + line);
+				if (line == "quit") break;
+				try
+				{
+					Run(line);
+				}
+				catch (Exception e)
+				{
+					_out.WriteLine("! " + (e is TargetInvocationException ? e.InnerException : e).Message);
+				}
+				Settle();
+				if (!Activity.Running.Any())
+				{
+					_out.WriteLine("(the app is closed)");
+					break;
+				}
+				Show();
+			}
+			return 0;
+		}
+
+		/// <summary>Waits until the main thread has been idle for a while (at most 15 seconds).</summary>
+		static void Settle()
+		{
+			var until = DateTime.UtcNow.AddSeconds(15);
+			while (DateTime.UtcNow < until)
+			{
+				Thread.Sleep(50);
+				if (Looper.MainLooper.IsIdle && DateTime.UtcNow.Ticks - Looper.MainLooper.LastActivity > TimeSpan.FromMilliseconds(400).Ticks)
+					return;
+			}
+		}
+
+		static void Show()
+		{
+			Looper.MainLooper.Send(() => _screen.Build((Activity.Running.LastOrDefault() as FormsAppCompatActivity)?.Dialogs ?? new List<object>()));
+			var lines = _screen.Lines;
+			for (var i = 0; i < lines.Count; i++)
+				_out.WriteLine($"{i + 1,3} {lines[i].Text}");
+			_out.WriteLine($"    ({(Connectivity.NetworkAccess == NetworkAccess.Internet ? "online" : "offline")}; {Help})");
+			_out.Flush();
+		}
+
+		static Line Find(string key, Func<Line, bool> usable)
+		{
+			var lines = _screen.Lines;
+			if (int.TryParse(key, out var n))
+				return n >= 1 && n <= lines.Count ? lines[n - 1] : throw new ArgumentException("no line " + n);
+			return lines.FirstOrDefault(l => usable(l) && string.Equals(l.Text.Trim('[', ']', ' '), key, StringComparison.OrdinalIgnoreCase))
+				?? lines.FirstOrDefault(l => usable(l) && l.Text.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
+				?? throw new ArgumentException("nothing on the screen is \"" + key + "\"");
+		}
+
+		static void OnMain(Action action) => Looper.MainLooper.Send(action);
+
+		static string[] Payload(string text)
+		{
+			var parts = text.Split('|');
+			return new[] { parts[0], parts.Length > 1 ? parts[1] : "", parts.Length > 2 ? parts[2] : "" };
+		}
+
+		static void Run(string line)
+		{
+			var space = line.IndexOf(' ');
+			var command = space < 0 ? line : line.Substring(0, space);
+			var rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+			switch (command)
+			{
+				case "screen":
+					return;
+				case "tap":
+					var target = Find(rest, l => l.Tap != null);
+					if (target.Tap == null) throw new ArgumentException("nothing happens on a tap on \"" + target.Text + "\"");
+					OnMain(target.Tap);
+					return;
+				case "type":
+					Type(rest);
+					return;
+				case "back":
+					OnMain(Activity.PressBack);
+					return;
+				case "answer":
+					Answer(rest);
+					return;
+				case "select":
+					var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+					if (words.Length != 3) throw new ArgumentException("select N START END");
+					var view = Find(words[0], l => l.TextView != null).TextView ?? throw new ArgumentException("the line is not selectable text");
+					OnMain(() =>
+					{
+						view.Select(int.Parse(words[1]), int.Parse(words[2]));
+						_selected = view;
+						_out.WriteLine("(selected \"" + view.Text.Substring(view.SelectionStart, view.SelectionEnd - view.SelectionStart) + "\"; menu: " + string.Join(" / ", view.StartSelectionMenu()) + ")");
+					});
+					return;
+				case "menu":
+					if (_selected == null) throw new ArgumentException("select some text first");
+					OnMain(() => { if (!_selected.ClickSelectionMenuItem(rest)) throw new ArgumentException("the menu has no \"" + rest + "\""); });
+					return;
+				case "push":
+					var push = Payload(rest);
+					FirebaseMessaging.Deliver(new RemoteMessage("host", new Dictionary<string, string> { ["message"] = push[0], ["type"] = push[1], ["url"] = push[2] })).Wait();
+					return;
+				case "opennotification":
+					var intent = new Intent(Application.Context, _launcher).AddFlags(ActivityFlags.ClearTop);
+					if (rest.StartsWith("local "))
+						intent.PutExtra(Plugin.LocalNotification.NotificationCenter.ReturnRequest, int.Parse(rest.Substring(6).Trim()));
+					else
+					{
+						var open = Payload(rest);
+						intent.PutExtra("message", open[0]).PutExtra("type", open[1]).PutExtra("url", open[2]);
+					}
+					Application.Context.StartActivity(intent);
+					return;
+				case "token":
+					Task.Run(() => FirebaseInstanceId.Instance.SetToken(rest)).Wait();
+					return;
+				case "offline":
+				case "online":
+					OnMain(() => Connectivity.SetNetworkAccess(command == "online" ? NetworkAccess.Internet : NetworkAccess.None));
+					return;
+				case "sleep":
+					OnMain(Activity.SendToBackground);
+					return;
+				case "resume":
+					OnMain(Activity.BringToForeground);
+					return;
+				default:
+					throw new ArgumentException(Help);
+			}
+		}
+
+		/// <summary>type N TEXT, or type PLACEHOLDER TEXT with the longest placeholder that the words start with.</summary>
+		static void Type(string rest)
+		{
+			var words = rest.Split(' ');
+			Line target = null;
+			var textFrom = 1;
+			if (int.TryParse(words[0], out _))
+				target = Find(words[0], l => l.Type != null);
+			else
+				for (var k = words.Length - 1; k >= 1 && target == null; k--)
+				{
+					var placeholder = string.Join(" ", words.Take(k));
+					target = _screen.Lines.FirstOrDefault(l => l.Type != null && string.Equals(l.Placeholder, placeholder, StringComparison.OrdinalIgnoreCase))
+						?? _screen.Lines.FirstOrDefault(l => l.Type != null && l.Placeholder?.StartsWith(placeholder, StringComparison.OrdinalIgnoreCase) == true);
+					textFrom = k;
+				}
+			if (target?.Type == null) throw new ArgumentException("no field to type in is \"" + words[0] + "\"");
+			var text = string.Join(" ", words.Skip(textFrom));
+			OnMain(() => target.Type(text));
+		}
+
+		/// <summary>Answers the oldest dialog: an alert with its accept or cancel text, an action sheet with a button, a prompt with the text.</summary>
+		static void Answer(string text)
+		{
+			var dialog = _screen.Dialogs.FirstOrDefault() ?? throw new ArgumentException("no alert is shown");
+			OnMain(() =>
+			{
+				switch (dialog)
+				{
+					case AlertArguments alert:
+						if (string.Equals(text, alert.Accept, StringComparison.OrdinalIgnoreCase)) alert.SetResult(true);
+						else if (string.Equals(text, alert.Cancel, StringComparison.OrdinalIgnoreCase) || alert.Accept == null) alert.SetResult(false);
+						else throw new ArgumentException("the alert's answers are " + alert.Accept + " / " + alert.Cancel);
+						break;
+					case ActionSheetArguments sheet:
+						var choice = new[] { sheet.Destruction, sheet.Cancel }.Concat(sheet.Buttons ?? new string[0])
+							.FirstOrDefault(b => string.Equals(b, text, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("the action sheet has no \"" + text + "\"");
+						sheet.SetResult(choice);
+						break;
+					case PromptArguments prompt:
+						prompt.SetResult(string.Equals(text, prompt.Cancel, StringComparison.OrdinalIgnoreCase) ? null : text);
+						break;
+				}
+			});
+		}
+	}
+}
