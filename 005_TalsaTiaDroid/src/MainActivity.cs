@@ -121,11 +121,16 @@ namespace TalsaTia.Droid
 		}
 
 		/// <summary>
-		/// The popup on top gets the back key before the app's pages.
+		/// The popup on top gets the back key before the app's pages; one that handles back
+		/// (IBackButtonHandler, as AppShell asks of pages) closes itself.
 		/// </summary>
 		public override void OnBackPressed()
 		{
-			Rg.Plugins.Popup.Popup.SendBackPressed(base.OnBackPressed);
+			var popups = Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack;
+			if (popups.Count > 0 && popups[popups.Count - 1] is IBackButtonHandler popup)
+				popup.Back();
+			else
+				Rg.Plugins.Popup.Popup.SendBackPressed(base.OnBackPressed);
 		}
 
 

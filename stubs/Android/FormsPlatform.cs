@@ -79,6 +79,27 @@ namespace Xamarin.Forms.Platform.Android
 		protected override void DisableTimer() { }
 	}
 
+	/// <summary>The app's own files (Forms keeps its image cache there): a folder under TALSATIA_DATA_DIR, else under the user's home.</summary>
+	class IsolatedStorage : IIsolatedStorageFile
+	{
+		static readonly string _root = Path.Combine(Environment.GetEnvironmentVariable("TALSATIA_DATA_DIR") is string dir && dir.Length > 0 ? dir
+			: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".talsatia"), "files");
+
+		static string Full(string path) => Path.Combine(_root, path);
+
+		public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+		public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+		public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+		public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+		public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+		public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+			return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+		}
+	}
+
 	class AndroidPlatformServices : IPlatformServices
 	{
 		static readonly HttpClient _http = new HttpClient();
@@ -125,7 +146,7 @@ namespace Xamarin.Forms.Platform.Android
 			return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
 		}
 
-		public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on this platform");
+		public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorage();
 
 		public void OpenUriAction(Uri uri) => Console.WriteLine("[device] browser " + uri);
 
@@ -346,9 +367,61 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			_application = application ?? throw new ArgumentNullException(nameof(application));
 			Application.Current = application;
+			application.PropertyChanging += (sender, e) => { if (e.PropertyName == nameof(Application.MainPage)) application.MainPage?.SendDisappearing(); };
+			application.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(Application.MainPage)) ShowMainPage(); };
+			ShowMainPage();
 			MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) => Show(args));
 			MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, args) => Show(args));
 			MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (page, args) => Show(args));
+		}
+
+		/// <summary>The app's main page is shown; a Shell shows its current content as its renderer would.</summary>
+		void ShowMainPage()
+		{
+			if (_application.MainPage is Shell shell)
+			{
+				shell.Navigated -= OnShellNavigated;
+				shell.Navigated += OnShellNavigated;
+			}
+			_application.MainPage?.SendAppearing();
+			UpdateShownPage();
+		}
+
+		void OnShellNavigated(object sender, ShellNavigatedEventArgs e) => UpdateShownPage();
+
+		/// <summary>The page that the user sees: the top modal page, else the current page of the main page.</summary>
+		public Page ShownPage { get; private set; }
+
+		static Page Current(Page page)
+		{
+			switch (page)
+			{
+				case Shell shell:
+					((IShellContentController)shell.CurrentItem?.CurrentItem?.CurrentItem)?.GetOrCreateContent();
+					return shell.CurrentPage ?? shell;
+				case NavigationPage navigation: return navigation.CurrentPage == null ? navigation : Current(navigation.CurrentPage);
+				case TabbedPage tabbed: return tabbed.CurrentPage == null ? tabbed : Current(tabbed.CurrentPage);
+				case FlyoutPage flyout: return flyout.Detail == null ? flyout : Current(flyout.Detail);
+				default: return page;
+			}
+		}
+
+		/// <summary>Finds the page shown now; when it is another page than before, the old one disappears and the new one appears.</summary>
+		public Page UpdateShownPage()
+		{
+			var main = _application?.MainPage;
+			var modal = main?.Navigation.ModalStack.LastOrDefault();
+			var shown = main == null ? null : Current(modal ?? main);
+			// Pages on the platform show the alerts they ask for.
+			foreach (var page in new[] { main, modal, shown }.Where(p => p != null))
+				page.IsPlatformEnabled = true;
+			if (shown != ShownPage)
+			{
+				ShownPage?.SendDisappearing();
+				ShownPage = shown;
+				shown?.SendAppearing();
+			}
+			return shown;
 		}
 
 		protected override void OnStart()

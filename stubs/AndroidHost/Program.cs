@@ -34,7 +34,7 @@ namespace AndroidHost
 		{
 			_out = Console.Out;
 			Console.SetOut(Console.Error);
-			_launcher = typeof(TalsaTia.Droid.MainActivity).Assembly.GetTypes()
+			_launcher = args.Contains("--sample") ? typeof(SampleActivity) : typeof(TalsaTia.Droid.MainActivity).Assembly.GetTypes()
 				.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 			_screen = new Screen(Application.Context);
 			Application.Context.StartActivity(new Intent(Application.Context, _launcher));
@@ -80,7 +80,19 @@ namespace AndroidHost
 
 		static void Show()
 		{
-			Looper.MainLooper.Send(() => _screen.Build((Activity.Running.LastOrDefault() as FormsAppCompatActivity)?.Dialogs ?? new List<object>()));
+			try
+			{
+				Looper.MainLooper.Send(() =>
+				{
+					var activity = Activity.Running.LastOrDefault() as FormsAppCompatActivity;
+					_screen.Build(activity?.UpdateShownPage(), activity?.Dialogs ?? new List<object>());
+				});
+			}
+			catch (Exception e)
+			{
+				Console.Error.WriteLine(e);
+				_out.WriteLine("! the screen could not be shown whole: " + e.Message);
+			}
 			var lines = _screen.Lines;
 			for (var i = 0; i < lines.Count; i++)
 				_out.WriteLine($"{i + 1,3} {lines[i].Text}");
@@ -221,6 +233,18 @@ namespace AndroidHost
 						break;
 				}
 			});
+		}
+	}
+
+	/// <summary>With --sample the host runs the review renderer library's example app instead of the app.</summary>
+	[Activity(Label = "ReviewRenderer sample")]
+	class SampleActivity : FormsAppCompatActivity
+	{
+		protected override void OnCreate(Bundle savedInstanceState)
+		{
+			base.OnCreate(savedInstanceState);
+			Xamarin.Forms.Forms.Init(this, savedInstanceState);
+			LoadApplication(new ReviewRenderer.App());
 		}
 	}
 }

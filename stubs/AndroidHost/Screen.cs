@@ -38,33 +38,11 @@ namespace AndroidHost
 		public IReadOnlyList<Line> Lines => _lines;
 		public List<object> Dialogs { get; } = new List<object>();
 
-		/// <summary>The page that the user sees: the top modal page, else the Shell's current page, else the main page.</summary>
-		public static Page TopPage()
-		{
-			var main = Application.Current?.MainPage;
-			if (main == null) return null;
-			var modal = main.Navigation.ModalStack.LastOrDefault();
-			if (modal != null) return Current(modal);
-			return Current(main);
-		}
-
-		static Page Current(Page page)
-		{
-			switch (page)
-			{
-				case Shell shell: return shell.CurrentPage ?? shell;
-				case NavigationPage navigation: return navigation.CurrentPage == null ? navigation : Current(navigation.CurrentPage);
-				case TabbedPage tabbed: return tabbed.CurrentPage == null ? tabbed : Current(tabbed.CurrentPage);
-				case FlyoutPage flyout: return flyout.Detail == null ? flyout : Current(flyout.Detail);
-				default: return page;
-			}
-		}
-
-		public void Build(IEnumerable<object> dialogs)
+		/// <summary>Shows the page and the popup and dialogs over it.</summary>
+		public void Build(Page page, IEnumerable<object> dialogs)
 		{
 			_lines.Clear();
 			Dialogs.Clear();
-			var page = TopPage();
 			var popup = PopupNavigation.Instance.PopupStack.LastOrDefault();
 			if (popup != null)
 			{

@@ -55,8 +55,9 @@ namespace TalsaTia.Tests
             var reviews = api.GetReviews().data.reviews;
             var issues = api.GetIssues().data.issues;
 
-            Assert.Equal(7, reviews.Select(r => r.id).Distinct().Count());
-            Assert.Equal(new[] { 11, 12, 13 }, issues.Select(i => i.id));
+            // The app counts the library as loaded only above 50 reviews and 10 issues.
+            Assert.True(reviews.Select(r => r.id).Distinct().Count() > 50);
+            Assert.True(issues.Select(i => i.id).Distinct().Count() > 10);
             Assert.All(reviews, r => Assert.Contains(issues, i => i.id == r.issue_connected_id));
         }
 
