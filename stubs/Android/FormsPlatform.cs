@@ -453,10 +453,11 @@ namespace Xamarin.Forms.Platform.Android
 			base.OnDestroy();
 		}
 
-		/// <summary>The app's page gets the back key first; when it does not handle it the activity finishes.</summary>
+		/// <summary>The top modal page, else the app's main page, gets the back key first; when it does not handle it the activity finishes.</summary>
 		public override void OnBackPressed()
 		{
-			if (_application?.MainPage?.SendBackButtonPressed() == true)
+			var main = _application?.MainPage;
+			if ((main?.Navigation.ModalStack.LastOrDefault() ?? main)?.SendBackButtonPressed() == true)
 				return;
 			base.OnBackPressed();
 		}

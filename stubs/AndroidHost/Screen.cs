@@ -85,7 +85,7 @@ namespace AndroidHost
 
 		Line Add(string text, Action tap = null)
 		{
-			var line = new Line { Text = text, Tap = tap };
+			var line = new Line { Text = text?.Replace('\r', ' ').Replace('\n', ' ').TrimEnd(), Tap = tap };
 			_lines.Add(line);
 			return line;
 		}
