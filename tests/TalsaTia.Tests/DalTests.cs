@@ -8,6 +8,8 @@ using static SolvaVan.DAL.MainRepository;
 
 namespace TalsaTia.Tests
 {
+    // MainRepository is static and the app opens it too: these run in the app tests' collection, one after another.
+    [Collection("Forms")]
     public class MainRepositoryTests : IDisposable
     {
         readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
