@@ -63,7 +63,7 @@ namespace TalsaTia.Droid
 			var activity = Xamarin.Essentials.Platform.CurrentActivity;
 			// The channel must exist before any local notification is shown.
 			Plugin.LocalNotification.NotificationCenter.CreateNotificationChannel();
-			// A tapped local notification opens what its text names.
+			// A tapped local notification opens what its title names.
 			Plugin.LocalNotification.NotificationCenter.Current.NotificationTapped -= OnLocalNotificationTapped;
 			Plugin.LocalNotification.NotificationCenter.Current.NotificationTapped += OnLocalNotificationTapped;
 			// Shared code asks the platform whether notifications are on; Android shows them without asking.
@@ -99,8 +99,8 @@ namespace TalsaTia.Droid
 			#pragma warning disable CA1416 // This call site is reachable on all platforms. 'NotificationCenter.NotifyNotificationTapped(Intent)' is unsupported on: 'android' 21.0 and later
 			try
 			{
-				Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(intent);
-				if (intent.Extras != null)
+				// A tapped local notification is the plugin's; its extras are no Firebase payload.
+				if (!Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(intent) && intent.Extras != null)
 				{
 					string pMessage = intent.GetStringExtra("message");
 					string pType = intent.GetStringExtra("type");
@@ -117,7 +117,7 @@ namespace TalsaTia.Droid
 
 		static void OnLocalNotificationTapped(Plugin.LocalNotification.NotificationEventArgs e)
 		{
-			TalsaTia.App.ProcessLocalPushNotification(e.Request.Description);
+			TalsaTia.App.ProcessLocalPushNotification(e.Request.Title);
 		}
 
 		/// <summary>

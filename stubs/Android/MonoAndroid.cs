@@ -485,7 +485,10 @@ namespace Android.App
 
 		public IReadOnlyDictionary<int, Notification> ActiveNotifications { get { lock (_shown) return new Dictionary<int, Notification>(_shown); } }
 
-		public bool AreNotificationsEnabled() => true;
+		/// <summary>The phone's setting for the app's notifications, which the host switches (notifications on|off).</summary>
+		public static bool Enabled { get; set; } = true;
+
+		public bool AreNotificationsEnabled() => Enabled;
 
 		public void CreateNotificationChannel(NotificationChannel channel)
 		{

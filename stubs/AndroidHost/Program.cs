@@ -23,12 +23,14 @@ namespace AndroidHost
 	static class Program
 	{
 		const string Help = "commands: tap N|TEXT, type N|PLACEHOLDER TEXT, back, answer TEXT, select N START END, menu TITLE, " +
-			"push MESSAGE|TYPE|URL, opennotification MESSAGE|TYPE|URL, opennotification local ID, token TEXT, offline, online, sleep, resume, screen, quit";
+			"push MESSAGE|TYPE|URL, opennotification MESSAGE|TYPE|URL, opennotification local ID, token TEXT, photo PATH, notifications on|off, scroll, offline, online, sleep, resume, screen, quit";
 
 		static TextWriter _out;
 		static Screen _screen;
 		static Type _launcher;
 		static TextView _selected;
+		static readonly HashSet<Notification> _notified = new HashSet<Notification>();
+		static int _requestsShown;
 
 		static int Main(string[] args)
 		{
@@ -96,6 +98,12 @@ namespace AndroidHost
 			var lines = _screen.Lines;
 			for (var i = 0; i < lines.Count; i++)
 				_out.WriteLine($"{i + 1,3} {lines[i].Text}");
+			// What the phone showed outside the app since the last screen: system notifications, share sheets, the browser.
+			foreach (var shown in NotificationManager.FromContext(Application.Context).ActiveNotifications.Where(n => _notified.Add(n.Value)))
+				_out.WriteLine($"    (notification #{shown.Key} {shown.Value.ContentTitle}: {shown.Value.ContentText})");
+			lock (DeviceRequests.All)
+				for (; _requestsShown < DeviceRequests.All.Count; _requestsShown++)
+					_out.WriteLine($"    ({DeviceRequests.All[_requestsShown]})");
 			_out.WriteLine($"    ({(Connectivity.NetworkAccess == NetworkAccess.Internet ? "online" : "offline")}; {Help})");
 			_out.Flush();
 		}
@@ -112,6 +120,10 @@ namespace AndroidHost
 
 		static void OnMain(Action action) => Looper.MainLooper.Send(action);
 
+		static IEnumerable<Xamarin.Forms.Element> Visible(Xamarin.Forms.Element element) =>
+			element == null || (element as Xamarin.Forms.VisualElement)?.IsVisible == false ? Enumerable.Empty<Xamarin.Forms.Element>()
+				: new[] { element }.Concat(((Xamarin.Forms.IElementController)element).LogicalChildren.SelectMany(Visible));
+
 		static string[] Payload(string text)
 		{
 			var parts = text.Split('|');
@@ -126,6 +138,15 @@ namespace AndroidHost
 			switch (command)
 			{
 				case "screen":
+					return;
+				case "scroll":
+					// The user swipes the page's first scrolling view to its end.
+					OnMain(() =>
+					{
+						var scroll = Visible((Activity.Running.LastOrDefault() as FormsAppCompatActivity)?.UpdateShownPage()).OfType<Xamarin.Forms.ScrollView>().FirstOrDefault()
+							?? throw new ArgumentException("nothing on the screen scrolls");
+						scroll.SetScrolledPosition(0, Math.Max(1, scroll.ContentSize.Height - scroll.Height));
+					});
 					return;
 				case "tap":
 					var target = Find(rest, l => l.Tap != null);
@@ -173,6 +194,13 @@ namespace AndroidHost
 					return;
 				case "token":
 					Task.Run(() => FirebaseInstanceId.Instance.SetToken(rest)).Wait();
+					return;
+				case "photo":
+					// The file that the next photo taken with the camera or picked from the gallery gives.
+					Plugin.Media.CrossMedia.FilePath = rest.Length == 0 ? null : Path.GetFullPath(rest);
+					return;
+				case "notifications":
+					NotificationManager.Enabled = rest == "on";
 					return;
 				case "offline":
 				case "online":

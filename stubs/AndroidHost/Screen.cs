@@ -95,10 +95,13 @@ namespace AndroidHost
 		{
 			for (var e = element; e != null; e = e.Parent)
 			{
-				var gesture = (e as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+				// An empty view in the same grid cell with a tap gesture lies over the element and takes its taps.
+				var cover = e.Parent is Grid grid && e is View v ? grid.Children.OfType<ContentView>().FirstOrDefault(c => c.Content == null && c.GestureRecognizers.Count > 0
+					&& Grid.GetRow(c) == Grid.GetRow(v) && Grid.GetColumn(c) == Grid.GetColumn(v)) : null;
+				var gesture = (cover ?? e as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
 				if (gesture != null)
 				{
-					var view = (View)e;
+					var view = cover ?? (View)e;
 					return () => gesture.SendTapped(view);
 				}
 				if (e is ItemsView || e is ListView || e is Page)
@@ -109,22 +112,18 @@ namespace AndroidHost
 
 		static string Source(ImageSource source) => (source as FileImageSource)?.File ?? (source as UriImageSource)?.Uri?.ToString() ?? (source as FontImageSource)?.Glyph ?? "";
 
+		/// <summary>As Android draws them: a later background span paints over an earlier one, a transparent one too.</summary>
 		static string Spanned(TextView view)
 		{
 			var text = view.Text;
-			var spans = (view.TextFormatted as ISpanned)?.Spans
-				.Where(s => s.What is BackgroundColorSpan b && b.BackgroundColor.A != 0 && s.End > s.Start)
-				.OrderBy(s => s.Start).ToList();
-			if (spans == null || spans.Count == 0) return text;
+			var lit = new bool[text.Length + 1];
+			foreach (var span in (view.TextFormatted as ISpanned)?.Spans ?? new List<SpanRange>())
+				if (span.What is BackgroundColorSpan b)
+					for (var i = Math.Max(0, span.Start); i < Math.Min(span.End, text.Length); i++) lit[i] = b.BackgroundColor.A != 0;
 			var result = new System.Text.StringBuilder();
-			var at = 0;
-			foreach (var span in spans)
-			{
-				if (span.Start < at) continue;
-				result.Append(text, at, span.Start - at).Append("[[").Append(text, span.Start, span.End - span.Start).Append("]]");
-				at = span.End;
-			}
-			return result.Append(text.Substring(at)).ToString();
+			for (var i = 0; i < text.Length; i++)
+				result.Append(lit[i] && (i == 0 || !lit[i - 1]) ? "[[" : "").Append(text[i]).Append(lit[i] && !lit[i + 1] ? "]]" : "");
+			return result.ToString();
 		}
 
 		void Walk(Element element, Action itemTap)

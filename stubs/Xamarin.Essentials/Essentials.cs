@@ -78,11 +78,15 @@ namespace Xamarin.Essentials
 
 		public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 
+		static readonly System.Net.IWebProxy _onlineProxy = System.Net.WebRequest.DefaultWebProxy;
+
 		/// <summary>Called by the host (offline/online): sets the access and raises ConnectivityChanged when it changes.</summary>
 		public static void SetNetworkAccess(NetworkAccess access)
 		{
 			if (NetworkAccess == access) return;
 			NetworkAccess = access;
+			// Offline, the app's web requests fail as on a phone without a network: they go to a proxy that is not there.
+			System.Net.WebRequest.DefaultWebProxy = access == NetworkAccess.Internet ? _onlineProxy : new System.Net.WebProxy("http://127.0.0.1:9");
 			ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(access));
 		}
 	}

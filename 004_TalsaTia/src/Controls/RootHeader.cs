@@ -3,7 +3,7 @@ using Xamarin.Forms;
 
 namespace TalsaTia.Controls {
 	/// <summary>
-	/// Header of the Home root page: the title and the notifications bell, which shows the inbox
+	/// Header of the Home root page: the title, the profile button and the notifications bell, which shows the inbox
 	/// (NotificationsView) below it; the bell is active while unread notifications exist.
 	/// </summary>
 	public class RootHeader : ContentView
@@ -25,14 +25,19 @@ namespace TalsaTia.Controls {
 			});
 			bell.Clicked += (s, e) => NotificationViewModel.Instance.IsNotificationsVisible = !NotificationViewModel.Instance.IsNotificationsVisible;
 
+			// The profile page (routed as //profile) opens from here.
+			var profile = new Button { Text = "Profile", BackgroundColor = Color.Transparent, VerticalOptions = LayoutOptions.Center };
+			profile.Clicked += (s, e) => AppShell.Goto<ProfilePage>();
+
 			var inbox = new NotificationsView();
 			inbox.SetBinding(IsVisibleProperty, new Binding(nameof(NotificationViewModel.IsNotificationsVisible), source: NotificationViewModel.Instance));
 
 			var grid = new Grid { RowSpacing = 10 };
 			grid.Children.Add(title, 0, 0);
 			grid.Children.Add(bell, 1, 0);
+			grid.Children.Add(profile, 2, 0);
 			grid.Children.Add(inbox, 0, 1);
-			Grid.SetColumnSpan(inbox, 2);
+			Grid.SetColumnSpan(inbox, 3);
 			Content = grid;
 		}
 	}

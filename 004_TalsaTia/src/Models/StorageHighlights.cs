@@ -229,9 +229,9 @@ namespace TalsaTia.Models
         public static HighlightModel DeleteHighlight(int start, int end, int reviewId)
         {
             if (!Highlights.TryGetValue(reviewId, out var highlights)) return null;
-            // The first highlight overlapping the range is removed, whatever its label, so callers
-            // should pass the exact bounds of the highlight they mean to delete.
-            var highlight = highlights.FirstOrDefault(h => start <= h.EndPos && end >= h.StartPos);
+            // A highlight with exactly these bounds is removed first, else the first one overlapping
+            // the range, whatever its label (each label counts its positions from 1).
+            var highlight = highlights.FirstOrDefault(h => h.StartPos == start && h.EndPos == end) ?? highlights.FirstOrDefault(h => start <= h.EndPos && end >= h.StartPos);
 
             if (highlight is null) return null;
             highlights.Remove(highlight);
@@ -241,14 +241,15 @@ namespace TalsaTia.Models
             Task.Run(() =>
             {
                 // A highlight created locally keeps Id 0 until the server assigns one, so the
-                // server list is searched with the same overlap rule; if nothing matches, the
-                // server delete is skipped.
+                // server list is searched for the same bounds and label, else with the overlap rule;
+                // if nothing matches, the server delete is skipped.
                 if (highlight.Id == 0)
                 {
                     // Try to obtain highlight Id from the backend
                     var apiHighlights = Api.Instance.GetReviewHighlights(reviewId);
                     if (apiHighlights?.data is null) return;
-                    highlight.Id = apiHighlights?.data?.FirstOrDefault(h => start <= h.end_position && end >= h.start_position)?.id ?? 0;
+                    highlight.Id = (apiHighlights.data.FirstOrDefault(h => h.start_position == highlight.StartPos && h.end_position == highlight.EndPos && h.label_id == highlight.LabelId)
+                        ?? apiHighlights.data.FirstOrDefault(h => start <= h.end_position && end >= h.start_position))?.id ?? 0;
                     if (highlight.Id == 0) return;
                 }
 

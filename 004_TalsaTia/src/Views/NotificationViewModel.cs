@@ -53,12 +53,12 @@ namespace TalsaTia.Views
         }
 
         /// <summary>
-        /// A tapped push notification opens the inbox on the Home tab.
+        /// A tapped push notification, the newest row, opens on the Home tab what it names, as a tap on its row does.
         /// </summary>
         public async void OnRecentNotificationTapped()
         {
             await AppShell.GotoToHome();
-            IsNotificationsVisible = true;
+            OnNotificationTapped(Notifications.FirstOrDefault());
         }
 
         private void OnNotificationTapped(NotificationItem item)
@@ -68,6 +68,9 @@ namespace TalsaTia.Views
 
             item.Notification.is_new = false;
             MainRepository._DB.Update(item.Notification);
+            // A notification that came from the server is marked read there too.
+            if (item.Notification.remote_notification_id > 0)
+                System.Threading.Tasks.Task.Run(() => TalsaTia.APIClient.Api.Instance.MarkNotificationRead(item.Notification.remote_notification_id));
             IsNotificationsVisible = false;
             ReloadNotifications();
 
