@@ -51,6 +51,7 @@ namespace Xamarin.Forms
 			Device.Info = new Platform.Android.AndroidDeviceInfo();
 			Device.SetIdiom(TargetIdiom.Phone);
 			Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
+			Registrar.Registered.Register(typeof(ScrollView), typeof(Platform.Android.ScrollViewRenderer));
 			DependencyService.Register<ISystemResourcesProvider, Platform.Android.SystemResourcesProvider>();
 			IsInitialized = true;
 		}
@@ -329,6 +330,28 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			var range = Element.Maximum - Element.Minimum;
 			Control.Progress = range > 0 ? (int)((Element.Value - Element.Minimum) / range * Control.Max) : 0;
+		}
+	}
+
+	/// <summary>A ScrollView: a scroll that the app asks for moves it at once, as a scroll without animation does.</summary>
+	public class ScrollViewRenderer : VisualElementRenderer<ScrollView>
+	{
+		public ScrollViewRenderer(AContext context) : base(context) { }
+
+		protected override void OnElementChanged(ElementChangedEventArgs<ScrollView> e)
+		{
+			base.OnElementChanged(e);
+			if (e.OldElement != null)
+				e.OldElement.ScrollToRequested -= OnScrollToRequested;
+			if (e.NewElement != null)
+				e.NewElement.ScrollToRequested += OnScrollToRequested;
+		}
+
+		void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+		{
+			var position = e.Mode == ScrollToMode.Position ? new Point(e.ScrollX, e.ScrollY) : Element.GetScrollPositionForElement((VisualElement)e.Element, e.Position);
+			Element.SetScrolledPosition(position.X, position.Y);
+			Element.SendScrollFinished();
 		}
 	}
 

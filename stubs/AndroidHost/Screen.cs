@@ -167,7 +167,8 @@ namespace AndroidHost
 				case Entry entry:
 					var entryLine = Add($"[entry {entry.Placeholder}] {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}");
 					entryLine.Placeholder = entry.Placeholder;
-					entryLine.Type = t => entry.Text = t;
+					// On a search field the user ends with the keyboard's search key, as on a search bar.
+					entryLine.Type = t => { entry.Text = t; if (entry.ReturnType == ReturnType.Search) entry.SendCompleted(); };
 					return;
 				case Editor editor:
 					var editorLine = Add($"[editor {editor.Placeholder}] {editor.Text}");
@@ -181,7 +182,7 @@ namespace AndroidHost
 					Add($"[checkbox {(checkBox.IsChecked ? "x" : " ")}]", () => checkBox.IsChecked = !checkBox.IsChecked);
 					return;
 				case Slider slider:
-					Add($"[slider {slider.Value:0.##} of {slider.Minimum:0.##}-{slider.Maximum:0.##}]");
+					Add($"[slider {slider.Value:0.##} of {slider.Minimum:0.##}-{slider.Maximum:0.##}]").Type = t => slider.Value = double.Parse(t, System.Globalization.CultureInfo.InvariantCulture);
 					return;
 				case Picker picker:
 					var pickerLine = Add($"[picker {picker.Title}] {picker.SelectedItem}");

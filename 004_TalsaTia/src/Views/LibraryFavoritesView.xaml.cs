@@ -67,8 +67,9 @@ namespace TalsaTia.Views
         void StarButton_Clicked(object sender, EventArgs e)
         {
             var reviewModel = (sender as BindableObject).BindingContext as ReviewModel;
-            // Save to db 
-            _ = Task.Run(() => SharedRoutines.MarkFavorite(reviewModel));
+            // Save to db. MarkFavorite toggles the flag before its first await, so it runs here
+            // first: in the background it could toggle after the line below and favourite again.
+            _ = SharedRoutines.MarkFavorite(reviewModel);
 
             // Remove from UI
             var index = ViewModel.FavoriteLibraryItems.IndexOf(reviewModel);

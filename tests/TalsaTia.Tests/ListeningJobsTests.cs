@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using TalsaTia.APIClient;
+using Xunit;
+
+namespace TalsaTia.Tests
+{
+    /// <summary>
+    /// Listening, podcasts, quizzes, progress and the store rating prompt, run from MainActivity on the stand-in host
+    /// against the API stand-in, tapped as a user taps them.
+    /// </summary>
+    public class ListeningJobsTests : IClassFixture<ApiServerFixture>
+    {
+        readonly ApiServerFixture _api;
+
+        public ListeningJobsTests(ApiServerFixture api)
+        {
+            _api = api;
+        }
+
+        /// <summary>The number of the first screen line that holds the text.</summary>
+        internal static int Line(string screen, string text) =>
+            screen.Split('\n').Select((l, i) => (l, i)).First(x => x.l.Contains(text)).i + 1;
+
+        /// <summary>The text of screen line n.</summary>
+        internal static string Text(string screen, int n) => screen.Split('\n')[n - 1].Substring(4).Trim();
+
+        internal async Task<Api> LoggedIn(string email, string password)
+        {
+            var api = _api.NewApi();
+            Assert.NotNull(await api.Auth(email, password));
+            return api;
+        }
+
+        [Fact]
+        public void ListeningToAReviewPlaysPausesSkipsAndCountsAsRead()
+        {
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("ben@example.com", "ben-pass");
+                // The free review's title shows under "Free review" once the library has picked it.
+                var line = Line(app.WaitFor("till next free review"), "Free review") + 1;
+                for (var i = 0; i < 50 && Text(app.Screen, line).Contains("till next free review"); i++)
+                    app.Do("screen");
+                var title = Text(app.Screen, line);
+                if (app.Tap(title).Contains("[Got it]"))
+                    app.Tap("Got it");
+                app.Tap("listen_gray");
+                // The first listen explains that listening to the end counts as read.
+                app.WaitFor("Listen to the end of a review");
+                Assert.Contains(title, app.Tap("close"));
+                app.WaitFor("0:10");
+                Assert.Contains("[image button play]", app.Tap("pause"));
+                // 15 s on from the first seconds of a 10 s review: one second before its end.
+                var skipped = app.Tap("rewind_forward");
+                Assert.Contains("[slider 0.9 of 0-1]", skipped);
+                Assert.Contains("0:09", skipped);
+                app.Back();
+                Assert.Contains("Continue listening", app.Back());
+                // The mini player bar plays it on to the end: it counts as read, and a free user is offered the trial.
+                Assert.Contains("Now playing", app.Tap("playbox_play"));
+                app.WaitForLog("Mark as read: " + title);
+                Assert.Contains("Start free trial", app.WaitFor("Start free trial"));
+                // The trial popup, then the first finished review's badge.
+                while (app.Screen.Contains("== popup over"))
+                    app.Tap("close");
+                Assert.Contains("Continue listening", app.Screen);
+                Assert.DoesNotContain("Continue listening", app.Tap("close_white"));
+            }
+        }
+
+        /// <summary>Waits (10 s at most) until the check holds.</summary>
+        internal static void Until(Func<bool> check)
+        {
+            for (var i = 0; i < 50 && !check(); i++)
+                System.Threading.Thread.Sleep(200);
+            Assert.True(check());
+        }
+
+        [Fact]
+        public async Task PodcastPlaysDownloadsAndIsDeletedFromDownloads()
+        {
+            var api = await LoggedIn("anna@example.com", "anna-pass");
+            bool Downloaded() => api.GetPodcasts().data.podcasts.Single(p => p.title == "Loading the knee").is_downloaded == true;
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("anna@example.com", "anna-pass");
+                app.Tap(Line(app.WaitFor("Latest podcast"), "Latest podcast") + 1 + "");
+                app.Tap("Loading the knee");
+                app.Tap("podcast_play_btn");
+                Assert.Contains("Loading the knee", app.WaitFor("0:10"));
+                Assert.Contains("[image button play]", app.Tap("pause"));
+                app.Back();
+                Assert.Contains("Download started", app.Tap("podcast_download_btn"));
+                app.Answer("OK");
+                Until(Downloaded);
+                app.Tap("close_white");
+                var downloaded = app.Tap("podcasts_downloaded_default");
+                Assert.Contains("Loading the knee", downloaded);
+                Assert.DoesNotContain("Sleep and pain", downloaded);
+                Assert.Contains("Podcast was removed", app.Tap("Delete"));
+                // Once the undo popup has gone, the server is told.
+                Until(() => !Downloaded());
+                Assert.DoesNotContain("Loading the knee", app.Do("screen"));
+            }
+        }
+
+        [Fact]
+        public async Task QuizIsFailedRetakenPassedAndItsCertificateSent()
+        {
+            var api = await LoggedIn("anna@example.com", "anna-pass");
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("anna@example.com", "anna-pass");
+                app.Tap("tab My Progress");
+                app.Tap("Quizzes");
+                app.Tap("Passed");
+                Assert.Contains("Quizzes: 0% completed", app.Screen);
+                app.Tap("Remaining");
+                app.Tap("Issue 98: Knees and backs");
+                // Without the "I have read" box the quiz does not start.
+                Assert.Contains("== QuizStartPage ==", app.Tap("Take Quiz"));
+                app.Tap("quiz_start_unchecked");
+                Assert.Contains("1 / 2", app.Tap("Take Quiz"));
+                app.Tap("a) After six weeks");
+                app.Tap("quiz_next_question");
+                app.Tap("b) Only motor control");
+                Assert.Contains("0 Correct", app.Tap("quiz_next_question"));
+                app.Tap("Retake Quiz");
+                app.Tap("quiz_start_unchecked");
+                app.Tap("Take Quiz");
+                app.Tap("b) Within two weeks");
+                app.Tap("quiz_next_question");
+                app.Tap("a) Both helped alike");
+                Assert.Contains("2 Correct", app.Tap("quiz_next_question"));
+                Assert.Contains("You passed this quiz and scored 2/2", app.Tap("View Answers"));
+                Until(() => api.GetIssues().data.issues.Single(i => i.id == 11).is_quiz_passed == true);
+                app.Tap("Get certificate sent");
+                Assert.Contains("Your certificate has been send to your email!", app.Answer("Yes"));
+                app.Tap("Got it");
+                app.Tap("Done");
+                app.Tap("tab My Progress");
+                Assert.Contains("Issue 98: Knees and backs", app.Tap("Passed"));
+                Assert.Contains(DateTime.Now.Year == 2026 ? "Quizzes: 8% completed" : "Quizzes: 0% completed", app.Screen);
+            }
+        }
+
+        [Fact]
+        public async Task ProgressShowsTheBadgeAndCpdPointEarnedAndSharesTheBadge()
+        {
+            // Ten reviews read and the January 2026 quiz passed, as if on another device.
+            var api = await LoggedIn("ben@example.com", "ben-pass");
+            foreach (var review in api.GetReviews().data.reviews.Take(10))
+                Assert.True(await api.UpdateReviewState(review.id, false, false, false, true));
+            var answers = new UserQuizAnswersBody();
+            answers.user_answers.Add(new UserQuizAnswersBody.UserAnswer(1101, "b", true));
+            answers.user_answers.Add(new UserQuizAnswersBody.UserAnswer(1102, "a", true));
+            Assert.True(api.PostQuizResults(11, answers));
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("ben@example.com", "ben-pass");
+                app.Tap("tab My Progress");
+                var badges = app.WaitFor("1/5 Badges Collected");
+                Assert.Contains("Click the badge to share / save it", badges);
+                Assert.Contains("(share My SoltaTix Bronze Badge", app.Tap("Bronze"));
+                var cpd = app.Tap("CPD/CEUs");
+                var points = Line(cpd, "Points attained during " + DateTime.Now.Year) + 1;
+                Assert.Equal(DateTime.Now.Year == 2026 ? "1" : "0", Text(cpd, points));
+            }
+        }
+
+        [Fact]
+        public void StoreIsAskedForARatingAfterSixReviewsReadToTheEnd()
+        {
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("anna@example.com", "anna-pass");
+                var first = Text(app.WaitFor("Dr "), Line(app.Screen, "For You") + 3);
+                if (app.Tap(first).Contains("[Got it]"))
+                    app.Tap("Got it");
+                for (var read = 1; read <= 6; read++)
+                {
+                    Assert.DoesNotContain("[StoreReview]", app.Log);
+                    app.Do("scroll");
+                    app.Tap("next_white");
+                }
+                app.WaitForLog("[StoreReview] RequestReview");
+            }
+        }
+    }
+}
