@@ -60,13 +60,29 @@ namespace TalsaTia.Tests
             app.WaitFor("Issue 100: Shoulders and shins");
         }
 
-        /// <summary>Library → issue → review, past the first-time "Learn on the go" popup.</summary>
+        /// <summary>How many search results the screen lists: each shows its issue, "Issue N", on a line of its own.</summary>
+        static int Results(string screen) => screen.Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^ *\d+ Issue \d+$"));
+
+        /// <summary>Waits for the review's text, past the first-time "Learn on the go" popup.</summary>
+        static string Reading(HostSession app)
+        {
+            for (var i = 0; i < 100 && !app.Screen.Contains("KEY POINTS"); i++)
+                if (app.Screen.Contains("[Got it]"))
+                    app.Tap("Got it");
+                else
+                {
+                    Thread.Sleep(200);
+                    app.Do("screen");
+                }
+            return app.WaitFor("KEY POINTS");
+        }
+
+        /// <summary>Library → issue → review.</summary>
         static string OpenReview(HostSession app, string issue, string review)
         {
             app.Tap(issue);
-            if (app.Tap(review).Contains("[Got it]"))
-                app.Tap("Got it");
-            return app.WaitFor("KEY POINTS");
+            app.Tap(review);
+            return Reading(app);
         }
 
         [Fact]
@@ -91,9 +107,8 @@ namespace TalsaTia.Tests
                 var line = Line(library, "Free review") + 1;
                 for (var i = 0; i < 50 && Text(app.Screen, line).Contains("till next free review"); i++)
                     app.Do("screen");
-                if (app.Tap(Text(app.Screen, line)).Contains("[Got it]"))
-                    app.Tap("Got it");
-                Assert.Contains("== ReadReviewPage ==", app.WaitFor("KEY POINTS"));
+                app.Tap(Text(app.Screen, line));
+                Assert.Contains("== ReadReviewPage ==", Reading(app));
             }
         }
 
@@ -192,12 +207,14 @@ namespace TalsaTia.Tests
                 app.Tap((first - 2).ToString());
                 app.Answer("Share");
                 app.WaitForLog("[device] share Quote from the SoltaTix Research Reviews:");
-                app.Tap((first - 2).ToString());
-                Assert.DoesNotContain("Young adults", app.Answer("Delete"));
-                Until(() => Server("anna@example.com", "/reviews/105/highlight").AsArray().Select(h => (string)h["text"]).SequenceEqual(new[] { "Adding the" }));
-                var opened = app.Tap("Adding the");
+                // Both start at the first character of their own paragraph: the newer one is deleted, here and on the server.
+                app.Tap((first + 2).ToString());
+                Assert.DoesNotContain("Adding the", app.Answer("Delete"));
+                Until(() => Server("anna@example.com", "/reviews/105/highlight").AsArray().Select(h => (string)h["text"]).SequenceEqual(new[] { "Young adults" }));
+                var opened = app.Tap("Young adults");
                 Assert.Contains("== ReadReviewPage ==", opened);
-                Assert.Contains("[[Adding the]] hip sped up recovery.", opened);
+                Assert.Contains("[[Young adults]] with front-of-knee pain", opened);
+                Assert.Contains("Adding the hip sped up recovery.", opened);
             }
         }
 
@@ -221,6 +238,21 @@ namespace TalsaTia.Tests
                 app.Tap("You're offline now");
                 Assert.Contains("Preoperative education and rotator cuff repair", app.Tap("Education before shoulder surgery"));
                 Assert.Contains("KEY POINTS", app.Screen);
+            }
+        }
+
+        [Fact]
+        public void Offline_a_review_that_is_not_downloaded_does_not_open()
+        {
+            using (var app = HostSession.Start(_api))
+            {
+                LogIn(app, "anna");
+                app.Offline();
+                app.Tap("You're offline now");
+                app.Tap("Issue 100: Shoulders and shins");
+                app.Tap("Running retraining for shin pain");
+                Assert.Contains("Unable to connect to server or server error.", app.WaitFor("== alert"));
+                Assert.DoesNotContain("KEY POINTS", app.Screen);
             }
         }
 
@@ -259,10 +291,10 @@ namespace TalsaTia.Tests
                 var free = Text(app.Screen, line);
                 app.Tap("tab Explore");
                 var results = app.Type("Search", "pain");
-                Assert.Equal(20, results.Split('\n').Count(l => l.Contains("(image lock)")));
+                Assert.Equal(20, Results(results));
                 Assert.Contains("[Load more]", results);
                 results = app.Tap("Load more");
-                Assert.True(results.Split('\n').Count(l => l.Contains("(image lock)")) > 20);
+                Assert.True(Results(results) > 20);
                 Assert.DoesNotContain("[Load more]", results);
                 Assert.Contains("Categories", app.Tap("close"));
                 results = app.Tap("search_spine");
@@ -272,9 +304,8 @@ namespace TalsaTia.Tests
                 app.Tap("close");
                 Assert.Contains("No reviews found", app.Type("Search", "zzzz"));
                 app.Type("Search", free);
-                if (app.Tap(free).Contains("[Got it]"))
-                    app.Tap("Got it");
-                Assert.Contains("== ReadReviewPage ==", app.WaitFor("KEY POINTS"));
+                app.Tap(free);
+                Assert.Contains("== ReadReviewPage ==", Reading(app));
             }
         }
     }

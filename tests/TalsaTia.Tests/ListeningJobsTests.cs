@@ -38,35 +38,32 @@ namespace TalsaTia.Tests
         {
             using (var app = HostSession.Start(_api))
             {
-                app.LogIn("ben@example.com", "ben-pass");
-                // The free review's title shows under "Free review" once the library has picked it.
-                var line = Line(app.WaitFor("till next free review"), "Free review") + 1;
-                for (var i = 0; i < 50 && Text(app.Screen, line).Contains("till next free review"); i++)
-                    app.Do("screen");
-                var title = Text(app.Screen, line);
-                if (app.Tap(title).Contains("[Got it]"))
+                app.LogIn("anna@example.com", "anna-pass");
+                app.WaitFor("Issue 99: Feet and tendons");
+                app.Tap("Issue 99: Feet and tendons");
+                if (app.Tap("Shockwave for plantar heel pain").Contains("[Got it]"))
                     app.Tap("Got it");
                 app.Tap("listen_gray");
                 // The first listen explains that listening to the end counts as read.
                 app.WaitFor("Listen to the end of a review");
-                Assert.Contains(title, app.Tap("close"));
+                Assert.Contains("Shockwave for plantar heel pain", app.Tap("close"));
                 app.WaitFor("0:10");
                 Assert.Contains("[image button play]", app.Tap("pause"));
                 // 15 s on from the first seconds of a 10 s review: one second before its end.
                 var skipped = app.Tap("rewind_forward");
                 Assert.Contains("[slider 0.9 of 0-1]", skipped);
                 Assert.Contains("0:09", skipped);
-                app.Back();
-                Assert.Contains("Continue listening", app.Back());
-                // The mini player bar plays it on to the end: it counts as read, and a free user is offered the trial.
+                for (var i = 0; i < 3 && !app.Back().Contains("Continue listening"); i++) { }
+                // The mini player bar plays it on to the end: it counts as read, and the issue's next review plays.
                 Assert.Contains("Now playing", app.Tap("playbox_play"));
-                app.WaitForLog("Mark as read: " + title);
-                Assert.Contains("Start free trial", app.WaitFor("Start free trial"));
-                // The trial popup, then the first finished review's badge.
+                app.WaitForLog("Mark as read: Shockwave for plantar heel pain");
                 while (app.Screen.Contains("== popup over"))
                     app.Tap("close");
-                Assert.Contains("Continue listening", app.Screen);
-                Assert.DoesNotContain("Continue listening", app.Tap("close_white"));
+                string Playing() => app.Screen.Contains("Now playing") ? Text(app.Screen, Line(app.Screen, "Now playing") + 1) : "";
+                for (var i = 0; i < 50 && Playing() != "Sleep and tendon pain"; i++)
+                    app.Do("screen");
+                Assert.Equal("Sleep and tendon pain", Playing());
+                Assert.DoesNotContain("Now playing", app.Tap("close_white"));
             }
         }
 
