@@ -99,7 +99,10 @@ namespace TalsaTia.Tests
                 Assert.Contains("Issue 99: Feet and tendons", yearIssues);
                 // For You lists the user's categories' reviews, locked for a free user: a tap offers the trial.
                 library = app.Back();
+                // The free review, open, may come first: then the second one is taken.
                 var forYou = Text(library, Line(library, "For You") + 2);
+                if (forYou == Text(library, Line(library, "Free review") + 1))
+                    forYou = Text(library, Line(library, "For You") + 6);
                 Assert.Contains("Start free trial", app.Tap(forYou));
                 app.Tap("close");
                 // The free review opens.

@@ -34,24 +34,25 @@ namespace TalsaTia.Models
         #region Public Methods
 
         /// <summary>
-        /// Every review is set to the same lock state, including the free review that
-        /// SetLockedStateForLibraryItems leaves alone.
+        /// Every review is set to the same lock state, except the free review, which stays open
+        /// as in SetLockedStateForLibraryItems.
         /// </summary>
         public static void OnMembershipPlanUpdated()
         {
             bool isLocked = StorageUsers.IsFreeUser;
+            var freeReviewStudyTitle = GetFreeReviewStudyTitle();
 
             foreach (var issue in Issues)
             {
                 foreach (var review in issue.Reviews)
                 {
-                    review.IsLockedContent = isLocked;
+                    review.IsLockedContent = isLocked && review.StudyTitle != freeReviewStudyTitle;
                 }
             }
 
             foreach (var review in Reviews)
             {
-                review.IsLockedContent = isLocked;
+                review.IsLockedContent = isLocked && review.StudyTitle != freeReviewStudyTitle;
             }
         }
 
@@ -223,8 +224,8 @@ namespace TalsaTia.Models
         }
 
         /// <summary>
-        /// A review whose StudyTitle equals the stored free-review title is never changed here, so
-        /// it keeps whatever lock it already had. With ignoreIssues, issues are always unlocked.
+        /// A review whose StudyTitle equals the stored free-review title is never changed here;
+        /// GetFreeReview opens it. With ignoreIssues, issues are always unlocked.
         /// </summary>
         public static void SetLockedStateForLibraryItems(IEnumerable<LibraryItem> items, bool ignoreIssues)
         {
@@ -1010,6 +1011,10 @@ namespace TalsaTia.Models
                     studyTitle = CheckDBForFreeReview(true);
                     review = Reviews.FirstOrDefault(r => r.StudyTitle == studyTitle);
                 }
+
+                // The pick may already be locked (the For You list is locked before it), so it is opened.
+                if (review != null)
+                    review.IsLockedContent = false;
 
                 return review ?? throw new Exception("Free Review not found");
             }
