@@ -144,6 +144,25 @@ namespace TalsaTia.Tests
         }
 
         [Fact]
+        public async Task QuizAsksForAFullNameBeforeItStarts()
+        {
+            var api = await LoggedIn("dana@example.com", "dana-pass");
+            using (var app = HostSession.Start(_api))
+            {
+                app.LogIn("dana@example.com", "dana-pass");
+                app.Tap("tab My Progress");
+                app.Tap("Quizzes");
+                Assert.Contains("Fill out your name so that your certificate", app.Tap("Issue 98: Knees and backs"));
+                Assert.Contains("Please enter your first and last name", app.Answer("Dana"));
+                app.Answer("OK");
+                app.Tap("Issue 98: Knees and backs");
+                Assert.DoesNotContain("== QuizStartPage ==", app.Answer("Dana Berg"));
+                Until(() => api.GetProfile().data.user.last_name == "Berg");
+                Assert.Contains("== QuizStartPage ==", app.Tap("Issue 98: Knees and backs"));
+            }
+        }
+
+        [Fact]
         public async Task ProgressShowsTheBadgeAndCpdPointEarnedAndSharesTheBadge()
         {
             // Ten reviews read and the January 2026 quiz passed, as if on another device.
