@@ -195,6 +195,21 @@ namespace TalsaTia.Tests
             return WaitFor("== Library ==");
         }
 
+        /// <summary>The number of the first screen line that holds the text.</summary>
+        public static int Line(string screen, string text) =>
+            screen.Split('\n').Select((l, i) => (l, i)).First(x => x.l.Contains(text)).i + 1;
+
+        /// <summary>The text of screen line n.</summary>
+        public static string Text(string screen, int n) => screen.Split('\n')[n - 1].Substring(4).Trim();
+
+        /// <summary>Waits (10 s at most) until the check holds: the app sends its changes in the background.</summary>
+        public static void Until(Func<bool> check)
+        {
+            for (var i = 0; i < 50 && !check(); i++)
+                Thread.Sleep(200);
+            Xunit.Assert.True(check());
+        }
+
         public void Dispose()
         {
             try

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
+using static TalsaTia.Tests.HostSession;
 
 namespace TalsaTia.Tests
 {
@@ -22,13 +23,6 @@ namespace TalsaTia.Tests
             _api = api;
         }
 
-        /// <summary>The number of the first screen line that holds the text.</summary>
-        static int Line(string screen, string text) =>
-            screen.Split('\n').Select((l, i) => (l, i)).First(x => x.l.Contains(text)).i + 1;
-
-        /// <summary>The text of screen line n.</summary>
-        static string Text(string screen, int n) => screen.Split('\n')[n - 1].Substring(4).Trim();
-
         /// <summary>The "data" of a GET on the API stand-in, as the seeded user (password NAME-pass) sees it.</summary>
         JsonNode Server(string email, string path)
         {
@@ -44,14 +38,6 @@ namespace TalsaTia.Tests
         /// <summary>The user's state of one of the seeded reviews (ids 101-107, on the first two pages).</summary>
         JsonNode ServerReview(string email, int id) =>
             new[] { 1, 2 }.SelectMany(p => Server(email, "/reviews?page=" + p)["reviews"].AsArray()).First(r => (int)r["id"] == id);
-
-        /// <summary>Waits (10 s at most) until the check holds: the app sends its changes in the background.</summary>
-        static void Until(Func<bool> check)
-        {
-            for (var i = 0; i < 50 && !check(); i++)
-                Thread.Sleep(200);
-            Assert.True(check());
-        }
 
         /// <summary>Logs in and waits until the library lists the issues.</summary>
         static void LogIn(HostSession app, string user)

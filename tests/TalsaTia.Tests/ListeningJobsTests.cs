@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalsaTia.APIClient;
 using Xunit;
+using static TalsaTia.Tests.HostSession;
 
 namespace TalsaTia.Tests
 {
@@ -18,13 +19,6 @@ namespace TalsaTia.Tests
         {
             _api = api;
         }
-
-        /// <summary>The number of the first screen line that holds the text.</summary>
-        internal static int Line(string screen, string text) =>
-            screen.Split('\n').Select((l, i) => (l, i)).First(x => x.l.Contains(text)).i + 1;
-
-        /// <summary>The text of screen line n.</summary>
-        internal static string Text(string screen, int n) => screen.Split('\n')[n - 1].Substring(4).Trim();
 
         internal async Task<Api> LoggedIn(string email, string password)
         {
@@ -65,14 +59,6 @@ namespace TalsaTia.Tests
                 Assert.Equal("Sleep and tendon pain", Playing());
                 Assert.DoesNotContain("Now playing", app.Tap("close_white"));
             }
-        }
-
-        /// <summary>Waits (10 s at most) until the check holds.</summary>
-        internal static void Until(Func<bool> check)
-        {
-            for (var i = 0; i < 50 && !check(); i++)
-                System.Threading.Thread.Sleep(200);
-            Assert.True(check());
         }
 
         [Fact]

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Plugin.XFInAppBilling;
 using Xunit;
-using static TalsaTia.Tests.ListeningJobsTests;
+using static TalsaTia.Tests.HostSession;
 
 namespace TalsaTia.Tests
 {
