@@ -46,7 +46,8 @@ namespace TalsaTia.Tests
                 // 15 s on from the first seconds of a 10 s review: one second before its end.
                 var skipped = app.Tap("rewind_forward");
                 Assert.Contains("[slider 0.9 of 0-1]", skipped);
-                Assert.Contains("0:09", skipped);
+                // The elapsed time follows the seek on the player's next update, which a loaded machine may show later.
+                Assert.Contains("0:09", app.WaitFor("0:09"));
                 for (var i = 0; i < 3 && !app.Back().Contains("Continue listening"); i++) { }
                 // The mini player bar plays it on to the end: it counts as read, and the next review plays.
                 Assert.Contains("Now playing", app.Tap("playbox_play"));
