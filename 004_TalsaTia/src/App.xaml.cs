@@ -114,23 +114,16 @@ namespace TalsaTia
             Logger.SetDebugModeFromDB();
             InitializeComponent();
 
-            if (_isDbInitialized == false)
-            {
-                // Without a database nothing can open: the app closes once the user has read why.
-                Logger.Error(_dbError, (Exception)null);
-                MainPage = new ContentPage();
-                Device.BeginInvokeOnMainThread(async () =>
-                {
-                    await MainPage.DisplayAlert("Oops!", _dbError, "OK");
-                    Environment.Exit(0);
-                });
-                return;
-            }
-
             if (StorageUsers.IsLoggedIn())
                 AppShell.GotoMain();
             else
                 AppShell.Goto<WelcomePage>(null);
+
+            if (_isDbInitialized == false)
+            {
+                Error(_dbError, "Oops!");
+                Environment.Exit(0);
+            }
 
             InitApiEngine();
 

@@ -1,23 +1,8 @@
-// Stand-in for Acr.UserDialogs: no dialog is drawn; what the app asks for is written to the console log.
-using System;
-
+// Stand-in for Acr.UserDialogs: the compiled app only names its namespace (ProfilePage's using), so the namespace
+// is all that stands here. A namespace is kept in an assembly only through a type in it, hence the one below.
 namespace Acr.UserDialogs
 {
-	public interface IUserDialogs
+	internal static class UserDialogs
 	{
-		IDisposable Alert(string message, string title = null, string okText = null);
-	}
-
-	public class UserDialogs : IUserDialogs
-	{
-		public static IUserDialogs Instance { get; set; } = new UserDialogs();
-
-		public IDisposable Alert(string message, string title = null, string okText = null)
-		{
-			Console.WriteLine("[UserDialogs] Alert: " + (title == null ? "" : title + ": ") + message);
-			return new Closer();
-		}
-
-		class Closer : IDisposable { public void Dispose() { } }
 	}
 }

@@ -160,13 +160,6 @@ namespace WindowsAzure.Messaging
 			_key = endpoint.TrimEnd('/') + "/" + notificationHubPath;
 		}
 
-		/// <summary>The registrations of the hub at the endpoint and path.</summary>
-		public static IReadOnlyList<Registration> Registrations(string endpoint, string hubPath)
-		{
-			lock (_hubs)
-				return _hubs.TryGetValue(endpoint.TrimEnd('/') + "/" + hubPath, out var list) ? list.ToList() : new List<Registration>();
-		}
-
 		T Save<T>(T registration, Func<Registration, bool> replaces) where T : Registration
 		{
 			if (string.IsNullOrEmpty(registration.PNSHandle))

@@ -80,7 +80,6 @@ namespace Android.OS
 		public string GetString(string key) => _values.TryGetValue(key, out var value) ? value as string : null;
 		public int GetInt(string key, int defaultValue) => _values.TryGetValue(key, out var value) && value is int i ? i : defaultValue;
 		public bool ContainsKey(string key) => _values.ContainsKey(key);
-		public ICollection<string> KeySet() => _values.Keys;
 	}
 
 	public enum BuildVersionCodes { Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29, R = 30 }
@@ -112,8 +111,6 @@ namespace Android.OS
 			_thread = new Thread(Loop) { IsBackground = true, Name = "main" };
 			_thread.Start();
 		}
-
-		public static Looper MyLooper() => MainLooper.IsCurrentThread ? MainLooper : null;
 
 		public bool IsCurrentThread => Thread.CurrentThread == _thread;
 
@@ -437,10 +434,6 @@ namespace Android.App
 			top?.OnStart();
 			top?.OnResume();
 		}
-
-		/// <summary>The user answers a permission request of the top activity.</summary>
-		public static void AnswerPermissions(int requestCode, string[] permissions, Permission[] grantResults) =>
-			Running.LastOrDefault()?.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 	}
 
 	public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
@@ -480,8 +473,6 @@ namespace Android.App
 		internal static NotificationManager Instance { get; } = new NotificationManager();
 
 		public static NotificationManager FromContext(Context context) => Instance;
-
-		public IReadOnlyList<NotificationChannel> NotificationChannels { get { lock (_channels) return _channels.Values.ToList(); } }
 
 		public IReadOnlyDictionary<int, Notification> ActiveNotifications { get { lock (_shown) return new Dictionary<int, Notification>(_shown); } }
 

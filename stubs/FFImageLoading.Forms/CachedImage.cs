@@ -1,5 +1,5 @@
-// Stand-in for Xamarin.FFImageLoading.Forms (and .Svg.Forms): CachedImage is a plain Forms Image,
-// and ImageService only writes the downloads it is asked for to the console log.
+// Stand-in for Xamarin.FFImageLoading.Forms: CachedImage is a plain Forms Image, and ImageService only writes the
+// downloads it is asked for to the console log. Of FFImageLoading.Svg.Forms only the namespace stands.
 using System;
 using Xamarin.Forms;
 
@@ -30,7 +30,8 @@ namespace FFImageLoading.Forms.Platform
 
 namespace FFImageLoading.Svg.Forms
 {
-	public class SvgCachedImage : FFImageLoading.Forms.CachedImage
+	/// <summary>Keeps the namespace, which LibraryIssuesView names in a using, in the assembly; nothing calls it.</summary>
+	internal static class SvgNamespace
 	{
 	}
 }

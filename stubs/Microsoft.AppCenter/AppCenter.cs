@@ -9,19 +9,13 @@ namespace Microsoft.AppCenter
 {
 	public static class AppCenter
 	{
-		public static bool Configured { get; private set; }
-
-		public static string UserId { get; private set; }
-
 		public static void Start(string appSecret, params Type[] services)
 		{
-			Configured = true;
 			Log("Start: " + string.Join(", ", services.Select(s => s.Name)));
 		}
 
 		public static void SetUserId(string userId)
 		{
-			UserId = userId;
 			Log("SetUserId: " + userId);
 		}
 
@@ -77,18 +71,6 @@ namespace Microsoft.AppCenter.Crashes
 	}
 
 	public delegate IEnumerable<ErrorAttachmentLog> GetErrorAttachmentsCallback(ErrorReport report);
-
-	/// <summary>An exception that stands for a native crash.</summary>
-	public class NativeCrashException : Exception
-	{
-		public NativeCrashException(string message = null) : base(message) { }
-	}
-
-	/// <summary>An exception that stands for a snapshot taken while the app crashed.</summary>
-	public class SnapshotDuringCrashException : Exception
-	{
-		public SnapshotDuringCrashException(string message = null) : base(message) { }
-	}
 
 	public static class Crashes
 	{

@@ -36,7 +36,10 @@ namespace Xamarin.Essentials
 		public static string CacheDirectory => Directory.CreateDirectory(Path.Combine(AppDataDirectory, "cache")).FullName;
 	}
 
-	/// <summary>Preferences kept in the file preferences.txt in the app data folder (key TAB value, escaped; written by the host).</summary>
+	/// <summary>
+	/// Preferences read from the file preferences.txt in the app data folder (key TAB value, escaped). The app only
+	/// reads them and nothing here writes the file, so without one every key is missing and Get gives the default.
+	/// </summary>
 	public static class Preferences
 	{
 		static readonly object _lock = new object();
@@ -143,12 +146,6 @@ namespace Xamarin.Essentials
 		public static DevicePlatform Platform => DevicePlatform.Android;
 		public static DeviceIdiom Idiom => DeviceIdiom.Phone;
 		public static DeviceType DeviceType => DeviceType.Virtual;
-	}
-
-	/// <summary>Main thread through Xamarin.Forms' Device.</summary>
-	public static class MainThread
-	{
-		public static void BeginInvokeOnMainThread(Action action) => Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
 	}
 
 	public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted }

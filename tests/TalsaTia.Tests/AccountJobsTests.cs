@@ -166,6 +166,8 @@ namespace TalsaTia.Tests
                     app.WaitForLog("PickPhoto: COMPLETED");
                     Assert.Contains("RESIZE IMAGE: 800x1000 --> 200x250", app.Log);
                     Assert.Contains("(image " + Path.Combine(app.DataDir, "cache"), app.Do("screen"));
+                    Assert.Contains("== Library ==", app.Back());
+                    Assert.Contains("(image " + Path.Combine(app.DataDir, "cache"), app.Tap("Profile"));
                     app.Do("notifications off");
                     Assert.Contains("Notifications: Off", app.Tap("Notifications"));
                     app.Do("notifications on");

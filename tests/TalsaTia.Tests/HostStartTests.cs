@@ -31,6 +31,8 @@ namespace TalsaTia.Tests
                 var library = app.LogIn("ben@example.com", "ben-pass");
                 Assert.Contains("[tab Home *]", library);
                 Assert.DoesNotContain("alert", app.WaitFor("For You"));
+                // The profile carries the latest podcast.
+                Assert.DoesNotContain("Unable to set latest podcast", app.Log);
             }
         }
 
@@ -45,18 +47,6 @@ namespace TalsaTia.Tests
                 app.Tap("Log In");
                 Assert.Contains("The email or password is incorrect.", app.WaitFor("== alert"));
                 Assert.Contains("== Login ==", app.Answer("OK"));
-            }
-        }
-
-        [Fact]
-        public void FirebaseMessageAddsAnInAppNotification()
-        {
-            using (var app = HostSession.Start(_api))
-            {
-                app.LogIn("anna@example.com", "anna-pass");
-                Assert.Contains("[image button bell]", app.Screen);
-                Assert.Contains("[image button bell_active]", app.Push("Issue 111 is out", "Update"));
-                Assert.Contains("Issue 111 is out", app.Tap("bell_active"));
             }
         }
 

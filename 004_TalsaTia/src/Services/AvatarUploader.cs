@@ -64,10 +64,10 @@ namespace TalsaTia.Services
                 var data = GetBase64FromFile(pathToPhoto);
                 // The new picture is shown before the upload finishes; if SaveUserAvatar returns
                 // false, passing null reverts it.
-                await Device.InvokeOnMainThreadAsync(() => ProfilePage.OnAvatarUpdated(pathToPhoto));
+                await Device.InvokeOnMainThreadAsync(() => ProfilePage.UpdateProfileAvatar(pathToPhoto));
                 var isSuccess = await Models.StorageUsers.SaveUserAvatar(data);
                 if (!isSuccess)
-                    await Device.InvokeOnMainThreadAsync(() => ProfilePage.OnAvatarUpdated(null));
+                    await Device.InvokeOnMainThreadAsync(() => ProfilePage.UpdateProfileAvatar(null));
                 else
                     Logger.Log("TakePhoto: COMPLETED", null, Logger.LogLevel.INFO);
             }
@@ -102,10 +102,10 @@ namespace TalsaTia.Services
                 var pathToPhoto = file.Path;
                 EnsureServerFileSize(ref pathToPhoto);
                 var data = GetBase64FromFile(pathToPhoto);
-                await Device.InvokeOnMainThreadAsync(() => ProfilePage.OnAvatarUpdated(pathToPhoto));
+                await Device.InvokeOnMainThreadAsync(() => ProfilePage.UpdateProfileAvatar(pathToPhoto));
                 var isSuccess = await Models.StorageUsers.SaveUserAvatar(data);
                 if (!isSuccess)
-                    await Device.InvokeOnMainThreadAsync(() => ProfilePage.OnAvatarUpdated(null));
+                    await Device.InvokeOnMainThreadAsync(() => ProfilePage.UpdateProfileAvatar(null));
                 else
                     Logger.Log("PickPhoto: COMPLETED", null, Logger.LogLevel.INFO);
             }

@@ -321,6 +321,7 @@ namespace TalsaTia.Views
         [HandleExceptionsAlert(false)]
         private void BackButton_Clicked(object sender, EventArgs e)
         {
+            AppShell.GotoMain();
         }
 
         void IBackButtonHandler.Back()
