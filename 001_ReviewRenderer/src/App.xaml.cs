@@ -93,9 +93,9 @@ namespace ReviewRenderer
         {
             try
             {
-                // Any file already at the path counts as cached, including the empty file made
-                // after a failed download, so the URL is not fetched again later.
-                if (System.IO.File.Exists(filePath))
+                // Only a non-empty file already at the path counts as cached; the empty file made
+                // after a failed download does not, so the URL is fetched again later.
+                if (System.IO.File.Exists(filePath) && new System.IO.FileInfo(filePath).Length > 0)
                     return filePath;
                 using (var webClient = new System.Net.WebClient())
                 {
