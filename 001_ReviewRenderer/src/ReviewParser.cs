@@ -290,7 +290,7 @@ namespace ReviewRenderer
                     // **b** c" gives raw "a ", bold "b", raw " c".
                     if (i < content.Length - 1 && content[i + 1] == '*')
                     {
-                        var endIndex2 = content.IndexOf("**", i + 1);
+                        var endIndex2 = content.IndexOf("**", i + 2);
                         if (endIndex2 > 0)
                         {
                             remaining = combined.AddRaw(remaining);
@@ -363,7 +363,7 @@ namespace ReviewRenderer
             if (section == null || videoItem == null) return;
 
             var prev = section.Items.LastOrDefault(); ;
-            if (prev == null) return;
+            if (prev == null) { section.Items.Add((ReviewDOM.Item)videoItem); return; }
 
             // Trailing blank raw items are dropped so a bold or italic line just before the video
             // can become its title.
@@ -372,7 +372,7 @@ namespace ReviewRenderer
                 //remove split item
                 section.Items.Remove(prev);
                 prev = section.Items.LastOrDefault(); ;
-                if (prev == null) return;
+                if (prev == null) { section.Items.Add((ReviewDOM.Item)videoItem); return; }
             }
             if (prev.Type == ReviewDOM.Type.BoldText || prev.Type == ReviewDOM.Type.ItalicText)
             {
@@ -481,7 +481,7 @@ namespace ReviewRenderer
                     //number
                     items.Add(line);
                 }
-                else break;
+                else { _curLine--; break; }
             }
             while (line != null);
             return items;

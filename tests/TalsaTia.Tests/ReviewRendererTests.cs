@@ -69,6 +69,26 @@ namespace TalsaTia.Tests
         }
 
         [Fact]
+        public void Parse_keeps_a_heading_right_after_the_key_points_a_leading_video_and_bold_italic_text()
+        {
+            var parser = new ReviewParser();
+            parser.Parse(string.Join(Environment.NewLine,
+                "# Hip review",
+                "By Dr Lee",
+                "## KEY POINTS",
+                "* One point",
+                "## METHODS",
+                "![https://video.example/v1](https://img.example/cover.png)",
+                "A ***very*** strong claim."));
+
+            var methods = Assert.Single(parser.DOM.Body.Sections);
+            Assert.Equal("METHODS", methods.Title);
+            var video = Assert.IsType<ReviewDOM.VideoItem>(methods.Items[0]);
+            Assert.Equal("https://video.example/v1", video.VideoUrl);
+            Assert.Equal(2, methods.Items.Count);
+        }
+
+        [Fact]
         public void Render_fills_the_review_templates_with_the_review_text()
         {
             FormsPlatform.Init();
