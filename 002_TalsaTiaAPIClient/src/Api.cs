@@ -116,8 +116,8 @@ namespace TalsaTia.APIClient
 
 		/// <summary>
 		/// Shared GET/POST path: adds the bearer token and query parameters, and returns null on
-		/// any HTTP failure after reporting it. On failure the view stays blocked, since
-		/// UnblockContent only runs on success.
+		/// any HTTP failure after reporting it. The view is unblocked on failure as well as on
+		/// success.
 		/// </summary>
 		private T DoApiCall<T>(string endpoint, IUIBridge view = null, Method method = Method.GET
 		                       , params (string name, object value)[] qparams)
@@ -142,6 +142,8 @@ namespace TalsaTia.APIClient
 
 			if (!response.IsSuccessful)
 			{
+				view?.UnblockContent();
+
 				var responseObject = SafeDeserialize<T>(response, "Unable to serialize data from " + endpoint);
 
 				var ipnResponse = responseObject as IPNResponseObject;

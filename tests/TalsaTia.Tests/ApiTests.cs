@@ -115,12 +115,22 @@ namespace TalsaTia.Tests
             var api = _server.NewApi();
             var toLogin = 0;
             api.GotoLogin = () => toLogin++;
+            var view = new BlockCounter();
 
-            Assert.Null(api.GetProfile());
+            Assert.Null(api.GetProfile(view));
+            // The refused call releases the view it blocked.
+            Assert.Equal(0, view.Blocked);
             api.Token = "unknown";
             Assert.Empty(api.GetReviews().data.reviews);
 
             Assert.Equal(2, toLogin);
+        }
+
+        class BlockCounter : IUIBridge
+        {
+            public int Blocked;
+            public void BlockContent() => Blocked++;
+            public void UnblockContent() => Blocked--;
         }
     }
 }
