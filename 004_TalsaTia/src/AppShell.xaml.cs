@@ -152,6 +152,7 @@ namespace TalsaTia
                     }
                     // The back path is cleared after one use, so a second Back without a new
                     // navigation goes to main.
+                    _currentPath = _backPath;
                     _backPath = "";
                     return;
                 }
@@ -190,6 +191,7 @@ namespace TalsaTia
         {
             try
             {
+                _currentPath = "//main";
                 if (Device.RuntimePlatform == "UWP")
                 {
                     Application.Current.MainPage = new UWPMainPage();

@@ -111,6 +111,19 @@ namespace TalsaTia.Tests
                 app.Tap("quiz_next_question");
                 app.Tap("b) Only motor control");
                 Assert.Contains("0 Correct", app.Tap("quiz_next_question"));
+                // The summary's retake opens the start page, whose back returns to the summary every time.
+                app.Tap("View Answers");
+                app.Tap("Retake Quiz");
+                app.Tap("back_white");
+                app.Tap("Retake Quiz");
+                Assert.Contains("== QuizResultsSummary ==", app.Tap("back_white"));
+                app.Tap("Retake Quiz");
+                app.Tap("quiz_start_unchecked");
+                app.Tap("Take Quiz");
+                app.Tap("a) After six weeks");
+                app.Tap("quiz_next_question");
+                app.Tap("b) Only motor control");
+                Assert.Contains("0 Correct", app.Tap("quiz_next_question"));
                 app.Tap("Retake Quiz");
                 app.Tap("quiz_start_unchecked");
                 app.Tap("Take Quiz");

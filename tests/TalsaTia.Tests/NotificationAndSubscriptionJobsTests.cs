@@ -36,7 +36,10 @@ namespace TalsaTia.Tests
                 // A Firebase message: a system notification and a new row in the inbox.
                 Assert.Contains("(notification #0 new_issue: Issue 99 is out.)", app.Push("Issue 99 is out.", "new_issue", "99"));
                 Assert.Contains("Issue 99 is out.", app.Tap("bell_active"));
+                // Opened from the profile, the notification's issue goes home first, so closing it shows the library.
+                app.Tap("Profile");
                 Assert.Contains("Issue 99: Feet and tendons", app.OpenNotification("Issue 99 is out.", "new_issue", "99"));
+                Assert.Contains("== Library ==", app.Tap("close_white"));
                 app.Token("token-of-ben");
                 app.WaitForLog("native registration, tags ");
                 app.WaitForLog("PUSH NOTIFICATIONS TOKEN SET TO (token-of-ben)");
