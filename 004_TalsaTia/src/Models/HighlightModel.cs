@@ -42,10 +42,10 @@ namespace TalsaTia.Models
         /// </summary>
         public string ColorAsHex { get { return _colorAsHex; } set { if (_colorAsHex != value) { _colorAsHex = value; OnPropertyChanged(nameof(Color)); OnPropertyChanged(nameof(ColorAsHex)); } } }
         /// <summary>
-        /// Color.FromHex yields Color.Default for a null or unparsable string, so a highlight with
-        /// no valid hex shows as the grey default instead of an undefined colour.
+        /// A null hex is not parsed, and Color.FromHex yields Color.Default for an unparsable string,
+        /// so a highlight with no valid hex shows as the grey default instead of an undefined colour.
         /// </summary>
-        public Color Color { get { return Color.FromHex(ColorAsHex) == Color.Default ? _defaultColor : Color.FromHex(ColorAsHex); } }
+        public Color Color { get { return ColorAsHex == null || Color.FromHex(ColorAsHex) == Color.Default ? _defaultColor : Color.FromHex(ColorAsHex); } }
 
         private string _categories;
         public string Categories { get { return _categories; } set { if (_categories != value) { _categories = value; OnPropertyChanged(nameof(Categories)); } } }
