@@ -316,7 +316,7 @@ issue: {issue}");
 
             if (n.text.Contains("</a>"))
             {
-                var hrefPattern = "href=\"(.*)\"";
+                var hrefPattern = "href=\"(.*?)\"";
                 var match = Regex.Match(n.text, hrefPattern);
                 if (match.Success)
                 {
@@ -339,7 +339,7 @@ issue: {issue}");
 
             if (n.text.Contains("[/link]"))
             {
-                var hrefPattern = "url='(.*)'";
+                var hrefPattern = "url='(.*?)'";
                 var match = Regex.Match(n.text, hrefPattern);
                 if (match.Success)
                 {
@@ -613,9 +613,9 @@ issue: {issue}");
         public void SyncWithBackend()
         {
 
-            // Asks the backend only for notifications since the newest local one; with an empty
-            // inbox it looks back 32 days.
-            var lastUpdate = MainRepository.Notifications.OrderByDescending(n => n.published_date).FirstOrDefault()?.published_date;
+            // Asks the backend only for notifications since the newest one synced from the backend;
+            // with none synced it looks back 32 days.
+            var lastUpdate = MainRepository.Notifications.Where(n => n.remote_notification_id > 0).OrderByDescending(n => n.published_date).FirstOrDefault()?.published_date;
             if (lastUpdate == null)
                 lastUpdate = DateTime.Now.AddDays(-32);
 
