@@ -58,9 +58,9 @@ namespace TalsaTia.Services
         {
             try
             {
-                // A file already on disk is treated as complete and returned without checking its
-                // content.
-                if (File.Exists(filePath))
+                // A non-empty file already on disk is treated as complete and returned without
+                // checking its content.
+                if (File.Exists(filePath) && new FileInfo(filePath).Length > 0)
                     return filePath;
 
                 using (var client = new WebClient())
@@ -75,9 +75,9 @@ namespace TalsaTia.Services
                 // failures propagate to the caller.
                 if (type == "image")
                 {
-                    // File.Create leaves the stream open; any error here is ignored so the "empty"
-                    // sentinel is still returned.
-                    try { File.Create(filePath); } catch { };
+                    // The stream is closed so a later call can download over the empty file; any
+                    // error here is ignored so the "empty" sentinel is still returned.
+                    try { File.Create(filePath).Dispose(); } catch { };
                     return "empty";
                 }
 
@@ -90,8 +90,8 @@ namespace TalsaTia.Services
             var localFileCache = MainRepository.CacheFiles.FirstOrDefault(cf => cf.url == url);
             var filePath = localFileCache?.file_path ?? "";
 
-            // A new row is inserted whenever the recorded file is missing, so one URL can collect
-            // several CacheFiles rows; lookups always take the first match.
+            // A new row is inserted only for a URL without one; when the recorded file is missing
+            // the existing row's path is updated instead.
             if (localFileCache == null || filePath == null || !File.Exists(filePath))
             {
                 filePath = UrlToFilePath(url);
@@ -105,7 +105,13 @@ namespace TalsaTia.Services
                     file_path = filePath,
                     type = type
                 };
-                MainRepository._DB.Insert(localFile);
+                if (localFileCache != null)
+                {
+                    localFileCache.file_path = filePath;
+                    MainRepository._DB.Update(localFileCache);
+                }
+                else
+                    MainRepository._DB.Insert(localFile);
             }
             else
             {
@@ -263,9 +269,10 @@ namespace TalsaTia.Services
                                 continue;
                         }
 
-                        // Files are deleted even for entries kept by the user, but only rows with
-                        // is_downloaded_by_user false are removed below, so kept rows can point at
-                        // deleted files until they are downloaded again.
+                        // Files of entries kept by the user are left in place, matching the rows
+                        // with is_downloaded_by_user false that are removed below.
+                        if (fileCached.is_downloaded_by_user == true)
+                            continue;
                         File.Delete(fileCached.file_path);
                     }
                     catch { }
