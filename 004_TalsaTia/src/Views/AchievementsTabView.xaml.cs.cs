@@ -50,7 +50,7 @@ namespace TalsaTia.Views
             };
             badgesTabLabel.SetBinding(Label.TextColorProperty, "BadgesTextColor");
 
-            var badgesTabTap = new TapGestureRecognizer();
+            var badgesTabTap = new TapGestureRecognizer { CommandParameter = badgesTabLabel };
             badgesTabTap.Tapped += AchiementsSubtabLabelClick;
 
             _labelBadges = new PancakeView
@@ -78,7 +78,7 @@ namespace TalsaTia.Views
             };
             certLearningHoursTabLabel.SetBinding(Label.TextColorProperty, "CertLearningHoursTextColor");
 
-            var certLearningHoursTabTap = new TapGestureRecognizer();
+            var certLearningHoursTabTap = new TapGestureRecognizer { CommandParameter = certLearningHoursTabLabel };
             certLearningHoursTabTap.Tapped += AchiementsSubtabLabelClick;
 
             _labelCertLearningHours = new PancakeView
@@ -347,6 +347,7 @@ namespace TalsaTia.Views
                 },
                 Children = { question1Label, answer1Label, expander1Image }
             };
+            question1Tap.CommandParameter = _expandQuestion1;
             _expandQuestion1.GestureRecognizers.Add(question1Tap);
 
             // Question 2
@@ -402,6 +403,7 @@ namespace TalsaTia.Views
                 },
                 Children = { question2Label, answer2Label, expander2Image }
             };
+            question2Tap.CommandParameter = _expandQuestion2;
             _expandQuestion2.GestureRecognizers.Add(question2Tap);
 
             // Question 3
@@ -479,6 +481,7 @@ namespace TalsaTia.Views
                 },
                 Children = { question3Label, _lastLabel, expander3Image }
             };
+            question3Tap.CommandParameter = _expandQuestion3;
             _expandQuestion3.GestureRecognizers.Add(question3Tap);
 
             var questionsLayout = new StackLayout
@@ -743,15 +746,15 @@ namespace TalsaTia.Views
 
         private string TryToGetTabNameFromLabel(Label element)
         {
-            // Returns the label text up to its first space. A null text gives an empty string,
+            // Returns the label text after its last space. A null text gives an empty string,
             // which matches no tab name, so the else branch runs.
-            return element.Text != null ? element.Text.Substring(0, element.Text.IndexOf(' ')) : "";
+            return element.Text != null ? element.Text.Substring(element.Text.LastIndexOf(' ') + 1) : "";
         }
 
         private string TryToGetQuestionNumberFromLabel(Grid question)
         {
             // Any StyleId other than the two checked values maps to Question3.
-            return question.StyleId == "questionNumber1" ? "Question1" : question.StyleId == "questionNumber2" ? "Question2" : "Question3";
+            return question.StyleId == "_expandQuestion1" ? "Question1" : question.StyleId == "_expandQuestion2" ? "Question2" : "Question3";
         }
 
         private string TryToGetTabNameFromSendInterestImage(Image element)
