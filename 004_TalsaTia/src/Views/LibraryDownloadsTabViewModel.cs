@@ -6,7 +6,7 @@ using static TalsaTia.Views.UndoPopup;
 
 // ReSharper disable once IdentifierTypo
 // ReSharper disable once CheckNamespace
-namespace TalsaTia.Views
+namespace TalsaTia.ViewModels
 {
     /// <summary>
     /// Read and listen tabs are exclusive, and reading starts active.

@@ -18,7 +18,7 @@ namespace TalsaTia.Views
         /// Shared static view model, so every instance of this view and InitView work on the same
         /// lists.
         /// </summary>
-        public static LibraryDownloadsTabViewModel ViewModel
+        public static TalsaTia.ViewModels.LibraryDownloadsTabViewModel ViewModel
         {
             get
             {
