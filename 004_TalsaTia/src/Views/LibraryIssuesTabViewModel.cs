@@ -223,7 +223,7 @@ namespace TalsaTia.Views
             // newly loaded collection and not to the one it replaces.
             UpdateForYouReviews();
 
-            SetupCountdown(out int nextIssueNumber);
+            int nextIssueNumber = 0;
 
             if (App.IsFreeUser)
             {
@@ -231,6 +231,7 @@ namespace TalsaTia.Views
             }
             else
             {
+                SetupCountdown(out nextIssueNumber);
                 LocalPushNotificationsService.Instance.OnNewIssue_SetupLocalNotification(nextIssueNumber);
             }
 
