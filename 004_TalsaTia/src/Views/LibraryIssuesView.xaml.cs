@@ -149,7 +149,7 @@ namespace TalsaTia.Views
             // without animation.
             for (var k = 0; k < _linkedLibraryView.Children.Count; k++)
             {
-                (_linkedLibraryView.Children[k] as StackLayout).GatParent<CollectionView>().ItemsSource.GetNativeLibResetIndx();
+                (_linkedLibraryView.Children[k] as CollectionView).ItemsSource.GetNativeLibResetIndx();
                 _linkedLibraryView.ScrollToAsync(0, 0, false);
             }
         }
