@@ -261,8 +261,8 @@ namespace TalsaTia.Views
         {
             StoragePodcasts.SyncPodcasts();
 
-            // If the load flag stays false after the sync, IsBusy is never reset and the loading
-            // indicator stays on.
+            // If the load flag stays false after the sync, IsBusy is reset so the loading
+            // indicator is hidden.
             if(StorageUsers.IsPodcastsLoaded)
             {
                 // Collections bound to the ListView must be replaced on the UI thread.
@@ -272,6 +272,10 @@ namespace TalsaTia.Views
                     LibraryIssuesView.ViewModel.SetLatestPodcast();
                     ViewModel.IsBusy = false;
                 });
+            }
+            else
+            {
+                Device.BeginInvokeOnMainThread(() => ViewModel.IsBusy = false);
             }
         }
         #endregion
