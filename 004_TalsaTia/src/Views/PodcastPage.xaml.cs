@@ -83,7 +83,7 @@ namespace TalsaTia.Views {
 			try {
 				await Device.InvokeOnMainThreadAsync(() => {
 					// Set before the download starts, so a second tap hits the already-downloaded
-					// check; the catch resets it on failure.
+					// check; it is reset if the download fails.
 					podcastModel.IsDownloaded = true;
 					ViewModel.RefreshUI();
 					ViewModel.IsDownloadEnabled = false;
@@ -94,8 +94,6 @@ namespace TalsaTia.Views {
 				var fileDownloadedSuccessfully = false;
 				AC.TrackPodcastDownload(podcastModel.Title);
 				fileDownloadedSuccessfully = await podcastModel.DownloadAudio();
-				if (!fileDownloadedSuccessfully)
-					throw new Exception("Unable to download podcast " + podcastModel.Title);
 
 				if (fileDownloadedSuccessfully) {
 					// The server is told only after the audio file is saved, and the list is
@@ -108,6 +106,10 @@ namespace TalsaTia.Views {
 							LibraryPodcastsPage.InitView();
 						});
 					}
+				} else {
+					await Device.InvokeOnMainThreadAsync(() => {
+						podcastModel.IsDownloaded = false;
+					});
 				}
 
 			} catch (Exception e) {
@@ -136,7 +138,11 @@ namespace TalsaTia.Views {
 
 		[HandleExceptionsAlert(false)]
 		private void DescriptionLink_Tapped(object sender, EventArgs e) {
-			Launcher.TryOpenAsync(ViewModel.DescriptionLink);
+			var link = ViewModel.DescriptionLink;
+			if (link.StartsWith("www.")) {
+				link = "http://" + link;
+			}
+			Launcher.TryOpenAsync(link);
 		}
 
 		#region ==== Back button ======
