@@ -247,6 +247,13 @@ namespace TalsaTia.Views
 
                 await Device.InvokeOnMainThreadAsync( async () =>
                 {
+                    // A newer search with different text has started since this one; its results
+                    // take precedence.
+                    if (searchText != this._prevSearchText)
+                    {
+                        return;
+                    }
+
                     try
                     {
                         if (page == 1)
