@@ -41,8 +41,9 @@ namespace TalsaTia.Droid.Dependencies
             // Casting to int truncates, so a result below 1 pixel becomes 0.
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)resizedWidth, (int)resizedHeight, true);
             // Both bitmaps are recycled as soon as they are used, to release native pixel memory
-            // before the next image loads.
-            originalImage.Recycle();
+            // before the next image loads. At the same size the scaled bitmap is the original.
+            if (resizedImage != originalImage)
+                originalImage.Recycle();
 
             using (MemoryStream ms = new MemoryStream())
             {
@@ -68,7 +69,8 @@ namespace TalsaTia.Droid.Dependencies
             Logger.Log($"RESIZE IMAGE: {originalImage.Height}x{originalImage.Width} --> {resizedHeight}x{resizedWidth}");
 
             Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)resizedWidth, (int)resizedHeight, true);
-            originalImage.Recycle();
+            if (resizedImage != originalImage)
+                originalImage.Recycle();
 
             using (MemoryStream ms = new MemoryStream())
             {
