@@ -74,7 +74,19 @@ namespace TalsaTia.Droid
 
 			#pragma warning disable CA1416 // This call site is reachable on all platforms. 'NotificationCenter.NotifyNotificationTapped(Intent)' is unsupported on: 'android' 21.0 and later
 			// Handles a tap that launched the app cold, before the Forms app is loaded.
-			Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(Intent);
+			try
+			{
+				// A tapped local notification is the plugin's; its extras are no Firebase payload.
+				if (!Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(Intent) && Intent?.Extras != null)
+				{
+					string pMessage = Intent.GetStringExtra("message");
+					string pType = Intent.GetStringExtra("type");
+					string pURL = Intent.GetStringExtra("url");
+					// True marks the payload as opened by a tap.
+					TalsaTia.App.AddAndroidNotificationPayload(pMessage, pType, pURL, true);
+				};
+			}
+			catch { };
 			#pragma warning restore CA1416 // Validate platform compatibility
 			LoadApplication(_xamarinApp);
 
