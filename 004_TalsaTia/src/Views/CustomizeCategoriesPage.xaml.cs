@@ -87,7 +87,7 @@ namespace TalsaTia.Views
             }
         }
 
-#if REPEATED_PIECE // repeats of SaveCategoriesAsync and CheckIfAfterRegistration in CustomizeCategoriesPage.3.xaml.cs (kept), written against services this project does not have
+#if REPEATED_PIECE // repeats of SaveCategoriesAsync and CheckIfAfterRegistration in CustomizeCategoriesPage.Categories.cs (kept), written against services this project does not have
         private async Task SaveAndContinue()
         {
 			// Navigation follows only a successful save; a failed save leaves the user on this

@@ -62,7 +62,7 @@ namespace TalsaTia.Views
             }
         }
 
-#if REPEATED_PIECE // repeats of InitView, ReturnCollectionScrollPosition, ResetClickPosiiton and ViewAllReviews (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
+#if REPEATED_PIECE // repeats of InitView, ReturnCollectionScrollPosition, ResetClickPosiiton and ViewAllReviews (LibraryIssuesView.Taps.cs, kept), written against types this project does not have
         [TraceCall]
         public static void LoadLibraryToUI()
         {
@@ -203,7 +203,7 @@ namespace TalsaTia.Views
             ViewAllReviews(sdr, "Issues ");
         }
 
-#if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped (written against types this project does not have) and ResetClickPosiiton, all kept in LibraryIssuesView.2.xaml.cs
+#if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped (written against types this project does not have) and ResetClickPosiiton, all kept in LibraryIssuesView.Taps.cs
         [HandleExceptionsAlert(false)]
         private async void ViewAllForYouReviews_Tapped(object sender, EventArgs e)
         {
@@ -250,7 +250,7 @@ namespace TalsaTia.Views
             }
         }
 
-#if REPEATED_PIECE // repeats of IssueTapped, ReviewOfTheDayTapped and FreeReviewTapped (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
+#if REPEATED_PIECE // repeats of IssueTapped, ReviewOfTheDayTapped and FreeReviewTapped (LibraryIssuesView.Taps.cs, kept), written against types this project does not have
         [HandleExceptions]
         private void Issue_Tapped(object sender, EventArgs e)
         {
@@ -295,7 +295,7 @@ namespace TalsaTia.Views
             PayTrialPopup.Show(false, null);
         }
 
-#if REPEATED_PIECE // repeats of LatestPodcastTapped, LoadMoreTapped and ReferralBannerTapped (LibraryIssuesView.2.xaml.cs, kept), written against types this project does not have
+#if REPEATED_PIECE // repeats of LatestPodcastTapped, LoadMoreTapped and ReferralBannerTapped (LibraryIssuesView.Taps.cs, kept), written against types this project does not have
         /// <summary>
         /// open podcasts page
         /// </summary>

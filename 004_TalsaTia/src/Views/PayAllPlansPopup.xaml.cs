@@ -67,7 +67,7 @@ namespace TalsaTia.Views
             }
         }
 
-#if REPEATED_PIECE // kept out: Show, Hide and UpdatePriceLabel are built from PayAllPlansPopup.3.xaml.cs
+#if REPEATED_PIECE // kept out: Show, Hide and UpdatePriceLabel are built from PayAllPlansPopup.Plans.cs
         public static Task Show(bool isFromTrial, Action callbackAfterFinish = null)
         {
             _isFromTrial = isFromTrial;
@@ -113,7 +113,7 @@ namespace TalsaTia.Views
             _callbackAfterFinish?.Invoke();
         }
 
-#if REPEATED_PIECE // kept out: CheckPurchasedState is built from PayAllPlansPopup.3.xaml.cs, ProcessPayment from PayAllPlansPopup.4.xaml.cs
+#if REPEATED_PIECE // kept out: CheckPurchasedState is built from PayAllPlansPopup.Plans.cs, ProcessPayment from PayAllPlansPopup.Payment.cs
         [LogCall]
         private async Task<BasePurchaseManager.StateResult> CheckPurchasedState(bool showAlert, bool isUpgradeToYear)
         {

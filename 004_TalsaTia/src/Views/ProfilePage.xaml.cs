@@ -144,7 +144,7 @@ namespace TalsaTia.Views
         public const string MembershipPlanMonthly = "Regular User - Monthly";
         public const string MembershipFree = "Free";
 
-#if REPEATED_PIECE // kept out: the copies built are ProfilePage.2.xaml.cs's, which do the work
+#if REPEATED_PIECE // kept out: the copies built are ProfilePage.Account.cs's, which do the work
         [HandleExceptionsAlert(true)]
         public static void ChangeMembershipPlanToPaid(bool isYearly, bool isTrial = false)
         {
@@ -164,7 +164,7 @@ namespace TalsaTia.Views
             ChangeMembershipPlan("Referral");
         }
 
-#if REPEATED_PIECE // kept out: the copy built is ProfilePage.2.xaml.cs's, which does the work
+#if REPEATED_PIECE // kept out: the copy built is ProfilePage.Account.cs's, which does the work
         [HandleExceptionsAlert(false)]
         private static void ChangeMembershipPlan(string membershipPlan)
         {

@@ -482,7 +482,7 @@ namespace TalsaTia.Views
             return (T)Application.Current.Resources[key];
         }
 
-#if REPEATED_PIECE // kept out: the handlers built are PayAllPlansPopup.xaml.cs's, which run the purchase of PayAllPlansPopup.4.xaml.cs
+#if REPEATED_PIECE // kept out: the handlers built are PayAllPlansPopup.xaml.cs's, which run the purchase of PayAllPlansPopup.Payment.cs
         public async void YearlySubscribe_Tapped(object sender, EventArgs args)
         {
             AnalyticsManager.TrackEvent(NameConstants.StartScreen.MonthlyIAPPressedEvent, 50);

@@ -541,7 +541,7 @@ namespace TalsaTia.Views
 
         #region Events
 
-#if REPEATED_PIECE // repeats of the handlers kept in AchievementsTabView.xaml.cs and .2.xaml.cs, written against types this project does not have
+#if REPEATED_PIECE // repeats of the handlers kept in AchievementsTabView.xaml.cs and AchievementsTabView.TabsAndBadges.cs, written against types this project does not have
         public async void AchiementsSubtabLabelClick(object sender, EventArgs args)
         {
             string tabName = TryToGetTabNameFromLabel((Label)((TappedEventArgs)args).Parameter);
