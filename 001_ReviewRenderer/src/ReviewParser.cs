@@ -363,7 +363,7 @@ namespace ReviewRenderer
             if (section == null || videoItem == null) return;
 
             var prev = section.Items.LastOrDefault(); ;
-            if (prev == null) { section.Items.Add((ReviewDOM.Item)videoItem); return; }
+            if (prev == null) { section.Items.Add(videoItem); return; }
 
             // Trailing blank raw items are dropped so a bold or italic line just before the video
             // can become its title.
@@ -372,14 +372,14 @@ namespace ReviewRenderer
                 //remove split item
                 section.Items.Remove(prev);
                 prev = section.Items.LastOrDefault(); ;
-                if (prev == null) { section.Items.Add((ReviewDOM.Item)videoItem); return; }
+                if (prev == null) { section.Items.Add(videoItem); return; }
             }
             if (prev.Type == ReviewDOM.Type.BoldText || prev.Type == ReviewDOM.Type.ItalicText)
             {
                 videoItem.Title = prev.Content;
                 section.Items.Remove(prev);
             }
-            section.Items.Add((ReviewDOM.Item)videoItem);
+            section.Items.Add(videoItem);
 
         }
 
