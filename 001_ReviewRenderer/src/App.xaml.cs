@@ -372,7 +372,7 @@ namespace ReviewRenderer
         List<LabelInfo> _reviewLabels = new List<LabelInfo>();
 
         private static readonly Color Black1 = Color.Black;
-        private static readonly Color Black2 = new Color(1, 1, 1);
+        private static readonly Color White = new Color(1, 1, 1);
 
 
 
@@ -510,9 +510,8 @@ namespace ReviewRenderer
 
             void ApplyDarkThemeToKeypoints(bool isDark)
             {
-                // The keypoint block is found by walking up to the ancestor whose StyleId matches,
-                // even though the helper is named for ClassId.
-                var block = GetParentByClassId((View)Label, "R_Keypoints_Block");
+                // The keypoint block is found by walking up to the ancestor whose StyleId matches.
+                var block = GetParentByStyleId(Label, "R_Keypoints_Block");
                 if (block != null)
                     block.BackgroundColor = isDark ? DarkBlue : LightBlue;
 
@@ -523,19 +522,19 @@ namespace ReviewRenderer
             private void ApplyDarkThemeToStudyReference(bool isDark)
             {
 
-                var block = GetParentByClassId((View)Label, "R_StudyReferenceLink_Block");
+                var block = GetParentByStyleId(Label, "R_StudyReferenceLink_Block");
                 if (block != null)
                 {
                     block.BackgroundColor = isDark ? SripeDarkBlue : StripeBlue;
                     // The background is searched for above the link block, not above the label.
-                    var background = GetParentByClassId(block, "R_StudyReferenceLink_Background");
+                    var background = GetParentByStyleId(block, "R_StudyReferenceLink_Background");
 
                     if (background != null)
                         background.BackgroundColor = isDark ? DarkBlue : LightBlue;
                 }
 
 
-                block = GetParentByClassId((View)Label, "R_StudyReferenceItems_Block");
+                block = GetParentByStyleId(Label, "R_StudyReferenceItems_Block");
                 if (block != null)
                     block.BackgroundColor = isDark ? DarkBlue : LightBlue;
 
@@ -543,7 +542,7 @@ namespace ReviewRenderer
 
             }
 
-            Layout GetParentByClassId(View child, string styleId)
+            Layout GetParentByStyleId(View child, string styleId)
             {
                 for (Element e = child?.Parent; e != null; e = e.Parent)
                 {
@@ -560,8 +559,8 @@ namespace ReviewRenderer
             {
                 // A quote's icon is expected as the first child of the label's parent; if it is
                 // missing, the label colour is left unchanged as well.
-                var parent = (Label.Parent as Layout)?.Children?.FirstOrDefault();
-                if (parent != null && parent is Image image)
+                var firstChild = (Label.Parent as Layout)?.Children?.FirstOrDefault();
+                if (firstChild != null && firstChild is Image image)
                 {
                     image.Source = isDark ? "quote_review_dark.png" : "quote_review.png";
                     Label.TextColor = isDark ? Color.White : OriginalTextColor;
