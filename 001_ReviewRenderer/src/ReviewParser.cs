@@ -452,11 +452,11 @@ namespace ReviewRenderer
             if (!content1.StartsWith("["))
                 return null;
 
-            var startNdx = content1.IndexOf(']');
+            var closeBracketIndex = content1.IndexOf(']');
             var regex = new System.Text.RegularExpressions.Regex(@"(?<Protocol>\w+):\/\/(?<Domain>[\w@][\w.:@]+)\/?[\w\.?=%&=\-@/$,]*");
             var match = regex.Match(content1);
-            // startNdx is -1 when no ']' exists, making Substring throw.
-            var title = content1.Substring(1, startNdx - 1).Trim();
+            // closeBracketIndex is -1 when no ']' exists, making Substring throw.
+            var title = content1.Substring(1, closeBracketIndex - 1).Trim();
             var url = match.Success ? match.Value : "";
             return ReviewDOM.LinkItem.Create(title, url);
         }
