@@ -691,11 +691,11 @@ namespace TalsaTia.APIClient
 		/// </summary>
 		bool CreateSubscription(NewSubscriptionBody subscription, bool isUpdate = false, bool isShowError = true)
 		{
-			var method = isUpdate
+			var endpoint = isUpdate
 				? "subscriptions/update/" + subscription.subscription_id
 				: "subscriptions/create";
 			
-			var request = new RestRequest(method, Method.POST);
+			var request = new RestRequest(endpoint, Method.POST);
 			request.AddHeader("Authorization", "Bearer " + Token);
 
 			var stringPayload = JsonConvert.SerializeObject(subscription, Formatting.Indented);

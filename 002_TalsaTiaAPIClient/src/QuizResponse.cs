@@ -68,21 +68,21 @@ namespace TalsaTia.APIClient
             _answersListObj.Add(answer);
             // Every call rebuilds the whole object from the stored list, so keys follow insertion
             // order from "a".
-            var jArrayStr = "{ ";
+            var answersJson = "{ ";
             var key = 'a';
             int i = 0;
             foreach (var item in _answersListObj)
             {
                 // JsonConvert.ToString quotes and escapes the title, so quotes inside it cannot
                 // break the JSON. A null title becomes "".
-                jArrayStr += string.Format("\"{0}\": {{ \"answer_title\": {1} }} ", key++, JsonConvert.ToString(item.answer_title ?? string.Empty));
+                answersJson += string.Format("\"{0}\": {{ \"answer_title\": {1} }} ", key++, JsonConvert.ToString(item.answer_title ?? string.Empty));
                 if (++i == _answersListObj.Count)
-                    jArrayStr += "}";  // last item
+                    answersJson += "}";  // last item
                 else
-                    jArrayStr += ",\r\n";  // not the last item
+                    answersJson += ",\r\n";  // not the last item
             }
             // Replaces any earlier answers object, including one that came from the service.
-            answers = JObject.Parse(jArrayStr);
+            answers = JObject.Parse(answersJson);
         }
 
         /// <summary>
