@@ -41,10 +41,10 @@ namespace TalsaTia.Droid
 
 				// Register and RegisterTemplate are blocking network calls; both use the same tag
 				// array, so tags must be filled first.
-				Registration regVisitor = hub.Register(token, AppConstants.SubscriptionTags.ToArray());
-				string PNSHandle = regVisitor.PNSHandle;
+				Registration registration = hub.Register(token, AppConstants.SubscriptionTags.ToArray());
+				string PNSHandle = registration.PNSHandle;
 
-				TemplateRegistration tregis = hub.RegisterTemplate(PNSHandle, "defaultTemplate", AppConstants.FCMTemplateBody, AppConstants.SubscriptionTags.ToArray());
+				TemplateRegistration templateRegistration = hub.RegisterTemplate(PNSHandle, "defaultTemplate", AppConstants.FCMTemplateBody, AppConstants.SubscriptionTags.ToArray());
 
 				
 				// Saved only after both registrations succeed; any failure skips the save.

@@ -64,9 +64,9 @@ namespace TalsaTia.Droid.CustomRenderers
             var bitmap = ((BitmapDrawable)drawable).Bitmap;
 
             // On phones the width and height are both doubled.
-            var heightMultiplier = Xamarin.Forms.Device.Idiom == Xamarin.Forms.TargetIdiom.Phone ? 2 : 1;
+            var sizeMultiplier = Xamarin.Forms.Device.Idiom == Xamarin.Forms.TargetIdiom.Phone ? 2 : 1;
 
-            return new BitmapDrawable(Resources, Bitmap.CreateScaledBitmap(bitmap, element.ImageWidth * heightMultiplier, element.ImageHeight * heightMultiplier, true));
+            return new BitmapDrawable(Resources, Bitmap.CreateScaledBitmap(bitmap, element.ImageWidth * sizeMultiplier, element.ImageHeight * sizeMultiplier, true));
         }
     }
 }

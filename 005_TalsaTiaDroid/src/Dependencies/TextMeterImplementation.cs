@@ -21,9 +21,9 @@ namespace TalsaTia.Droid.Dependencies
             textView.Typeface = GetTypeface(fontName);
             textView.SetText(text, TextView.BufferType.Normal);
             textView.SetTextSize(Android.Util.ComplexUnitType.Px, (float) fontSize);
-            int widthDI = View.MeasureSpec.MakeMeasureSpec((int) width, MeasureSpecMode.AtMost);
-            int heightDI = View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified);
-            textView.Measure(widthDI, heightDI);
+            int widthSpec = View.MeasureSpec.MakeMeasureSpec((int) width, MeasureSpecMode.AtMost);
+            int heightSpec = View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified);
+            textView.Measure(widthSpec, heightSpec);
             int heightPx = textView.MeasuredHeight; //height in pixels
             return heightPx;
         }

@@ -31,13 +31,13 @@ namespace TalsaTia.Droid.Renderers
 
         public MyTextView(Context context) : base(context)
         {
-            CustomSelectionActionModeCallback = new MyCallback2(this);
+            CustomSelectionActionModeCallback = new SelectionMenuCallback(this);
         }
 
-        private class MyCallback2 : ActionMode.Callback2
+        private class SelectionMenuCallback : ActionMode.Callback2
         {
             private MyTextView _parent;
-            public MyCallback2(MyTextView parent)
+            public SelectionMenuCallback(MyTextView parent)
             {
                 _parent = parent;
             }
@@ -227,7 +227,7 @@ namespace TalsaTia.Droid.Renderers
 
         private void DoOnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<SelectableLabel> e)
         {
-            SelectableLabel selectableLabel = Element as SelectableLabel;
+            SelectableLabel selectableLabel = Element;
 
             // The view is created only when there is no control yet, so a reused renderer keeps
             // its highlight view.
@@ -309,7 +309,7 @@ namespace TalsaTia.Droid.Renderers
         [HandleExceptions]
         private void ProcessFormattedText()
         {
-            var selectableLabel = Element as SelectableLabel;
+            var selectableLabel = Element;
 
             // Offsets are counted over the joined span texts, so each span maps to its own run. A
             // span with null Text throws.
@@ -364,16 +364,16 @@ namespace TalsaTia.Droid.Renderers
             {
                 // A null Text shows as an empty string, and any existing spans and highlights are
                 // dropped.
-                textView.Text = (Element as SelectableLabel).Text ?? "";
+                textView.Text = Element.Text ?? "";
             }
             else if (e.PropertyName == Xamarin.Forms.Label.TextColorProperty.PropertyName)
             {
-                textView.SetTextColor((Element as SelectableLabel).TextColor.ToAndroid());
+                textView.SetTextColor(Element.TextColor.ToAndroid());
             }
             else if (e.PropertyName == Xamarin.Forms.Label.FontAttributesProperty.PropertyName
                      || e.PropertyName == Xamarin.Forms.Label.FontSizeProperty.PropertyName)
             {
-                switch ((Element as SelectableLabel).FontAttributes)
+                switch (Element.FontAttributes)
                 {
                     case Xamarin.Forms.FontAttributes.None:
                         textView.SetTypeface(null, Android.Graphics.TypefaceStyle.Normal);
@@ -389,7 +389,7 @@ namespace TalsaTia.Droid.Renderers
                         break;
                 }
 
-                textView.TextSize = (float)(Element as SelectableLabel).FontSize;
+                textView.TextSize = (float)Element.FontSize;
             }
             else if (e.PropertyName == "IsDarkTheme" || e.PropertyName == "IsSyncedWithBackend")
             {
