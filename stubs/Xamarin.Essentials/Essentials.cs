@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Essentials: the device as this machine and the host program play it.
 // Files live under TALSATIA_DATA_DIR (default ~/.talsatia), preferences in a file there, connectivity is switched
 // by the host (Connectivity.SetNetworkAccess), and browser/launcher/share/clipboard requests are written to
-// Device.Requests, the Requested event and the console, where the host shows them.
+// DeviceRequests, the Requested event and the console, where the host shows them.
 using System;
 using System.Collections.Generic;
 using System.IO;
