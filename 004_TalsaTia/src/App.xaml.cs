@@ -337,7 +337,7 @@ namespace TalsaTia
             if (condition)
                 return;
 
-            Logger.Error(message, (Exception)null);
+            Logger.Error(message, null);
             Error(message, "Assert error");
         }
 
@@ -350,7 +350,7 @@ namespace TalsaTia
         /// <param name="ok">Optional OK text. Default "OK".</param>
         public static void Error(string text, string title = "Oops!", string ok = "OK")
         {
-            Logger.Error(text, (Exception)null);
+            Logger.Error(text, null);
             Alert(text, title, ok);
         }
 

@@ -194,22 +194,22 @@ namespace TalsaTia.Views
 
             // There is one switcher per visibility flag, four in all. Adding a tab means adding a
             // flag, an entry here and any init branch in SwitchTab.
-            _tabSwitchers = new List<Action>() { (Action)(() =>
+            _tabSwitchers = new List<Action>() { () =>
             {
                 Tab1Visible = true;
-            }),
-            (Action)(() =>
+            },
+            () =>
             {
                Tab2Visible =true;
-            }),
-            (Action)(() =>
+            },
+            () =>
             {
                 Tab3Visible = true;
-            }),
-            (Action)(() =>
+            },
+            () =>
             {
                 Tab4Visible = true;
-            })
+            }
             };
 
         }

@@ -514,7 +514,7 @@ namespace TalsaTia.Views
                 if (ViewModel.SliderPosition > 0.0 && Math.Abs(e.NewValue - ViewModel.SliderPosition) > 0.01)
                 {
                     var duration = _player.Duration.TotalMilliseconds;
-                    var newPosMs = (int)(e.NewValue * (double)duration);
+                    var newPosMs = (int)(e.NewValue * duration);
 
                     await _player.SeekTo(TimeSpan.FromMilliseconds(newPosMs));
                 }

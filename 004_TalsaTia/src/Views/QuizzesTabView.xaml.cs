@@ -59,7 +59,7 @@ namespace TalsaTia.Views
         void SubtabLabelClick(object sender, EventArgs e)
         {
             // Any sender other than the Passed tab selects the Remaining tab.
-            ViewModel.IsPassedOnly = sender == (object)_labelPassed;
+            ViewModel.IsPassedOnly = sender == _labelPassed;
             InitView(false);
         }
     }
