@@ -53,7 +53,7 @@ namespace TalsaTia
         {
             var today = DateTime.Now;
             // Only putativeReviewCount is returned; this value is never read.
-            var secondsLeft = (new DateTime(today.Year, today.Month, 1).AddMonths(1) - today).TotalDays;
+            var daysLeftInMonth = (new DateTime(today.Year, today.Month, 1).AddMonths(1) - today).TotalDays;
             var firstAuthorDate = new DateTime(2017, 12, 1);
             // Months from the first author date through the current month, plus one, times 12.
             // Example: in March 2018 the month count is (1*12 + 3 + 2 - 12 - 1) = 4, giving 48.
@@ -239,14 +239,14 @@ namespace TalsaTia
         {
             await Device.InvokeOnMainThreadAsync(async () =>
             {
-                bool a = await Application.Current.MainPage.DisplayAlert("Upgrade now to unlock all content",
+                bool startTrial = await Application.Current.MainPage.DisplayAlert("Upgrade now to unlock all content",
                     "\r\n" + "How to get started:" + "\r\n\r\n" +
                     "1. " + "Start your 7-day free trial on our website " + "\r\n\r\n" +
                     "2. " + "Log out of the app and back in" + "\r\n\r\n" +
                     "3. " + "Explore the reviews!" + " \r\n\r\n" +
                     "You can cancel anytime within 7 days on our website and you won’t be charged." + " \r\n", 
                     "Start 7-day free trial", "Later");
-                if (a)
+                if (startTrial)
                     WebPage.Show("https://www.soltatix.com/research-reviews/", "Join via website");
             });
         }

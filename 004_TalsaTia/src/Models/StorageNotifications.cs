@@ -638,7 +638,7 @@ issue: {issue}");
                 if (local != null)
                     continue;
 
-                var myn = new MainRepository.LocalNotification
+                var localNotification = new MainRepository.LocalNotification
                 {
                     remote_notification_id = n.id,
                     type = n.type,
@@ -649,7 +649,7 @@ issue: {issue}");
                     is_new = n.user_read == true ? false : true
                 };
 
-                MainRepository._DB.Insert(myn);
+                MainRepository._DB.Insert(localNotification);
 
                 Logger.Log($"NEW NOTIFICATION RECEIVED: \r\n\ttext: {n.text}\r\n\ttype: {n.type}\r\n\t{n.url} , {n.issue_id}");
             }

@@ -618,13 +618,13 @@ namespace TalsaTia.Models
 					return true;
 				}
 
-				var alreadyShown = LocalUserProfiles.FirstOrDefault(x => x.is_ipad_notification_shown == false);
+				var notYetShown = LocalUserProfiles.FirstOrDefault(x => x.is_ipad_notification_shown == false);
 
 				// Max only one time for user!
-				if (alreadyShown != null)
+				if (notYetShown != null)
 				{
-					alreadyShown.is_ipad_notification_shown = true;
-					_DB.Update(alreadyShown);
+					notYetShown.is_ipad_notification_shown = true;
+					_DB.Update(notYetShown);
 					return true;
 				}
 

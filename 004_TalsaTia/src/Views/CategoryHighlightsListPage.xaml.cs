@@ -245,9 +245,9 @@ namespace TalsaTia.Views
 
             // Navigation happens only when InitPage returns true; the route brings Back to this
             // list.
-            var backAction = ReadReviewPage.InitPage(review, false, false, false, null, highlight);
+            var gotoPage = ReadReviewPage.InitPage(review, false, false, false, null, highlight);
 
-            if (backAction)
+            if (gotoPage)
             {
                 AppShell.Goto<ReadReviewPage>("//category_highlights");
             }

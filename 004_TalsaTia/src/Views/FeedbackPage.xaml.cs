@@ -16,7 +16,7 @@ namespace TalsaTia.Views
     /// </summary>
     public class FeedbackViewModel : ViewModelBase
     {
-        private bool _feedback;
+        private bool _isReportProblem;
         public bool IsFeedback => !IsReportProblem;
         /// <summary>
         /// IsFeedback, PlaceholderText and Header all derive from this flag, so each one must be
@@ -24,13 +24,13 @@ namespace TalsaTia.Views
         /// </summary>
         public bool IsReportProblem
         {
-            get => _feedback;
+            get => _isReportProblem;
             set
             {
-                if (_feedback == value)
+                if (_isReportProblem == value)
                     return;
 
-                _feedback = value;
+                _isReportProblem = value;
                 OnPropertyChanged(nameof(IsFeedback));
                 OnPropertyChanged(nameof(PlaceholderText));
                 OnPropertyChanged(nameof(Header));

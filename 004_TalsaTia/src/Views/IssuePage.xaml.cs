@@ -68,9 +68,9 @@ namespace TalsaTia.Views
               // requested.
               var isAlertShown = false;
 
-              var issueId = ViewModel.IssueModel.IssueNumber;
+              var issueNumber = ViewModel.IssueModel.IssueNumber;
               // Tracked before any download runs, so a failed download is still counted.
-              AC.TrackIssueDownload(issueId.ToString(), result.Item1, result.Item2);
+              AC.TrackIssueDownload(issueNumber.ToString(), result.Item1, result.Item2);
               if (result.Item1 == true)
               {
                 if (ViewModel.IssueModel.IsTextDownloaded)

@@ -195,12 +195,12 @@ namespace TalsaTia.Views
         /// <param name="e"></param>
         private void ViewAllYearlyIssues_Tapped(object sender, EventArgs e)
         {
-            var sdr = sender as Label;
+            var label = sender as Label;
             // The section heading text is read here but not passed on; the title suffix is fixed
             // as "Issues ".
-            string additionalTitle = (((sdr.Parent as Layout<View>).Children[0] as Label).Text); // flex
+            string additionalTitle = (((label.Parent as Layout<View>).Children[0] as Label).Text); // flex
 
-            ViewAllReviews(sdr, "Issues ");
+            ViewAllReviews(label, "Issues ");
         }
 
 #if REPEATED_PIECE // repeats of ViewAllForYouTapped, ViewAllPodcastsTapped (written against types this project does not have) and ResetClickPosiiton, all kept in LibraryIssuesView.Taps.cs

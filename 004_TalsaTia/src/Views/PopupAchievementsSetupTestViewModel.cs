@@ -75,16 +75,16 @@ namespace TalsaTia.Views
         private void PerformQuizzesPassed()
         {
             var thisYear = DateTime.Now.Year.ToString();
-            var yearsForThisYear = Models.StorageLibrary.Issues.Where(y => y.Year == thisYear).ToList();
-            foreach (var y in yearsForThisYear)
+            var issuesThisYear = Models.StorageLibrary.Issues.Where(y => y.Year == thisYear).ToList();
+            foreach (var y in issuesThisYear)
             {
                 y.IsQuizzPassed = false;
             }
             // Same backward walk, limited to this year's issues, so quizzes from other years keep
             // their flags.
-            for (int i = 0, ii = yearsForThisYear.Count() - 1; ii >= 0 && i < this.QuizzesPassedThisYear; --ii, ++i)
+            for (int i = 0, ii = issuesThisYear.Count() - 1; ii >= 0 && i < this.QuizzesPassedThisYear; --ii, ++i)
             {
-                yearsForThisYear[ii].IsQuizzPassed = true;
+                issuesThisYear[ii].IsQuizzPassed = true;
             }
         }
     }

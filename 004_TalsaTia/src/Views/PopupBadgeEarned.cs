@@ -201,10 +201,10 @@ public partial class PopupBadgeEarned : PopupPage
     {
       // Setting BadgeType in the initializer raises change notifications before any page is bound,
       // so the page first reads values that are already final.
-      var popup = new PopupBadgeEarnedViewModel { BadgeType = badgeType };
+      var viewModel = new PopupBadgeEarnedViewModel { BadgeType = badgeType };
       _activePopup = new PopupBadgeEarned()
       {
-        BindingContext = popup
+        BindingContext = viewModel
       };
       // This push is not awaited, so Show returns before the popup appears.
       PopupNavigation.Instance.PushAsync(_activePopup);

@@ -50,8 +50,8 @@ namespace TalsaTia.Views
 
                 foreach (var itemsByGroup in groups)
                 {
-                    var newMonth = new YearIssuesModel(itemsByGroup.Key, itemsByGroup);
-                    ViewModel.IssuesByYear.Add(newMonth);
+                    var newYear = new YearIssuesModel(itemsByGroup.Key, itemsByGroup);
+                    ViewModel.IssuesByYear.Add(newYear);
                 }
             }
             
@@ -73,21 +73,21 @@ namespace TalsaTia.Views
                 ViewModel.IssuesByYearPassed = new ObservableCollection<YearIssuesModel>();
 
                 var currentYear = DateTime.Now.Year;
-                int lastYearPassedCount = 0;
+                int thisYearPassedCount = 0;
                 foreach (var itemsByGroup in groups)
                 {
-                    var newMonth = new YearIssuesModel(itemsByGroup.Key, itemsByGroup);
-                    ViewModel.IssuesByYearPassed.Add(newMonth);
+                    var newYear = new YearIssuesModel(itemsByGroup.Key, itemsByGroup);
+                    ViewModel.IssuesByYearPassed.Add(newYear);
 
                     // Year keys are strings, so only the group whose key equals the current
                     // calendar year's text is counted toward progress.
                     if (itemsByGroup.Key == currentYear.ToString())
-                        lastYearPassedCount += itemsByGroup.Count(x => x.IsQuizzPassed);
+                        thisYearPassedCount += itemsByGroup.Count(x => x.IsQuizzPassed);
                 }
 
                 // Assumes twelve monthly quizzes a year, so 6 passed this year gives (6 / 12) *
                 // 100 = 50. More than 12 would exceed 100.
-                ViewModel.PercentComplete   = (int)((lastYearPassedCount / 12d) * 100);
+                ViewModel.PercentComplete   = (int)((thisYearPassedCount / 12d) * 100);
                 // Same share as a 0..1 fraction, e.g. 50 becomes 0.5, derived from the truncated
                 // integer percentage.
                 ViewModel.QuizzesProgress   = ViewModel.PercentComplete / 100d;

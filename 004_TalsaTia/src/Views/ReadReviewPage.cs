@@ -535,16 +535,16 @@ namespace TalsaTia.Views
         [HandleExceptionsAlert(false)]
         private static void ShowAuthorBioPopup()
         {
-            string bio = ViewModel.Author;
+            string authorName = ViewModel.Author;
             string authorImageUrl = ReviewParser.Instance.GetAuthorAvatarUrl();
             if (string.IsNullOrWhiteSpace(authorImageUrl))
                 return;
 
             // The bio file sits next to the avatar with the same name. For example, ".../a.png"
             // gives ".../a.txt".
-            string authorInfoJsonFilePath = authorImageUrl.Replace(".png", ".txt");
+            string bioUrl = authorImageUrl.Replace(".png", ".txt");
 
-            AuthorBioPopup.Show(authorImageUrl, bio, authorInfoJsonFilePath);
+            AuthorBioPopup.Show(authorImageUrl, authorName, bioUrl);
         }
 
         private void Author_Tapped(object sender, EventArgs e)
