@@ -72,22 +72,8 @@ namespace TalsaTia.Droid
 
 			_xamarinApp = new App();
 
-			#pragma warning disable CA1416 // This call site is reachable on all platforms. 'NotificationCenter.NotifyNotificationTapped(Intent)' is unsupported on: 'android' 21.0 and later
 			// Handles a tap that launched the app cold, before the Forms app is loaded.
-			try
-			{
-				// A tapped local notification is the plugin's; its extras are no Firebase payload.
-				if (!Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(Intent) && Intent?.Extras != null)
-				{
-					string pMessage = Intent.GetStringExtra("message");
-					string pType = Intent.GetStringExtra("type");
-					string pURL = Intent.GetStringExtra("url");
-					// True marks the payload as opened by a tap.
-					TalsaTia.App.AddAndroidNotificationPayload(pMessage, pType, pURL, true);
-				};
-			}
-			catch { };
-			#pragma warning restore CA1416 // Validate platform compatibility
+			HandleNotificationTap(Intent);
 			LoadApplication(_xamarinApp);
 
 			PrepareForNotifications();
@@ -103,16 +89,25 @@ namespace TalsaTia.Droid
 		}
 
 		/// <summary>
-		/// Tap on a notification while running; extras come from SendLocalNotification. Errors are
-		/// swallowed so the base call always runs.
+		/// Tap on a notification while running; extras come from SendLocalNotification.
 		/// </summary>
 		protected override void OnNewIntent(Intent intent)
+		{
+			HandleNotificationTap(intent);
+			base.OnNewIntent(intent);
+		}
+
+		/// <summary>
+		/// Hands a tapped notification's intent on, at a cold start or while running. Errors are
+		/// swallowed so the caller always goes on.
+		/// </summary>
+		static void HandleNotificationTap(Intent intent)
 		{
 			#pragma warning disable CA1416 // This call site is reachable on all platforms. 'NotificationCenter.NotifyNotificationTapped(Intent)' is unsupported on: 'android' 21.0 and later
 			try
 			{
 				// A tapped local notification is the plugin's; its extras are no Firebase payload.
-				if (!Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(intent) && intent.Extras != null)
+				if (!Plugin.LocalNotification.NotificationCenter.NotifyNotificationTapped(intent) && intent?.Extras != null)
 				{
 					string pMessage = intent.GetStringExtra("message");
 					string pType = intent.GetStringExtra("type");
@@ -123,7 +118,6 @@ namespace TalsaTia.Droid
 			}
 			catch { };
 			#pragma warning restore CA1416 // Validate platform compatibility
-			base.OnNewIntent(intent);
 		}
 
 
