@@ -96,6 +96,14 @@ namespace TalsaTia.Tests
             var api = await LoggedIn("anna@example.com", "anna-pass");
             using (var app = HostSession.Start(_api))
             {
+                // Answers the two questions and gives the screen after the last one.
+                string AnswerBoth(string first, string second)
+                {
+                    app.Tap(first);
+                    app.Tap("quiz_next_question");
+                    app.Tap(second);
+                    return app.Tap("quiz_next_question");
+                }
                 app.LogIn("anna@example.com", "anna-pass");
                 app.Tap("tab My Progress");
                 app.Tap("Quizzes");
@@ -107,10 +115,7 @@ namespace TalsaTia.Tests
                 Assert.Contains("== QuizStartPage ==", app.Tap("Take Quiz"));
                 app.Tap("quiz_start_unchecked");
                 Assert.Contains("1 / 2", app.Tap("Take Quiz"));
-                app.Tap("a) After six weeks");
-                app.Tap("quiz_next_question");
-                app.Tap("b) Only motor control");
-                Assert.Contains("0 Correct", app.Tap("quiz_next_question"));
+                Assert.Contains("0 Correct", AnswerBoth("a) After six weeks", "b) Only motor control"));
                 // The summary's retake opens the start page, whose back returns to the summary every time.
                 app.Tap("View Answers");
                 app.Tap("Retake Quiz");
@@ -120,17 +125,11 @@ namespace TalsaTia.Tests
                 app.Tap("Retake Quiz");
                 app.Tap("quiz_start_unchecked");
                 app.Tap("Take Quiz");
-                app.Tap("a) After six weeks");
-                app.Tap("quiz_next_question");
-                app.Tap("b) Only motor control");
-                Assert.Contains("0 Correct", app.Tap("quiz_next_question"));
+                Assert.Contains("0 Correct", AnswerBoth("a) After six weeks", "b) Only motor control"));
                 app.Tap("Retake Quiz");
                 app.Tap("quiz_start_unchecked");
                 app.Tap("Take Quiz");
-                app.Tap("b) Within two weeks");
-                app.Tap("quiz_next_question");
-                app.Tap("a) Both helped alike");
-                Assert.Contains("2 Correct", app.Tap("quiz_next_question"));
+                Assert.Contains("2 Correct", AnswerBoth("b) Within two weeks", "a) Both helped alike"));
                 Assert.Contains("You passed this quiz and scored 2/2", app.Tap("View Answers"));
                 Until(() => api.GetIssues().data.issues.Single(i => i.id == 11).is_quiz_passed == true);
                 app.Tap("Get certificate sent");
