@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using TalsaTia.APIClient;
 using SolvaVan.DAL;
 using TalsaTia.Services;
+using Xamarin.Forms;
 
 namespace TalsaTia.Models
 {
@@ -58,7 +59,7 @@ namespace TalsaTia.Models
         {
             // The cached list is returned at once and the same instance is synced in the
             // background, so the UI callback receives that list after it has been refreshed in
-            // place.
+            // place; the list is changed and saved on the main thread, where the UI reads it.
             var result = new List<HighlightModel>();
             try
             {
@@ -72,7 +73,7 @@ namespace TalsaTia.Models
                 {
                     // in the background, fetch highlights in the backend and sync with cache
                     if (SyncHighlightsWithBackend(reviewId, result))
-                        UpdateHighlightsAsJson();
+                        Device.InvokeOnMainThreadAsync(UpdateHighlightsAsJson).Wait();
 
                     // When it's done, update UI with (fresh cache)
                     UpdateHighlightsUI(result);
@@ -141,15 +142,21 @@ namespace TalsaTia.Models
                     // The list is cleared and refilled rather than replaced, because the same list
                     // object is stored in Highlights and was already returned to the caller and
                     // captured for the UI callback.
-                    cacheHighlights.Clear();
-                    cacheHighlights.AddRange(newHighlights);
+                    Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        cacheHighlights.Clear();
+                        cacheHighlights.AddRange(newHighlights);
+                    }).Wait();
                 }
                 else if (firstCacheSync)
                 {
                     // When the data matches, only the sync times are refreshed and saved here, so
                     // the method still returns false and the caller does not save a second time.
-                    cacheHighlights.ForEach(h => h.LastSynced = DateTime.Now);
-                    UpdateHighlightsAsJson();
+                    Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        cacheHighlights.ForEach(h => h.LastSynced = DateTime.Now);
+                        UpdateHighlightsAsJson();
+                    }).Wait();
                 }
 
                 return !sameData;
