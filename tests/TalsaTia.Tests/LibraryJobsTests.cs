@@ -167,6 +167,22 @@ namespace TalsaTia.Tests
                 app.Select(line, 2, 5);
                 Assert.DoesNotContain("[[", app.Menu("Clear"));
                 Until(() => Server("anna@example.com", "/reviews/104/highlight").AsArray().Count == 0);
+                // Each paragraph counts from 1: a highlight over one of its own paragraph replaces that one, and
+                // a clear there clears it, whatever the paragraph above holds at the same places.
+                app.Select(line, 0, 10);
+                app.Menu("Highlight");
+                app.Select(line + 1, 0, 10);
+                app.Menu("Highlight");
+                app.Select(line + 1, 5, 15);
+                app.Menu("Highlight");
+                app.Back();
+                var reopened = app.Tap("Sleep and tendon pain");
+                Assert.Equal(highlighted, Text(reopened, line));
+                Assert.StartsWith("2.   [[  Sleep is]] worth", Text(reopened, line + 1));
+                app.Select(line + 1, 6, 8);
+                app.Menu("Clear");
+                app.Back();
+                Assert.Equal(highlighted, Text(app.Tap("Sleep and tendon pain"), line));
             }
         }
 

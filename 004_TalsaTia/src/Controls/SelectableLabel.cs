@@ -187,7 +187,8 @@ namespace TalsaTia.Controls
                 // loaded before this runs.
                 var deleted = StorageHighlights.DeleteHighlight( h.Start,
                                                                  h.End,
-                                                                 ReadReviewPage.ViewModel.ReviewModel.Id );
+                                                                 ReadReviewPage.ViewModel.ReviewModel.Id,
+                                                                 LabelId.ToString() );
                 if ( deleted != null )
                 {
                     // Writes back the range the store actually removed, which can differ from the

@@ -187,7 +187,7 @@ namespace TalsaTia.Models
             {
                 // Zero-length highlights are still returned as overlaps but are not deleted.
                 if (c.StartPos != c.EndPos)
-                    DeleteHighlight(c.StartPos, c.EndPos, reviewId);
+                    DeleteHighlight(c.StartPos, c.EndPos, reviewId, labelId);
             }
 
             return existingOverlaps;
@@ -233,12 +233,13 @@ namespace TalsaTia.Models
         }
 
         [LogCall, HandleExceptionsAlert(true)]
-        public static HighlightModel DeleteHighlight(int start, int end, int reviewId)
+        public static HighlightModel DeleteHighlight(int start, int end, int reviewId, string labelId = null)
         {
             if (!Highlights.TryGetValue(reviewId, out var highlights)) return null;
             // A highlight with exactly these bounds is removed first, else the first one overlapping
-            // the range, whatever its label (each label counts its positions from 1).
-            var highlight = highlights.FirstOrDefault(h => h.StartPos == start && h.EndPos == end) ?? highlights.FirstOrDefault(h => start <= h.EndPos && end >= h.StartPos);
+            // the range, both in the given label (each label counts its positions from 1), or in
+            // any label when none is given.
+            var highlight = highlights.FirstOrDefault(h => (labelId == null || h.LabelId == labelId) && h.StartPos == start && h.EndPos == end) ?? highlights.FirstOrDefault(h => (labelId == null || h.LabelId == labelId) && start <= h.EndPos && end >= h.StartPos);
 
             if (highlight is null) return null;
             highlights.Remove(highlight);
@@ -248,15 +249,15 @@ namespace TalsaTia.Models
             Task.Run(() =>
             {
                 // A highlight created locally keeps Id 0 until the server assigns one, so the
-                // server list is searched for the same bounds and label, else with the overlap rule;
-                // if nothing matches, the server delete is skipped.
+                // server list is searched for the same bounds and label, else with the overlap rule
+                // in that label; if nothing matches, the server delete is skipped.
                 if (highlight.Id == 0)
                 {
                     // Try to obtain highlight Id from the backend
                     var apiHighlights = Api.Instance.GetReviewHighlights(reviewId);
                     if (apiHighlights?.data is null) return;
                     highlight.Id = (apiHighlights.data.FirstOrDefault(h => h.start_position == highlight.StartPos && h.end_position == highlight.EndPos && h.label_id == highlight.LabelId)
-                        ?? apiHighlights.data.FirstOrDefault(h => start <= h.end_position && end >= h.start_position))?.id ?? 0;
+                        ?? apiHighlights.data.FirstOrDefault(h => h.label_id == highlight.LabelId && start <= h.end_position && end >= h.start_position))?.id ?? 0;
                     if (highlight.Id == 0) return;
                 }
 

@@ -170,7 +170,7 @@ namespace TalsaTia.Views
 
         void DoDeleteHighlihgt(HighlightModel highlight)
         {
-            StorageHighlights.DeleteHighlight(highlight.StartPos, highlight.EndPos, highlight.ReviewId);
+            StorageHighlights.DeleteHighlight(highlight.StartPos, highlight.EndPos, highlight.ReviewId, highlight.LabelId);
 
             // Storage is cleared by position and review even when the item is no longer in this
             // list; the library view reloads only when this list changed.
