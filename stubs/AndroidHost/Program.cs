@@ -157,7 +157,15 @@ namespace AndroidHost
 					Type(rest);
 					return;
 				case "back":
-					OnMain(Activity.PressBack);
+					// As on a phone, the back key dismisses a shown dialog first: an alert answers false, a sheet or prompt null.
+					var shown = _screen.Dialogs.LastOrDefault();
+					OnMain(() =>
+					{
+						if (shown is AlertArguments alert) alert.SetResult(false);
+						else if (shown is ActionSheetArguments sheet) sheet.SetResult(null);
+						else if (shown is PromptArguments prompt) prompt.SetResult(null);
+						else Activity.PressBack();
+					});
 					return;
 				case "answer":
 					Answer(rest);

@@ -157,6 +157,9 @@ namespace TalsaTia.Tests
                     Assert.Contains("Benjamin Okafor", app.Answer("Benjamin Okafor"));
                     app.Tap("Change");
                     app.Answer("Osteopath");
+                    // The sheet dismissed without a choice keeps the occupation.
+                    app.Tap("Change");
+                    Assert.Contains("Osteopath", app.Back());
                     // The location's Edit button is the line after the location.
                     app.Tap((profile.Split('\n').ToList().FindIndex(l => l.Contains("Location: Bristol")) + 2).ToString());
                     Assert.Contains("Location: Bath", app.Answer("Bath"));

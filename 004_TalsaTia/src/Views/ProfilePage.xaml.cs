@@ -125,9 +125,8 @@ namespace TalsaTia.Views
                 "Massage Therapist",
                 "Other");
 
-            // A null result (the sheet dismissed without a choice) passes this check and is stored
-            // as the occupation.
-            if (action != "Cancel")
+            // A null result (the sheet dismissed without a choice) keeps the saved occupation too.
+            if (action != null && action != "Cancel")
             {
                 ViewModel.Occupation = action;
                 StorageUsers.SaveUserOccupation(action);
