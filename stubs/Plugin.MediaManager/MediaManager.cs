@@ -170,6 +170,7 @@ namespace MediaManager
 
 		public Task SeekTo(TimeSpan position)
 		{
+			Console.WriteLine($"[MediaManager] Seek to {position}");
 			var playing = State == MediaPlayerState.Playing;
 			Halt(position < TimeSpan.Zero ? TimeSpan.Zero : position > Duration ? Duration : position);
 			if (playing)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using TalsaTia.APIClient;
 using Xunit;
@@ -74,6 +75,11 @@ namespace TalsaTia.Tests
                 app.Tap("Loading the knee");
                 app.Tap("podcast_play_btn");
                 Assert.Contains("Loading the knee", app.WaitFor("0:10"));
+                // The player's one-second updates of the slider seek nothing; the user's move seeks.
+                Thread.Sleep(2500);
+                Assert.DoesNotContain("[MediaManager] Seek", app.Log);
+                app.Type(Line(app.Do("screen"), "[slider").ToString(), "0.6");
+                app.WaitForLog("[MediaManager] Seek to 00:00:06");
                 Assert.Contains("[image button play]", app.Tap("pause"));
                 app.Back();
                 Assert.Contains("Download started", app.Tap("podcast_download_btn"));

@@ -504,6 +504,11 @@ namespace TalsaTia.Views
 
                 if (Device.RuntimePlatform == Device.Android)
                 {
+                        // A value within a second of where the player is (the one-second refresh or
+                        // a skip button set it) needs no seek; only the user's moves seek.
+                        if (Math.Abs(e.NewValue * DurationTotalSeconds - PositionTotalSeconds) < 1)
+                            return;
+
                         _isSeeking = true;
 
                         // A seek to second 0 is sent as second 1.
