@@ -239,7 +239,8 @@ namespace TalsaTia.Models
             // A highlight with exactly these bounds is removed first, else the first one overlapping
             // the range, both in the given label (each label counts its positions from 1), or in
             // any label when none is given.
-            var highlight = highlights.FirstOrDefault(h => (labelId == null || h.LabelId == labelId) && h.StartPos == start && h.EndPos == end) ?? highlights.FirstOrDefault(h => (labelId == null || h.LabelId == labelId) && start <= h.EndPos && end >= h.StartPos);
+            var inLabel = highlights.Where(h => labelId == null || h.LabelId == labelId);
+            var highlight = inLabel.FirstOrDefault(h => h.StartPos == start && h.EndPos == end) ?? inLabel.FirstOrDefault(h => start <= h.EndPos && end >= h.StartPos);
 
             if (highlight is null) return null;
             highlights.Remove(highlight);
